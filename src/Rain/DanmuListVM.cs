@@ -1,0 +1,9 @@
+namespace Rain
+{
+    /// <summary>
+    /// Panel for the bullet comment list. All its state comes from BaseVM.
+    /// </summary>
+    public class DanmuListVM : BaseVM
+    {
+    }
+}

@@ -1,0 +1,51 @@
+namespace Rain
+{
+    using Newtonsoft.Json;
+    using Rain.Data;
+    using EvdeTix;
+    using System;
+    using System.Collections.Generic;
+
+    public class DanmuRet : RainDataRet
+    {
+        public DanmuRet()
+        {
+                this.Danmu_List = new List<DanmuInfo>();
+        }
+
+            public List<DanmuInfo> GetDanmuList(int start, int count)
+            {
+                RainUser activeUser = Globals.ThisAddIn.ActiveUser;
+                // The request timeout is 0x186a0, i.e. 100000, passed along with the paging window
+                // Start and Count for the active lesson.
+                CallRet ret = Utils.PostJSON("/api/danmu/danmu_list", new { UserID = activeUser.UserID, Auth = activeUser.Auth, Version = "1.3", Language = ResourcesManager.CurrentUsedCultureName, Start = start, Count = count, LessonID = Globals.ThisAddIn.ActiveLesson.ID, Direction = 0 }, 0x186a0, 0, 0);
+                if (ret.OK)
+                {
+                    try
+                    {
+                        // The reply is parsed twice: first the envelope fills OK and Data, then
+                        // Data itself fills Danmu_List and the counters on this same object.
+                        JsonConvert.PopulateObject(ret.Response, this);
+                        if (base.OK)
+                        {
+                            JsonConvert.PopulateObject(base.Data.ToString(), this);
+                        }
+                    }
+                    catch
+                    {
+                    }
+                }
+                // A failed call or a parse error is swallowed and yields whatever list is already
+                // held, which starts out empty rather than null.
+                return this.Danmu_List;
+            }
+
+            public int Direction;
+
+        public int Rest_num;
+
+        public int Response_num;
+
+        public List<DanmuInfo> Danmu_List;
+    }
+}
