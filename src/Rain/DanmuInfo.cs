@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using RainUtils;
 using System.ComponentModel;
 using System.Windows;
 

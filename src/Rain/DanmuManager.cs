@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using RainUtils;
 using System.Collections.Generic;
 using System.Linq;
 
