@@ -305,7 +305,7 @@ namespace EvdeTix
                         while (true)
                         {
                             BluetoothClientEx client = new BluetoothClientEx(_BluetoothStringListener.AcceptBluetoothClient(), false,_StringService);
-                            Globals.ThisAddIn.log("string bluetooth accept " + client.Address, Config.LogLevel.debug);
+                            Globals.ThisAddIn.log("string bluetooth accept " + client.Address, Config.LogLevel.DEBUG);
                             if (_StringClient != null && _StringClient.Item1 == client.Address)
                             {
                                 //字符串重复连接上了 没有发生断开
@@ -354,7 +354,7 @@ namespace EvdeTix
                         while (true)
                         {
                             BluetoothClientEx client = new BluetoothClientEx(_BluetoothFileListener.AcceptBluetoothClient(), true, _FileService); //添加文件客户端
-                            Globals.ThisAddIn.log("file bluetooth accept " + client.Address, Config.LogLevel.debug);
+                            Globals.ThisAddIn.log("file bluetooth accept " + client.Address, Config.LogLevel.DEBUG);
                             if (_FileClient != null && _FileClient.Item1 == client.Address)
                             {
                                 _FileClient = new Tuple<string, BluetoothClientEx>(client.Address, client);//添加文件接收 线程
@@ -554,7 +554,7 @@ namespace EvdeTix
                 {
                     Globals.ThisAddIn.log(
                         $"file start:{dt.Value.ToString("yyyyMMdd HH:mm:ss:fff")} file end:{DateTime.Now.ToString("yyyyMMdd HH:mm:ss:fff")} file length:{fileData.Length}",
-                        Config.LogLevel.debug);
+                        Config.LogLevel.DEBUG);
                 }
                 _MsgFileList.Add(fileData);
             }
@@ -899,7 +899,7 @@ namespace EvdeTix
             if (StringReceiveConnected)
             {
                 bool sendSuccess = _StringClient.Item2.Send(data, msgId, fileName, msgBytes, isQiniu);
-                Globals.ThisAddIn.log("bluetooth  send " + data, Config.LogLevel.debug);
+                Globals.ThisAddIn.log("bluetooth  send " + data, Config.LogLevel.DEBUG);
                 return sendSuccess;
             }
             return false;

@@ -801,7 +801,7 @@ namespace Rain
         private void DoLaunchPresentation(object sender, EventArgs e)
         {
             EvdeTix.Globals.ThisAddIn.log("EvdeTix Do Launch Presentation",
-                    Config.LogLevel.Debug);
+                    Config.LogLevel.DEBUG);
             this.SetPadState(false);
             EvdeTix.Globals.ThisAddIn.HideQRCodeZoom();
             // Setting IsActive to false notifies the active client only when the value actually
@@ -818,7 +818,7 @@ namespace Rain
                         EvdeTix.Globals.ThisAddIn.ResetMagicBoxPos();
                         EvdeTix.Globals.ThisAddIn.RefreshProblemPad();
                         EvdeTix.Globals.ThisAddIn.log("DoLaunchPresentation",
-                            Config.LogLevel.Info);
+                            Config.LogLevel.INFO);
                     }
                     catch
                     {

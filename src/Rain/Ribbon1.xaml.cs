@@ -252,7 +252,7 @@ namespace Rain
         {
             try
             {
-                EvdeTix.Globals.ThisAddIn.log("Text Drag MouseDown", Config.LogLevel.Debug);
+                EvdeTix.Globals.ThisAddIn.log("Text Drag MouseDown", Config.LogLevel.DEBUG);
                 if (e.ChangedButton == MouseButton.Left)
                 {
                     TextBlock textBlock = sender as TextBlock;
@@ -268,7 +268,7 @@ namespace Rain
             }
             catch (Exception ex)
             {
-                EvdeTix.Globals.ThisAddIn.log(ex.Message, Config.LogLevel.Debug);
+                EvdeTix.Globals.ThisAddIn.log(ex.Message, Config.LogLevel.DEBUG);
             }
         }
 
@@ -278,7 +278,7 @@ namespace Rain
             {
                 if (e.LeftButton == MouseButtonState.Pressed && txtStartPoint.HasValue)
                 {
-                    EvdeTix.Globals.ThisAddIn.log("Text Drag MouseMove", Config.LogLevel.Debug);
+                    EvdeTix.Globals.ThisAddIn.log("Text Drag MouseMove", Config.LogLevel.DEBUG);
                     TextBlock textBlock = sender as TextBlock;
                     StackPanel txtPanel = textBlock.Parent as StackPanel;
                     Viewbox txtBox = txtPanel.Parent as Viewbox;
@@ -336,7 +336,7 @@ namespace Rain
             }
             catch (Exception ex)
             {
-                EvdeTix.Globals.ThisAddIn.log(ex.Message, Config.LogLevel.Debug);
+                EvdeTix.Globals.ThisAddIn.log(ex.Message, Config.LogLevel.DEBUG);
             }
         }
 

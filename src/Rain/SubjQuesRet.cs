@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using Rain.Data;
 using EvdeTix;
-using RainData.Utility;
 using RainUtils;
 using System;
 using System.Collections.Generic;
