@@ -164,7 +164,7 @@ namespace Rain
                 RainUser curUser = Globals.ThisAddIn.ActiveUser;
                 // This is a blocking HTTP post with a 100000 ms timeout, run on the pool thread
                 // and not on the UI thread.
-                var postRet = Utils.PostJSON("/api/show_teacher_ppt", new { user_id = curUser.UserID, auth = curUser.Auth, version = "1.3", lang = ResourcesManager.CurrentUsedCultureName, presentation_id = Globals.ThisAddIn.ActivePres.PresentationID }, 100000, 0, 0);
+                var postRet = EvdeTix.Utils.PostJSON("/api/show_teacher_ppt", new { user_id = curUser.UserID, auth = curUser.Auth, version = "1.3", lang = ResourcesManager.CurrentUsedCultureName, presentation_id = Globals.ThisAddIn.ActivePres.PresentationID }, 100000, 0, 0);
                 if (postRet.OK)
                 {
                     // JSON parsing and the update of slides both run on the UI thread. Any parse
