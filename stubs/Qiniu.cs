@@ -14,10 +14,14 @@ namespace Qiniu.Conf
 {
     public static class Config
     {
-        public static string UP_HOST;
+        public static string UP_HOST = ConfigurationManager.AppSettings["UPLOAD_HOST"];
 
+        /// <summary>
+        /// Reads the upload host from the settings again.
+        /// </summary>
         public static void Init()
         {
+            ConfigurationManager.RefreshSection("appSettings");
             UP_HOST = ConfigurationManager.AppSettings["UPLOAD_HOST"];
         }
     }
