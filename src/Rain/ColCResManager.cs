@@ -120,7 +120,7 @@ namespace Rain
                     if (problemid > 0)
                     {
                         RainUser activeUser = Globals.ThisAddIn.ActiveUser;
-                        CallRet ret = Utils.PostJSON("/api/lesson_problem_results", new
+                        CallRet ret = EvdeTix.Utils.PostJSON("/api/lesson_problem_results", new
                         {
                             uid = activeUser.UserID,
                             auth = activeUser.Auth,
@@ -259,7 +259,7 @@ namespace Rain
                     if (problemid > 0)
                     {
                         RainUser activeUser = Globals.ThisAddIn.ActiveUser;
-                        CallRet ret = Utils.PostJSON("/api/lesson/fill_blank_problem_statistics_pc", new
+                        CallRet ret = EvdeTix.Utils.PostJSON("/api/lesson/fill_blank_problem_statistics_pc", new
                         {
                             uid = activeUser.UserID,
                             auth = activeUser.Auth,

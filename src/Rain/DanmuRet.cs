@@ -18,7 +18,7 @@ namespace Rain
                 RainUser activeUser = Globals.ThisAddIn.ActiveUser;
                 // The request timeout is 0x186a0, i.e. 100000, passed along with the paging window
                 // Start and Count for the active lesson.
-                CallRet ret = Utils.PostJSON("/api/danmu/danmu_list", new { UserID = activeUser.UserID, Auth = activeUser.Auth, Version = "1.3", Language = ResourcesManager.CurrentUsedCultureName, Start = start, Count = count, LessonID = Globals.ThisAddIn.ActiveLesson.ID, Direction = 0 }, 0x186a0, 0, 0);
+                CallRet ret = EvdeTix.Utils.PostJSON("/api/danmu/danmu_list", new { UserID = activeUser.UserID, Auth = activeUser.Auth, Version = "1.3", Language = ResourcesManager.CurrentUsedCultureName, Start = start, Count = count, LessonID = Globals.ThisAddIn.ActiveLesson.ID, Direction = 0 }, 0x186a0, 0, 0);
                 if (ret.OK)
                 {
                     try

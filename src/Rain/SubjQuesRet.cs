@@ -401,7 +401,7 @@ namespace Rain
             if(lessonid > 0)
             {
                 EvdeTix.RainUser user = Globals.ThisAddIn.ActiveUser;
-                CallRet response = Utils.PostJSON("/api/subjective_problem_result_list_pc",
+                CallRet response = EvdeTix.Utils.PostJSON("/api/subjective_problem_result_list_pc",
                     new
                     {
                         userid = user.UserID,

@@ -1,0 +1,43 @@
+using Newtonsoft.Json;
+using Rain.Data.Conf;
+
+namespace Rain.Data
+{
+    /// <summary>
+    /// The signed-in teacher as the add-in sends it (JSON-populated); its JSON names are the wire
+    /// names of the "user" object.
+    /// </summary>
+    public class RainUserBase
+    {
+        public int UserID { get; set; }
+
+        public string Auth { get; set; }
+
+        // The user's presentation settings, filled from the same JSON.
+        public RainUserConfig PPT_Config_Data { get; set; } = new RainUserConfig();
+
+        [JsonIgnore]
+        public System.Drawing.Image avatarImage { get; set; }
+
+        /// <summary>
+        /// A user counts as logged in while it holds an id and an auth token.
+        /// </summary>
+        [JsonIgnore]
+        public bool IsLogined
+        {
+            get { return UserID > 0 && !string.IsNullOrEmpty(Auth); }
+        }
+
+        public virtual void update(string json)
+        {
+            JsonConvert.PopulateObject(json, this, new JsonSerializerSettings() { DateFormatString = "s" });
+        }
+
+        public virtual void Logout()
+        {
+            UserID = 0;
+            Auth = null;
+            avatarImage = null;
+        }
+    }
+}

@@ -1,0 +1,54 @@
+using System;
+using System.Collections.Generic;
+using Newtonsoft.Json;
+using Rain.Data;
+using EvdeTix;
+
+namespace Rain
+{
+    /// <summary>
+    /// The quizzes published in the active lesson and the papers still to send, filled in place
+    /// from the service reply.
+    /// </summary>
+    public class PaperRet : RainDataRet
+    {
+        // Both lists stay empty, not null, when the call fails.
+        public QuizData Quiz_data = new QuizData();
+
+        public void GetLessonQuizList()
+        {
+            RainUser user = Globals.ThisAddIn.ActiveUser;
+            CallRet ret = EvdeTix.Utils.PostJSON("/api/quiz/lesson_quiz_list_pc", new { user_id = user.UserID, token = user.Auth, version = "1.3", language = ResourcesManager.CurrentUsedCultureName, lesson_id = Globals.ThisAddIn.ActiveLesson.ID });
+            if (ret.OK)
+            {
+                try
+                {
+                    JsonConvert.PopulateObject(ret.Response, this);
+                    if (base.OK)
+                    {
+                        JsonConvert.PopulateObject(base.Data.ToString(), this);
+                        // The elapsed time of a quiz counts from its publish time, taken as local.
+                        foreach (PaperQuizInfo quiz in Quiz_data.Quiz_list)
+                        {
+                            DateTime publishTime;
+                            if (DateTime.TryParse(quiz.QuizTime, out publishTime))
+                            {
+                                quiz.LocalPublishTime = publishTime;
+                            }
+                        }
+                    }
+                }
+                catch
+                {
+                }
+            }
+        }
+
+        public class QuizData
+        {
+            public List<PaperQuizInfo> Paper_list = new List<PaperQuizInfo>();
+
+            public List<PaperQuizInfo> Quiz_list = new List<PaperQuizInfo>();
+        }
+    }
+}
