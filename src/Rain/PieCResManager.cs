@@ -87,7 +87,7 @@ namespace Rain
         /// Reads the reply's data: {quiz_id, has_score, quiz_end, deadline, publish_time,
         /// turnin_count, results: [{name, value}]}.
         /// </summary>
-        internal void ReadResult(JObject result)
+        public void ReadResult(JObject result)
         {
             PieDataCollection<PieSegment> collection = new PieDataCollection<PieSegment>();
             foreach (JToken item in (JArray)result["results"])
