@@ -302,14 +302,20 @@ namespace EvdeTix
 
         public void QuizSended(QuizNew quiz)
         {
-            ActiveUser.PM.QuizSended(quiz);
-            OnUI(() => _ntWin.dc.QuizSended());
+            OnUI(() =>
+            {
+                ActiveUser.PM.QuizSended(quiz);
+                _ntWin.dc.QuizSended();
+            });
         }
 
         public void QuizFinished(int quizId)
         {
-            ActiveUser.PM.QuizCollected(quizId);
-            OnUI(() => _ntWin.dc.QuizCollected());
+            OnUI(() =>
+            {
+                ActiveUser.PM.QuizCollected(quizId);
+                _ntWin.dc.QuizCollected();
+            });
         }
         #endregion
     }

@@ -115,9 +115,24 @@ namespace EvdeTix
             });
         }
 
+        /// <summary>
+        /// Puts the curtain's magic box back in place, bringing the curtain on screen once the
+        /// pad has started the lesson; the pad still waiting for the start stays.
+        /// </summary>
         public void ResetMagicBoxPos()
         {
-            OnUI(() => _ntWin.dc.SetMagicBoxPos(true));
+            OnUI(() =>
+            {
+                if (_ntWin.ActivePageIndex == NTWin.RainPad_Ctrl && _ntWin.p.IsActive)
+                    return;
+                if (!_ntWin.IsVisible && !IsSlideShow)
+                    return;
+                if (_ntWin.ActivePageIndex != NTWin.DanmakuCurtain_Ctrl)
+                    _ntWin.ShowWin(NTWin.DanmakuCurtain_Ctrl, 0, true);
+                else
+                    _ntWin.dc.SetMagicBoxPos(true);
+                _ntWin.Show();
+            });
         }
 
         #region RainPad

@@ -144,7 +144,6 @@ namespace EvdeTix
         private const int VK_ESCAPE = 0x1B;
         private const int VK_PRIOR = 0x21;
         private const int VK_NEXT = 0x22;
-        private const int VK_B = 0x42;
 
         [DllImport("user32.dll")]
         private static extern bool SetForegroundWindow(IntPtr hWnd);
