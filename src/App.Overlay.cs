@@ -135,6 +135,32 @@ namespace EvdeTix
             });
         }
 
+        #region Messages
+        /// <summary>
+        /// Shows a plain message. A title heads it; modal shows it as a blocking message box;
+        /// duration is in milliseconds, -1 keeps it until closed.
+        /// </summary>
+        public void ShowMessage(string message, string title = null, bool modal = false, int duration = -1)
+        {
+            OnUI(() =>
+            {
+                if (modal)
+                {
+                    System.Windows.MessageBox.Show(message, title ?? string.Empty);
+                    return;
+                }
+                if (_messageWin == null)
+                    _messageWin = new MessageWindow();
+                _messageWin.ShowText(message, title, null, RainData.Properties.Resources.String_MESSAGEWINDOW_CLOSEBTN_TEXT, duration, null);
+            });
+        }
+
+        public void HideMessage()
+        {
+            OnUI(() => _messageWin?.HideText());
+        }
+        #endregion
+
         #region RainPad
         public void RainPadShown()
         {

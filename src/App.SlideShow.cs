@@ -10,9 +10,11 @@ namespace EvdeTix
     {
         private int _slideShowWnd;
 
+        /// <summary>The slide show runs while its window is known (hwnd &gt; 0).</summary>
         public void SetSlideShowWnd(int hwnd)
         {
             _slideShowWnd = hwnd;
+            IsSlideShow = hwnd > 0;
             OnUI(() =>
             {
                 _ntWin.SlideShowWndHandle = hwnd;
@@ -27,7 +29,6 @@ namespace EvdeTix
         public void BeginSlideShow(bool sv, int hwnd)
         {
             SharedVersion = sv;
-            IsSlideShow = true;
             SetSlideShowWnd(hwnd);
             OnUI(() =>
             {
@@ -40,7 +41,6 @@ namespace EvdeTix
         /// <summary>The slide show has ended: the overlay and its windows go.</summary>
         public void DoEndSlideShow()
         {
-            IsSlideShow = false;
             CurrentSlideIndex = 0;
             SetSlideShowWnd(0);
             HideQRCodeZoom();

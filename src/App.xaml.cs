@@ -101,30 +101,6 @@ namespace EvdeTix
                     msgForm.Activate();
             });
         }
-
-        /// <summary>
-        /// Shows a plain message. A title heads it; modal shows it as a blocking message box;
-        /// duration is in milliseconds, -1 keeps it until closed.
-        /// </summary>
-        public void ShowMessage(string message, string title = null, bool modal = false, int duration = -1)
-        {
-            OnUI(() =>
-            {
-                if (modal)
-                {
-                    MessageBox.Show(message, title ?? string.Empty);
-                    return;
-                }
-                if (_messageWin == null)
-                    _messageWin = new MessageWindow();
-                _messageWin.ShowText(message, title, null, "OK", duration, null);
-            });
-        }
-
-        public void HideMessage()
-        {
-            OnUI(() => _messageWin?.HideText());
-        }
         #endregion
 
         public void HideQRCodeZoom()
