@@ -33,11 +33,16 @@ namespace EvdeTix
             return Dispatcher.Invoke(() => _ntWin.GetStatusCode(type));
         }
 
-        /// <summary>Shows the page (NTWin.*_Ctrl) unless it is on screen already.</summary>
+        /// <summary>
+        /// Shows the page (NTWin.*_Ctrl) unless it is on screen already. The pad hides itself when
+        /// it starts the lesson, so showing it again makes it visible.
+        /// </summary>
         private void ShowPage(int page, bool resetPos)
         {
             if (!_ntWin.IsVisible || _ntWin.ActivePageIndex != page)
                 _ntWin.ShowWin(page, 0, resetPos);
+            if (page == NTWin.RainPad_Ctrl)
+                _ntWin.p.Visibility = Visibility.Visible;
             _ntWin.Show();
         }
 

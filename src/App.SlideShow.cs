@@ -32,8 +32,7 @@ namespace EvdeTix
             SetSlideShowWnd(hwnd);
             OnUI(() =>
             {
-                _ntWin.ShowWin(sv ? NTWin.SharedVersion_Ctrl : NTWin.RainPad_Ctrl, 0);
-                _ntWin.Show();
+                ShowPage(sv ? NTWin.SharedVersion_Ctrl : NTWin.RainPad_Ctrl, true);
                 DownloadQRCode();
             });
         }
