@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using WMPLib;
 using vclr = System.Windows.Point;
 using r_Utils = EvdeTix.Utils;
 
@@ -261,6 +260,7 @@ namespace Rain
 									// A limit of 0 or less means no time limit, so the countdown
 									// shows no end.
 									CDVM.IsSend = true; CDVM.HasLimit = limit > 0; CDVM.AlmostEnd = CDVM.Ended = false;
+									if (limit > 0) { wbi = new ProblemLimit { Time = limit }; SendProblem(); }
 									sendCGrid.Visibility = Visibility.Collapsed;
 									SwitchSendStatus();
 									if (jo.Status == 201 && !string.IsNullOrEmpty(jo.Msg))
@@ -666,7 +666,7 @@ namespace Rain
 			}
 		}
 
-		public void HideSubjQuesReply(bool wsSend, bool activateSlideShow)
+		public void HideSubjQuesReply(bool wsSend, bool activateSlideShow = true)
 		{
 			if (subjQuesReplyGrid.Visibility == Visibility.Visible)
 			{

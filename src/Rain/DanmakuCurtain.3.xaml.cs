@@ -14,22 +14,14 @@ using System.Windows.Controls.Primitives;
 
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using Rain.Client.RainUSB;
 using Rain.Data;
-using Rain.DataBinding;
-using Rain.Interaction.Utils;
-using Rain.Interaction.Controls;
-using Rain.Windows.Interop;
-using Rain.Interaction.BarrageDisplay;
-using Rain.Interaction.Trans;
 using EvdeTix;
-using EvdeTix.Problem;
+using EvdeTix.Lesson;
 using Rain.Conf;
-using Microsoft.Expression.Shapes;
 
 using D = System.Drawing;
 using System.IO.Ports;
-using EvdeTix.Globals;
+using static EvdeTix.Globals;
 
 namespace Rain
 {

@@ -1,11 +1,7 @@
-using Microsoft.Expression.Drawing;
 using EvdeTix.Lesson;
 using Rain.Conf;
-using Rain.VIVM;
 using EvdeTix;
-using RainUtils_cs;
 using RainData;
-using RainForms;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -19,7 +15,6 @@ using System.Windows.Ink;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Windows.Media;
-using WMPLib;
 
 namespace Rain
 {
@@ -511,7 +506,7 @@ namespace Rain
             if (Globals.ThisAddIn.ActiveLesson.PCRM.QuizID > 0)
             {
                 RainUser user = Globals.ThisAddIn.ActiveUser;
-                EvdeTix.URI_Return uriRe = Utils.PostJSON("/api/quiz/quiz_finish_pc", new { user_id = user.UserID, token = user.Auth, version = "1.3", language = ResourcesManager.CurrentUsedCultureName,quiz_id = Globals.ThisAddIn.ActiveLesson.PCRM.QuizID });
+                Rain.Data.CallRet uriRe = Utils.PostJSON("/api/quiz/quiz_finish_pc", new { user_id = user.UserID, token = user.Auth, version = "1.3", language = ResourcesManager.CurrentUsedCultureName,quiz_id = Globals.ThisAddIn.ActiveLesson.PCRM.QuizID });
                 if (uriRe.OK)
                 {
                     SCVM.StatusClear();

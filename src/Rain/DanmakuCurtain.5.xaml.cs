@@ -181,7 +181,6 @@ namespace Rain
         }
 
         #region QRCodePanelDragAndScale
-        enum HitType { None, Body, UL, UR, LR, LL, L, R, T, B };
 
         private const double BORDER_WIDTH = 10;
 

@@ -1,16 +1,10 @@
 using Newtonsoft.Json;
 using Rain;
-using Rain.ColumnControls;
 using Rain.Controls;
 using Rain.Controls.LoadingControl;
 using Rain.PieControls;
-using Rain.Properties;
-using EvdeTix.Entity;
-using EvdeTix.Entity.QuestionResponder;
 using RainData;
 using RainUtils;
-using RainUtils.Common.Generics;
-using RainWindows;
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -22,14 +16,19 @@ using System.Windows.Media.Media3D;
 using System.Windows.Threading;
 using SIZE = System.Windows.Size;
 using POINT = System.Windows.Point;
-using PUT = Rain.Controls.PaperUpload;
-using PUA = Rain.Controls.PaperUploadAnony;
-using CUT = Rain.Controls.CDUpload;
 
 namespace Rain
 {
     public partial class DanmakuCurtain : UserControl, IWin
     {
+        /// <summary>
+        /// The time limit of the problem last sent, in seconds.
+        /// </summary>
+        private class ProblemLimit { public int Time; }
+        private ProblemLimit wbi;
+        private DispatcherTimer curTimer;
+        private Stopwatch _stopW;
+
         private void SendProblem()
         {
             // Runs synchronously on the UI thread, so the DispatcherTimer created here ticks on
@@ -72,7 +71,7 @@ namespace Rain
                             curTimer.Stop();
                             Dispatcher.Invoke(() =>
                             {
-                                CDVM.CDTime = LHO.GetMsgLableValue("problemended");
+                                CDVM.CDTime = LHO.GetMsgLableValue("problemended", true);
                                 CDVM.Ended = ended = true;
                                 SwitchProbMenu(true);
                             });
@@ -105,7 +104,5 @@ namespace Rain
             T,
             B
         }
-
-        private delegate void SendDelegate();
     }
 }

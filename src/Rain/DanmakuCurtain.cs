@@ -8,19 +8,12 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Newtonsoft.Json;
-using Rain.Assistance;
 using Rain.Data;
 using Rain.Data.Lesson;
-using Rain.Data.Lesson.Problem;
 using Rain.Lesson;
-using Rain.Lesson.Problem;
-using Qiniu.Auth;
 using EvdeTix;
-using EvdeTix.Problem;
+using EvdeTix.Lesson;
 using RainUtils;
-using RainWindows;
-using RainWindows.MouseScreenCapture;
-using RainWindows.Wnds;
 
 namespace Rain
 {
@@ -164,7 +157,7 @@ namespace Rain
                 RainUser curUser = Globals.ThisAddIn.ActiveUser;
                 // This is a blocking HTTP post with a 100000 ms timeout, run on the pool thread
                 // and not on the UI thread.
-                var postRet = Utils.PostJSON("/api/show_teacher_ppt", new { user_id = curUser.UserID, auth = curUser.Auth, version = "1.3", lang = ResourcesManager.CurrentUsedCultureName, presentation_id = Globals.ThisAddIn.ActivePres.PresentationID }, 100000, 0, 0);
+                var postRet = EvdeTix.Utils.PostJSON("/api/show_teacher_ppt", new { user_id = curUser.UserID, auth = curUser.Auth, version = "1.3", lang = ResourcesManager.CurrentUsedCultureName, presentation_id = Globals.ThisAddIn.ActivePres.PresentationID }, 100000, 0, 0);
                 if (postRet.OK)
                 {
                     // JSON parsing and the update of slides both run on the UI thread. Any parse

@@ -1,4 +1,4 @@
-using EvdeTix.Globals;
+using static EvdeTix.Globals;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -16,13 +16,8 @@ namespace Rain
     public partial class DanmakuCurtain : UserControl, IWin, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
     {
 
-        private ObservableCollection<MenuItem> menuItems;
-        private List<MenuItem> sendProblemMenu = new List<MenuItem>();
         private ObservableCollection<ToolItem> postToolItems;
         private ObservableCollection<ToolItem> subjToolItems;
-        private Dictionary<string, ToolItem> postToolDics;
-        private Dictionary<string, ToolItem> subjToolDics;
-        private List<MenuItem> problemMenus;
         private MenuItem selectedMenu;
         private MenuItem danmuSwitch;
         private Dictionary<string, ToolItem> pictextDic;
@@ -32,15 +27,7 @@ namespace Rain
         private const int MinuteMin = 1;
         private const int MinuteMax = 10;
 
-        public UIElement VisibleElement;
-        public Selector CurList;
-        public ContainerVM CVM;
-        public CountDownVM CDVM;
         public PaperResVM PRVM;
-        public PostVM PVM;
-        public SubjReplyVM SRVM;
-        public SendConfirmVM SCVM;
-        public QuizVM QVM;
         public ShowVM SAVM;
         public ShowVM SDVM;
         public TooltipVM TipVM;
@@ -52,26 +39,16 @@ namespace Rain
         public BoardStatusVM BSVM;
         public ToastVM TaVM;
         public TransformVM RCTVM;
-        public LanguageHelper LHO;
-        private SendDelegate SendMethod;
 
-        PaperQuizInfo PieChartInfo;
 
-        private System.Threading.Timer doubtsUpdateTimer, colChartUpdateTimer, synCountDownTimer, pieChartUpdateTimer, paperQuizTimer, quizListTimer;
-        bool countTimerStarted = false;
-        DispatcherTimer toastTimer, popupTimer, delayScrollTimer, laserTipTimer, BtnEnableTimer, RollCallTimer, RollCallTipTimer, delayMaskTimer, inkSyncTimer;
+        DispatcherTimer toastTimer, delayScrollTimer, laserTipTimer, BtnEnableTimer, RollCallTimer, RollCallTipTimer, delayMaskTimer, inkSyncTimer;
 
-        private PicTextVM ptVM;
         private DanmakuManager dm;
-        private const int IVAL = 60;
         private bool slowDown;
         private Rain.Data.StudentInfo csi;
         private int? msgID;
         private long DT;
-        private Window parentWin;
-        public EvdeTix.Lesson.Slide ProblemSlide;
         private Thread sendThread;
-        private Point? startPoint;
         private Point? curPoint;
         private Point? txtStartPoint;
         private Point? txtCurPoint;
@@ -126,6 +103,9 @@ namespace Rain
             // InitializeComponent. The language is applied before LangeReOrder runs, so the
             // reorder sees the selected culture.
             InitializeComponent();
+            // The chart's two events carry ColumnControlRoutedEventArgs, so they are joined here.
+            colChart.AddHandler(ColumnControl.ScaleEnlargeRoutedEvent, new EventHandler<ColumnControlRoutedEventArgs>(ScaleEnlarge_Click));
+            colChart.AddHandler(ColumnControl.CloseWinRoutedEvent, new EventHandler<ColumnControlRoutedEventArgs>(CloseWindow_Click));
             LHO = this.Resources["LanguageHelper"] as LanguageHelper;
             LHO.SetLanguage(ThisAddIn.LanguageHelperObj.SelectedLanguage.CultureName);
             LangeReOrder(ThisAddIn.LanguageHelperObj.SelectedLanguage.CultureName);

@@ -16,14 +16,11 @@ namespace Rain {
     using System.Windows.Media.Imaging;
     using System.Windows.Shapes;
     using System.Windows.Threading;
-    using Microsoft.Expression.Drawing;
     using Newtonsoft.Json;
     using Rain;
     using Rain.Data;
     using EvdeTix;
-    using EvdeTix.Mouse;
     using EvdeTix.Pot;
-    using EvdeTix.Shell.Man;
     using RainData.Properties;
     using Image = System.Windows.Controls.Image;
     using Path = System.IO.Path;
@@ -56,7 +53,7 @@ namespace Rain {
             };
             // 发送网络
             var u = Globals.ThisAddIn.ActiveUser;
-            Utils.PostJSON("/api/lesson/file_sharing/update_share_board_track",
+            EvdeTix.Utils.PostJSON("/api/lesson/file_sharing/update_share_board_track",
                 new {
                     user_id = u.UserID,
                     auth = u.Auth,
@@ -599,7 +596,7 @@ namespace Rain {
             // An empty page produces no file or upload, and no toast even when showToast is
             // requested.
             if (inkCanvas.Strokes.Count > 0) {
-                var dpath = Utils.GetTemporaryDirectory();
+                var dpath = EvdeTix.Utils.GetTemporaryDirectory();
                 var fname = Guid.NewGuid() + ".jpg";
                 var fpath = Path.Combine(dpath, fname);
                 // The snapshot size comes from the canvas's current layout size truncated to
@@ -615,7 +612,7 @@ namespace Rain {
                 // The upload and post run off the UI thread, so the toast in SendInkBoard is
                 // raised from this background thread. The temporary file is not deleted here.
                 var uploadThread = new Thread(() => {
-                    var url = Utils.UploadImage(fpath);
+                    var url = EvdeTix.Utils.UploadImage(fpath);
                     // A null or empty URL means the upload failed; the board is then not shared
                     // and no toast is shown.
                     if (!string.IsNullOrEmpty(url)) {
@@ -633,7 +630,7 @@ namespace Rain {
         /// <param name="showToast"></param>
         private void SendInkBoard(string url, bool showToast) {
             var u = Globals.ThisAddIn.ActiveUser;
-            var getObj = Utils.PostJSON("/api/lesson/file_sharing/share_board",
+            var getObj = EvdeTix.Utils.PostJSON("/api/lesson/file_sharing/share_board",
                 new {
                     user_id = u.UserID,
                     auth = u.Auth,

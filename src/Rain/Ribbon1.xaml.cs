@@ -567,7 +567,7 @@ namespace Rain
             ShowRollCallReady(EvdeTix.Globals.ThisAddIn.Participations.Count);
         }
 
-        private void ShowToast(string text, int location)
+        private void ShowToast(string text, int location = 3)
         {
             // Dispatcher.Invoke lets this run from the upload thread. It blocks that thread until
             // the UI thread has set the toast.
