@@ -136,6 +136,7 @@ namespace Rain
 							System.Windows.Forms.MessageBoxManager.Show_InvokeRequired(LHO.GetMsgLableValue("timeup", true), ResourcesManager.CurResourcesManager.GetValueByKeyFromStaticResource("NOTIFICATION"), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk, System.Windows.Forms.MessageBoxDefaultButton.Button1);
 
 						}));
+						CDVM.Ended = ended = true;
 					}
 				}
 				else if (ProblemSlide.Problem.StartTime.HasValue)
