@@ -8,19 +8,12 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Newtonsoft.Json;
-using Rain.Assistance;
 using Rain.Data;
 using Rain.Data.Lesson;
-using Rain.Data.Lesson.Problem;
 using Rain.Lesson;
-using Rain.Lesson.Problem;
-using Qiniu.Auth;
 using EvdeTix;
-using EvdeTix.Problem;
+using EvdeTix.Lesson;
 using RainUtils;
-using RainWindows;
-using RainWindows.MouseScreenCapture;
-using RainWindows.Wnds;
 
 namespace Rain
 {

@@ -16,14 +16,11 @@ namespace Rain {
     using System.Windows.Media.Imaging;
     using System.Windows.Shapes;
     using System.Windows.Threading;
-    using Microsoft.Expression.Drawing;
     using Newtonsoft.Json;
     using Rain;
     using Rain.Data;
     using EvdeTix;
-    using EvdeTix.Mouse;
     using EvdeTix.Pot;
-    using EvdeTix.Shell.Man;
     using RainData.Properties;
     using Image = System.Windows.Controls.Image;
     using Path = System.IO.Path;
