@@ -11,7 +11,6 @@ using RainData;
 using Rain.Data;
 using Rain.Data.Conf;
 using Newtonsoft.Json;
-using Rain.Class;
 using System.IO;
 using System.Windows;
 using Newtonsoft.Json.Linq;

@@ -14,6 +14,11 @@ namespace EvdeTix.Lesson
 
         public List<Slide> Slides { get; set; } = new List<Slide>();
 
+        // The slide size in points, as the add-in sends it; the overlay scales slide positions by it.
+        public double SlideWidth { get; set; }
+
+        public double SlideHeight { get; set; }
+
         // 课件数据是否已全部上传
         public bool DataCompleted { get; set; }
     }

@@ -25,7 +25,7 @@ namespace Rain.Data
             }
         }
 
-        public static ImageBrush BitmapToImageBrush(Bitmap bmp)
+        public static ImageBrush BitmapToImageBrush(this Bitmap bmp)
         {
             return new ImageBrush(BitmapToImageSource(bmp));
         }
