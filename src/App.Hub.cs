@@ -1,9 +1,9 @@
 using EvdeTix.Lesson;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using Rain;
 using Rain.Conf;
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Threading;
@@ -46,6 +46,13 @@ namespace EvdeTix
             RainMessager = new RainMessager(false);
 
             _ntWin = new NTWin();
+            // The add-in's language (helloexe, updatelang) switches the overlay's texts too.
+            ResourcesManager.CultureChanged += name => OnUI(() =>
+            {
+                LanguageHelperObj.SetLanguage(name);
+                Thread.CurrentThread.CurrentUICulture = new CultureInfo(name);
+                _ntWin.SetLange();
+            });
             // The window gets its handle without being shown, so the device hook has a message loop.
             new WindowInteropHelper(_ntWin).EnsureHandle();
             _usbChecker = new USBDeviceChecker(_ntWin);
@@ -183,7 +190,7 @@ namespace EvdeTix
         /// </summary>
         public void TryGetAvatar(RainUser user)
         {
-            string url = (string)JObject.FromObject(user).GetValue("avatar", StringComparison.OrdinalIgnoreCase);
+            string url = user.Avatar;
             if (!user.IsLogined || user.avatarImage != null || string.IsNullOrEmpty(url) || DownloadingUserAvatar)
                 return;
             DownloadingUserAvatar = true;
@@ -251,49 +258,18 @@ namespace EvdeTix
         }
 
         /// <summary>
-        /// Makes ActivePres from the add-in's presentation (its id, or its data as an object or as
-        /// JSON text) and its slides.
+        /// Makes the add-in's presentation the active one, with the slides it sends beside it.
         /// </summary>
-        public void PresentationUpdated(object fullname, object presentation, object slideinfos)
+        public void PresentationUpdated(string fullname, RainPresentation presentation, List<Slide> slideinfos)
         {
-            JObject data = ToJObject(presentation);
-            if (data["LessonID"] == null && ActiveLesson != null)
-                data["LessonID"] = ActiveLesson.ID;
-            if (fullname != null)
-                data["FullName"] = Convert.ToString(fullname);
-            JToken slides = ToJToken(slideinfos);
-            if (slides != null)
-                data["Slides"] = slides;
-            ActivePres = data.ToObject<RainPresentation>();
-            log("Presentation " + ActivePres.PresentationID + " updated", Config.LogLevel.INFO);
-        }
-
-        private static JToken ToJToken(object value)
-        {
-            if (value == null)
-                return null;
-            JToken token = value as JToken ?? JToken.FromObject(value);
-            if (token.Type == JTokenType.String)
-            {
-                string text = (string)token;
-                return string.IsNullOrEmpty(text) ? null : JToken.Parse(text);
-            }
-            return token;
-        }
-
-        private static JObject ToJObject(object presentation)
-        {
-            JToken token = ToJToken(presentation);
-            if (token is JObject obj)
-                return obj;
-            var data = new JObject();
-            if (token != null && token.Type == JTokenType.Integer)
-                data["PresentationID"] = token;
-            return data;
+            if (slideinfos != null && slideinfos.Count > 0)
+                presentation.Slides = slideinfos;
+            ActivePres = presentation;
+            log("Presentation " + ActivePres.PresentationID + " updated: " + fullname, Config.LogLevel.INFO);
         }
 
         /// <summary>The presentation of a slide show that has begun: the pad offers to continue it when it is known.</summary>
-        public void ShowPresAsync(object fullname, object presentation, object slideinfos)
+        public void ShowPresAsync(string fullname, RainPresentation presentation, List<Slide> slideinfos)
         {
             PresentationUpdated(fullname, presentation, slideinfos);
             if (ActivePres.PresentationID > 0)

@@ -13,6 +13,9 @@ namespace Rain.Data
 
         public string Auth { get; set; }
 
+        // Address of the user's avatar; App.TryGetAvatar downloads it.
+        public string Avatar { get; set; }
+
         // The user's presentation settings, filled from the same JSON.
         public RainUserConfig PPT_Config_Data { get; set; } = new RainUserConfig();
 
