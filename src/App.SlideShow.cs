@@ -1,4 +1,5 @@
 using Rain;
+using Rain.Data;
 
 namespace EvdeTix
 {
@@ -32,6 +33,9 @@ namespace EvdeTix
             SetSlideShowWnd(hwnd);
             OnUI(() =>
             {
+                // The pad takes the logo the add-in chose (customlogo) before the show.
+                _ntWin.p.logoGrid.Background = CResources.Back.BitmapToImageBrush();
+                _ntWin.p.logoImg.Source = CResources.WhiteLogo.BitmapToImageSource();
                 ShowPage(sv ? NTWin.SharedVersion_Ctrl : NTWin.RainPad_Ctrl, true);
                 DownloadQRCode();
             });
