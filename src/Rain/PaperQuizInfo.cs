@@ -40,7 +40,23 @@ namespace Rain
 
         public string UpdateTime { get { return updateTime; } set { Set(ref updateTime, value, "UpdateTime"); } }
 
-        public string QuizTime { get { return quizTime; } set { Set(ref quizTime, value, "QuizTime"); } }
+        /// <summary>
+        /// The publish time as text; the elapsed time counts from it, taken as local, so setting
+        /// it sets LocalPublishTime when it reads as a time.
+        /// </summary>
+        public string QuizTime
+        {
+            get { return quizTime; }
+            set
+            {
+                Set(ref quizTime, value, "QuizTime");
+                DateTime publishTime;
+                if (DateTime.TryParse(value, out publishTime))
+                {
+                    LocalPublishTime = publishTime;
+                }
+            }
+        }
 
         public string PaperTime { get { return paperTime; } set { Set(ref paperTime, value, "PaperTime"); } }
 

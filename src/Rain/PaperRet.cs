@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using Rain.Data;
@@ -26,16 +25,8 @@ namespace Rain
                     JsonConvert.PopulateObject(ret.Response, this);
                     if (base.OK)
                     {
+                        // A quiz's QuizTime sets its LocalPublishTime as it is read.
                         JsonConvert.PopulateObject(base.Data.ToString(), this);
-                        // The elapsed time of a quiz counts from its publish time, taken as local.
-                        foreach (PaperQuizInfo quiz in Quiz_data.Quiz_list)
-                        {
-                            DateTime publishTime;
-                            if (DateTime.TryParse(quiz.QuizTime, out publishTime))
-                            {
-                                quiz.LocalPublishTime = publishTime;
-                            }
-                        }
                     }
                 }
                 catch

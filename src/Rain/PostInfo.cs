@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using Newtonsoft.Json;
 
 namespace Rain
 {
@@ -8,6 +9,8 @@ namespace Rain
     /// </summary>
     public class PostInfo : INotifyPropertyChanged
     {
+        // The service names a post by "postid", as in its "sendpost" and "postshown" commands.
+        [JsonProperty("postid")]
         public int ID { get; set; }
 
         public string Content { get; set; }

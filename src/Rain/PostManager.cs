@@ -92,7 +92,8 @@ namespace Rain
 
         /// <summary>
         /// The lesson's posts, newest first, or null when the call or the reply fails. The reply's
-        /// data is {show_user_profile, post_list: [...]}.
+        /// data is {show_user_profile,
+        /// post_list: [{postid, content, pic, user_name, user_avatar, issend}]}.
         /// </summary>
         private List<PostInfo> RequestPostList()
         {
