@@ -15,6 +15,8 @@ namespace Rain
 
             public List<DanmuInfo> GetDanmuList(int start, int count)
             {
+                // Each call holds only its own page, so a failed or empty page ends the caller's paging.
+                this.Danmu_List.Clear();
                 RainUser activeUser = Globals.ThisAddIn.ActiveUser;
                 // The request timeout is 0x186a0, i.e. 100000, passed along with the paging window
                 // Start and Count for the active lesson.
@@ -35,8 +37,8 @@ namespace Rain
                     {
                     }
                 }
-                // A failed call or a parse error is swallowed and yields whatever list is already
-                // held, which starts out empty rather than null.
+                // A failed call or a parse error is swallowed and yields an empty list rather than
+                // null.
                 return this.Danmu_List;
             }
 

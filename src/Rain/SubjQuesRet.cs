@@ -406,7 +406,7 @@ namespace Rain
                         userid = user.UserID,
                         auth = user.Auth,
                         clientver = "1.3",
-                        page = ResourcesManager.CurrentUsedCultureName,
+                        language = ResourcesManager.CurrentUsedCultureName,
 
                         start = start,
                         count = count,
