@@ -645,12 +645,12 @@ namespace EvdeTix
                         }
                         break;
                     case "return":
-                        // This is a delivery receipt. It only counts when it matches the index of
-                        // the last network message sent, and it marks that outgoing message with
-                        // status 1.
+                        // This is a delivery receipt. It only counts when it matches the 1-based
+                        // number of the last network message sent, and it marks that outgoing
+                        // message (at messageSendIndex - 1) with status 1.
                         if (_WS != null && (int)jbody["messageid"] == _WS.messageSendIndex) //回执
                         {
-                            MessageStatus.ChangeStatus(_WS.messageOutList[_WS.messageSendIndex], 1);
+                            MessageStatus.ChangeStatus(_WS.messageOutList[_WS.messageSendIndex - 1], 1);
                         }
                         break;
                     case "simplemessage":

@@ -116,7 +116,7 @@ namespace EvdeTix
         /// </summary>
         private void initHeartBeat()
         {
-            if (heartBeatThread == null)
+            if (heartBeatThread == null || !heartBeatThread.IsAlive)
             {
                 heartBeatThread = new Thread(new ThreadStart(StartHeartBeat));
                 heartBeatThread.Start();
@@ -166,8 +166,7 @@ namespace EvdeTix
         /// </summary>
         private void stopHeartBeat()
         {
-            // After this the heartbeat thread is not recreated, because initHeartBeat checks only
-            // for null and not for IsAlive.
+            // initHeartBeat starts a new heartbeat thread once this one has ended.
             if (heartBeatThread != null)
             {
                 heartBeatThread.Abort();
