@@ -116,7 +116,10 @@ namespace EvdeTix
                 cvm.HeightScale = _ntWin.Height;
                 _ntWin.p.CVM.WidthScale = _ntWin.Width;
                 _ntWin.p.CVM.HeightScale = _ntWin.Height;
-                _ntWin.p.AdjustComponent(_ntWin.Width, _ntWin.Height);
+                // AdjustComponent also puts the pad back to "connecting" (start disabled until
+                // ResumeButton), so it runs only before the show, not on a move during it.
+                if (!IsSlideShow)
+                    _ntWin.p.AdjustComponent(_ntWin.Width, _ntWin.Height);
             });
         }
 
