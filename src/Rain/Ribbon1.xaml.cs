@@ -541,6 +541,7 @@ namespace Rain
             btList.Add(DanmuBtn);
             btList.Add(ScreenSBtn);
             btList.Add(QRCodeBtn);
+            btList.Add(WhiteBoardBtn);
             btList.Add(RandomCallBtn);
 
             LiveBtn.Click += new RoutedEventHandler(LiveBtn_Click);
