@@ -5,6 +5,9 @@ using Rain;
 using RainData.Properties;
 using Xunit;
 
+// These tests switch the process-wide culture; no other test may run beside them.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace EvdeTix.Tests
 {
     // One class, so the tests that switch the global culture do not run at the same time.
