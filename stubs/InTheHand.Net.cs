@@ -1,7 +1,8 @@
 // Stand-in for InTheHand.Net (32feet.NET, the Bluetooth library), which no package registry
 // serves in the version the program was written for. It holds only the members BluetoothManager
 // and BluetoothClientEx call. These machines have no Bluetooth radio: PrimaryRadio is null and a
-// listener cannot be made, as with 32feet on a machine without a Bluetooth stack.
+// listener cannot be made, as with 32feet on a machine without a Bluetooth stack. A client
+// wraps a plain socket, and its remote address is that socket's remote IP address.
 using System;
 using System.Net;
 using System.Net.Sockets;
@@ -11,10 +12,26 @@ namespace InTheHand.Net
 {
     public class BluetoothAddress
     {
+        readonly string _text;
+
+        public BluetoothAddress(string text)
+        {
+            _text = text;
+        }
+
+        public override string ToString()
+        {
+            return _text;
+        }
     }
 
     public class BluetoothEndPoint : EndPoint
     {
+        public BluetoothEndPoint(BluetoothAddress address)
+        {
+            Address = address;
+        }
+
         public BluetoothAddress Address { get; }
     }
 }
@@ -57,7 +74,7 @@ namespace InTheHand.Net.Sockets
 
         public BluetoothEndPoint RemoteEndPoint
         {
-            get { return (BluetoothEndPoint)Client.RemoteEndPoint; }
+            get { return new BluetoothEndPoint(new BluetoothAddress(((IPEndPoint)Client.RemoteEndPoint).Address.ToString())); }
         }
 
         public NetworkStream GetStream()

@@ -285,7 +285,7 @@ namespace EvdeTix
         /// <summary>
         /// This sends a request over Bluetooth and blocks the calling thread until the reply with
         /// the same msgid arrives or the timeout runs out. The serialized cmd must contain a
-        /// "msgid" field, because the reply is matched by that value. It returns an empty string on
+        /// "msgid" field (in any case: Utils writes "Msgid"), because the reply is matched by that value. It returns an empty string on
         /// timeout or when the send fails.
         /// </summary>
         public string SendStringMessage(object cmd, string msgId = null, string fileName = null, byte[] msgBytes = null, bool isQiniu = false, int timeout = 15000)
@@ -293,7 +293,7 @@ namespace EvdeTix
             //i 它是一条需要求证的消息
             string val = JsonConvert.SerializeObject(cmd);
             bool success = _BM.Send(val, msgId, fileName, msgBytes, isQiniu);
-            string newId = (string)JObject.Parse(val)["msgid"];
+            string newId = JObject.Parse(val).GetValue("msgid", StringComparison.OrdinalIgnoreCase)?.ToString();
             int cleft = 0;
             // This polls every 100 ms, counting the time slept. With the default of 15000 that is
             // at most 150 polls, about 15 s, not counting the time spent sending.
@@ -325,7 +325,7 @@ namespace EvdeTix
             //i 它是一条需要求证的消息
             string val = JsonConvert.SerializeObject(cmd);
             bool success = _BM.Send(val, msgId, fileName, msgBytes, isQiniu);
-            string newId = (string)JObject.Parse(val)["msgid"];
+            string newId = JObject.Parse(val).GetValue("msgid", StringComparison.OrdinalIgnoreCase)?.ToString();
             while (success && !_SendByteHash.ContainsKey(newId))
             {
                 System.Threading.Thread.Sleep(50);

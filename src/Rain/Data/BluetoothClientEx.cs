@@ -28,7 +28,7 @@ namespace Rain.Data
         {
             BluetoothClient = client;
             Address = client.RemoteEndPoint.Address.ToString();
-            Stream = client.GetStream();
+            Stream = new OneByteReadStream(client.GetStream());
         }
 
         public bool IsFile { get; }
@@ -38,10 +38,17 @@ namespace Rain.Data
 
         public BluetoothClient BluetoothClient { get; }
 
+        /// <summary>
+        /// The string channel's reader makes a new StreamReader for each line, so a read hands out
+        /// one byte: no reader takes the bytes of the next line into a buffer it then drops.
+        /// </summary>
         public Stream Stream { get; }
 
-        /// <summary>Bytes received on the file channel and not yet taken out as frames.</summary>
-        public List<byte> FileBytes { get; } = new List<byte>();
+        /// <summary>
+        /// Bytes received on the file channel and not yet taken out as frames. One thread appends
+        /// while another takes frames out (DataTransmission.GetFileData): both lock the list.
+        /// </summary>
+        public FileByteList FileBytes { get; } = new FileByteList();
 
         /// <summary>DateTime.MinValue until something was received.</summary>
         public DateTime LastReceiveTime { get; set; } = DateTime.MinValue;
@@ -88,6 +95,60 @@ namespace Rain.Data
             catch (ObjectDisposedException)
             {
                 return false;
+            }
+        }
+
+        public class FileByteList : List<byte>
+        {
+            public new void AddRange(IEnumerable<byte> bytes)
+            {
+                lock (this)
+                    base.AddRange(bytes);
+            }
+        }
+
+        class OneByteReadStream : Stream
+        {
+            readonly Stream _inner;
+
+            public OneByteReadStream(Stream inner)
+            {
+                _inner = inner;
+            }
+
+            public override bool CanRead { get { return true; } }
+            public override bool CanSeek { get { return false; } }
+            public override bool CanWrite { get { return true; } }
+            public override long Length { get { throw new NotSupportedException(); } }
+            public override long Position
+            {
+                get { throw new NotSupportedException(); }
+                set { throw new NotSupportedException(); }
+            }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                return _inner.Read(buffer, offset, Math.Min(count, 1));
+            }
+
+            public override void Write(byte[] buffer, int offset, int count)
+            {
+                _inner.Write(buffer, offset, count);
+            }
+
+            public override void Flush()
+            {
+                _inner.Flush();
+            }
+
+            public override long Seek(long offset, SeekOrigin origin)
+            {
+                throw new NotSupportedException();
+            }
+
+            public override void SetLength(long value)
+            {
+                throw new NotSupportedException();
             }
         }
     }

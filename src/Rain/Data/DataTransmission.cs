@@ -28,15 +28,19 @@ namespace Rain.Data
         public static byte[] GetFileData(BluetoothClientEx client, ref int msgType, ref int userId)
         {
             List<byte> bytes = client.FileBytes;
-            if (bytes.Count < 4)
-                return null;
+            byte[] frame;
+            lock (bytes)
+            {
+                if (bytes.Count < 4)
+                    return null;
 
-            int length = BitConverter.ToInt32(bytes.GetRange(0, 4).ToArray(), 0);
-            if (bytes.Count < 4 + length)
-                return null;
+                int length = BitConverter.ToInt32(bytes.GetRange(0, 4).ToArray(), 0);
+                if (bytes.Count < 4 + length)
+                    return null;
 
-            byte[] frame = bytes.GetRange(4, length).ToArray();
-            bytes.RemoveRange(0, 4 + length);
+                frame = bytes.GetRange(4, length).ToArray();
+                bytes.RemoveRange(0, 4 + length);
+            }
 
             msgType = BitConverter.ToInt32(frame, HeadBytes.Length);
             if (msgType == (int)DataTransmissionType.UserCertificate)
