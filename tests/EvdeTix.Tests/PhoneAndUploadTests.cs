@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using InTheHand.Net.Sockets;
 using Rain.Data;
@@ -54,6 +55,7 @@ namespace EvdeTix.Tests
         public void LinesThatArriveTogetherAreReadOneByOneByFreshReaders()
         {
             var (pc, phone) = Channel(false);
+            pc.BluetoothClient.Client.ReceiveTimeout = 5000;
             phone.Send(Encoding.UTF8.GetBytes("{\"op\":\"postjson\",\"msgid\":\"4\"}\n{\"op\":\"xintiao\"}\n"));
 
             // BluetoothManager makes a new reader for every line.
@@ -64,29 +66,29 @@ namespace EvdeTix.Tests
 
         // An upload host on this machine that answers one post with the given status and body,
         // and hands back the body it received.
-        static Task<string> UploadHost(HttpStatusCode status, string answer)
+        static Task<string> UploadHost(string status, string answer)
         {
-            int port;
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-
-            HttpListener host = new HttpListener();
-            host.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            ServicePointManager.Expect100Continue = false;
+            TcpListener host = new TcpListener(IPAddress.Loopback, 0);
             host.Start();
-            Qiniu.Conf.Config.UP_HOST = "http://127.0.0.1:" + port + "/";
+            Qiniu.Conf.Config.UP_HOST = "http://127.0.0.1:" + ((IPEndPoint)host.LocalEndpoint).Port + "/";
             return Task.Run(() =>
             {
-                HttpListenerContext context = host.GetContext();
-                string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
-                context.Response.StatusCode = (int)status;
-                byte[] bytes = Encoding.UTF8.GetBytes(answer);
-                context.Response.ContentLength64 = bytes.Length;
-                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                context.Response.Close();
-                host.Stop();
-                return body;
+                using (TcpClient client = host.AcceptTcpClient())
+                {
+                    NetworkStream stream = client.GetStream();
+                    string head = "";
+                    while (!head.EndsWith("\r\n\r\n"))
+                        head += (char)stream.ReadByte();
+                    byte[] body = new byte[int.Parse(Regex.Match(head, @"Content-Length: (\d+)", RegexOptions.IgnoreCase).Groups[1].Value)];
+                    for (int read = 0; read < body.Length; )
+                        read += stream.Read(body, read, body.Length - read);
+                    byte[] reply = Encoding.UTF8.GetBytes("HTTP/1.1 " + status + "\r\nContent-Length: " + answer.Length
+                        + "\r\nConnection: close\r\n\r\n" + answer);
+                    stream.Write(reply, 0, reply.Length);
+                    host.Stop();
+                    return Encoding.UTF8.GetString(body);
+                }
             });
         }
 
@@ -107,7 +109,7 @@ namespace EvdeTix.Tests
         [Fact]
         public void AnUploadPostsTokenAndFileAndReturnsTheKeyOfTheAnswer()
         {
-            Task<string> host = UploadHost(HttpStatusCode.OK, "{\"hash\":\"h\",\"key\":\"k-42\"}");
+            Task<string> host = UploadHost("200 OK", "{\"hash\":\"h\",\"key\":\"k-42\"}");
 
             Qiniu.IO.PutRet ret = Upload("picture bytes");
 
@@ -121,7 +123,7 @@ namespace EvdeTix.Tests
         [Fact]
         public void ARefusedUploadGivesItsStatusAndNoKey()
         {
-            Task<string> host = UploadHost(HttpStatusCode.Unauthorized, "{\"error\":\"bad token\"}");
+            Task<string> host = UploadHost("401 Unauthorized", "{\"error\":\"bad token\"}");
 
             Qiniu.IO.PutRet ret = Upload("x");
 
