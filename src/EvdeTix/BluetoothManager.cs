@@ -106,7 +106,7 @@ namespace EvdeTix
                     }
                 }
             });
-            t.Start();
+            t.IsBackground = true; t.Start(); // these loops never end: background, so they do not keep the program alive
         }
 
         private bool GetBluetoothRadio()
@@ -206,7 +206,7 @@ namespace EvdeTix
                     Thread.Sleep(3000);// 3s 一次
                 }
             });
-            t.Start();
+            t.IsBackground = true; t.Start();
         }
 
         /// <summary>
@@ -287,7 +287,7 @@ namespace EvdeTix
                     Thread.Sleep(1000);// 1s 一次
                 }
             });
-            t.Start();
+            t.IsBackground = true; t.Start();
         }
 
         /// <summary>
@@ -336,7 +336,7 @@ namespace EvdeTix
                     Thread.Sleep(1000);
                 }
             });
-            t.Start();
+            t.IsBackground = true; t.Start();
         }
 
         /// <summary>
@@ -380,7 +380,7 @@ namespace EvdeTix
                     Thread.Sleep(1000);
                 }
             });
-            t.Start();
+            t.IsBackground = true; t.Start();
         }
 
         /// <summary>
@@ -406,7 +406,7 @@ namespace EvdeTix
                     }
                 }
             });
-            t.Start();
+            t.IsBackground = true; t.Start();
         }
 
         private void Receive()
@@ -464,7 +464,7 @@ namespace EvdeTix
                     }
                 }
             });
-            t.Start();
+            t.IsBackground = true; t.Start();
         }
 
         private void ReceiveFile()
@@ -503,7 +503,7 @@ namespace EvdeTix
                     }
                 }
             });
-            t.Start();
+            t.IsBackground = true; t.Start();
         }
 
         /// <summary>
@@ -542,7 +542,7 @@ namespace EvdeTix
                     }
                 }
             });
-            t.Start();
+            t.IsBackground = true; t.Start();
         }
 
         private void AddFile(byte[] fileData, int msgType, int userId, DateTime? dt = null)
@@ -664,7 +664,7 @@ namespace EvdeTix
                     }
                 }
             });
-            t.Start();
+            t.IsBackground = true; t.Start();
             lock (_ThreadList)
             {
                 _ThreadList.Add(t);
@@ -845,7 +845,7 @@ namespace EvdeTix
                     }
                 }
             });
-            t.Start();
+            t.IsBackground = true; t.Start();
             lock (_ThreadList)
             {
                 _ThreadList.Add(t);
