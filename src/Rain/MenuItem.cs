@@ -1,22 +1,19 @@
 using System.ComponentModel;
 using System.Windows;
-using System.Windows.Media;
-using Rain.Data;
 
 namespace Rain
 {
     /// <summary>
-    /// One entry of the overlay menu. TKey names its text and PKey its picture in the selected
-    /// language; setting either looks the text or picture up again, so a language switch shows.
+    /// One entry of the overlay menu. As with a tool, TKey names its text and PKey its picture in the
+    /// selected language, looked up again when either is set, so a language switch shows.
     /// Command is what the entry does when chosen; Grid is the panel it opens (or null); IsMain is
     /// true for the standing entries and false for the problem entries.
     /// </summary>
-    public class MenuItem : INotifyPropertyChanged
+    public class MenuItem : ToolItem
     {
         public MenuItem(string tKey, string pKey, UIElement grid, string command, bool isMain)
+            : base(tKey, pKey)
         {
-            TKey = tKey;
-            PKey = pKey;
             Grid = grid;
             Command = command;
             IsMain = isMain;
@@ -25,52 +22,6 @@ namespace Rain
         public UIElement Grid { get; private set; }
 
         public bool IsMain { get; private set; }
-
-        private string tKey;
-        public string TKey
-        {
-            get { return tKey; }
-            set
-            {
-                tKey = value;
-                Text = EvdeTix.Globals.ThisAddIn.LanguageHelperObj.GetMsgLableValue(value, true);
-                OnPropertyChanged(new PropertyChangedEventArgs("TKey"));
-            }
-        }
-
-        private string pKey;
-        public string PKey
-        {
-            get { return pKey; }
-            set
-            {
-                pKey = value;
-                Image = ImageUtils.BitmapToImageSource(EvdeTix.Globals.ThisAddIn.LanguageHelperObj.GetMsgLableBitmap(value, true));
-                OnPropertyChanged(new PropertyChangedEventArgs("PKey"));
-            }
-        }
-
-        private string text;
-        public string Text
-        {
-            get { return text; }
-            private set
-            {
-                text = value;
-                OnPropertyChanged(new PropertyChangedEventArgs("Text"));
-            }
-        }
-
-        private ImageSource image;
-        public ImageSource Image
-        {
-            get { return image; }
-            private set
-            {
-                image = value;
-                OnPropertyChanged(new PropertyChangedEventArgs("Image"));
-            }
-        }
 
         private string command;
         public string Command
@@ -108,12 +59,6 @@ namespace Rain
             TKey = tkey;
             PKey = pkey;
             Command = command;
-        }
-
-        public event PropertyChangedEventHandler PropertyChanged;
-        public void OnPropertyChanged(PropertyChangedEventArgs e)
-        {
-            PropertyChanged?.Invoke(this, e);
         }
     }
 }
