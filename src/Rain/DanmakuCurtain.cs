@@ -1052,6 +1052,8 @@ namespace Rain
         {
             if (ProblemSlide != null && ProblemSlide.Problem != null)
             {
+                // The server's times take over from the local countdown that the send started.
+                curTimer?.Stop();
                 ProblemSlide.Problem.IsSend = isSend;
                 CDVM.IsSend = isSend;
                 SwitchSendStatus();
