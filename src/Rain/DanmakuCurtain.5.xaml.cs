@@ -541,6 +541,11 @@ namespace Rain
             // indices 0 to 6, so any other width or index throws KeyNotFoundException.
             curPage.Cursor = cursorDict[(int)dattribute.Width + "_" + rects.SelectedIndex];
             curPage.DefaultDrawingAttributes = dattribute;
+            // Each new page runs this again on the same canvas: the handlers are taken off first so a
+            // stroke is sent once, not once per page.
+            curPage.MouseLeftButtonUp -= CanvasStrokes_MouseLeftButtonUp;
+            curPage.MouseLeftButtonDown -= CanvasStrokes_MouseLeftButtonDown;
+            curPage.PreviewMouseLeftButtonDown -= CanvasStrokes_PreviewMouseLeftButtonDown;
             curPage.MouseLeftButtonUp += new MouseButtonEventHandler(CanvasStrokes_MouseLeftButtonUp);
             curPage.MouseLeftButtonDown += new MouseButtonEventHandler(CanvasStrokes_MouseLeftButtonDown);
             curPage.PreviewMouseLeftButtonDown += new MouseButtonEventHandler(CanvasStrokes_PreviewMouseLeftButtonDown);
