@@ -267,7 +267,7 @@ namespace Rain
         /// </summary>
         public void ShowSubjQuesReply(int lessonid, int spid, int msgid,bool showProfile)
         {
-            HideUIExcept(postGrid);
+            HideUIExcept(subjQuesReplyGrid);
             CurList = subjToolList;
             subjToolList.ItemsSource = subjToolItems;
             subjToolList.SelectedIndex = 0;
@@ -311,7 +311,7 @@ namespace Rain
         /// </summary>
         public void ShowSubjQuesReply()
         {
-            HideUIExcept(postGrid);
+            HideUIExcept(subjQuesReplyGrid);
             CurList = subjToolList;
             subjToolList.ItemsSource = subjToolItems;
             subjToolList.SelectedIndex = 0;
@@ -350,7 +350,7 @@ namespace Rain
         public void ShowReplyList(int spid = -1)
         {
             CVM.NavigateBtnVisible = false;
-            HideUIExcept(postGrid);
+            HideUIExcept(subjReListGrid);
 
             int lastindex = 0;
             if (subjReList.Items.Count > 0)
