@@ -330,6 +330,8 @@ namespace Rain
         {
             // Undoes the increment made in PaperFolderClick.
             QVM.FolderLevel--;
+            // The folder left may have shown its empty notice; the level above is not empty.
+            this.folderEmpty.Visibility = System.Windows.Visibility.Collapsed;
             //默认选中当前文件/试卷
             paperList.ItemsSource = Globals.ThisAddIn.ActiveUser.PM.PathList;
             // Falls back to the first item when no entry matches id. Folders match on Direct_id,
