@@ -784,7 +784,6 @@ namespace Rain
             }
 
             System.Windows.Media.Animation.DoubleAnimation opacityAni = new System.Windows.Media.Animation.DoubleAnimation(1, 0, new Duration(new TimeSpan(0, 0, 0, 0, 200)));
-            opacityAni.SetValue(System.Windows.Media.Animation.Storyboard.TargetProperty, this);
             System.Windows.Media.Animation.Storyboard mediaAnimations = new System.Windows.Media.Animation.Storyboard();
             System.Windows.Media.Animation.Storyboard.SetTarget(opacityAni, this);
             System.Windows.Media.Animation.Storyboard.SetTargetProperty(opacityAni, new PropertyPath("Opacity"));
