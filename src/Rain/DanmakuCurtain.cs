@@ -297,7 +297,7 @@ namespace Rain
                 // The problem id is checked again after the network call. The user may have moved
                 // to another problem slide while GetProblemResult was running, and an old result
                 // must not be drawn over the new one.
-                if (columnChartGrid.Visibility == Visibility.Visible && ProblemSlide != null && ProblemSlide.Problem != null && ProblemSlide.Problem.ProblemID == curProblem.RM.ProblemID)
+                if (Dispatcher.Invoke(() => columnChartGrid.Visibility == Visibility.Visible) && ProblemSlide != null && ProblemSlide.Problem != null && ProblemSlide.Problem.ProblemID == curProblem.RM.ProblemID)
                 {
                     Dispatcher.Invoke(new Action(() =>
                     {

@@ -736,7 +736,7 @@ namespace Rain
             // Reached both from the real MouseLeave and from the hover timer thread. The launch is
             // marshalled to the dispatcher, and it happens only when the countdown has finished
             // and the pad is minimized.
-            if (_launch_RemainingTime <= 0 && this.MainGrid.Visibility !=
+            if (_launch_RemainingTime <= 0 && this.Dispatcher.Invoke(() => this.MainGrid.Visibility) !=
                 Visibility.Visible)
             {
                 this.Dispatcher.Invoke(new Action(() => { LaunchPresentation(); }), null);
