@@ -1,10 +1,8 @@
 using System;
-using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using Bitmap = System.Drawing.Bitmap;
 using Path = System.Windows.Shapes.Path;
@@ -49,7 +47,7 @@ namespace Rain
 
             shade = new Path { Fill = new SolidColorBrush(Color.FromArgb(128, 0, 0, 0)), IsHitTestVisible = false };
             frame = new Rectangle { Stroke = Brushes.DeepSkyBlue, StrokeThickness = 2, IsHitTestVisible = false, Visibility = Visibility.Collapsed };
-            var canvas = new Canvas { Background = new ImageBrush(ToImageSource(screen)) };
+            var canvas = new Canvas { Background = new ImageBrush(Rain.Data.ImageUtils.BitmapToImageSource(screen)) };
             canvas.Children.Add(shade);
             canvas.Children.Add(frame);
 
@@ -150,20 +148,6 @@ namespace Rain
             mask = null;
             screen.Dispose();
             screen = null;
-        }
-
-        private static ImageSource ToImageSource(Bitmap bmp)
-        {
-            var ms = new MemoryStream();
-            bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Bmp);
-            ms.Position = 0;
-            var image = new BitmapImage();
-            image.BeginInit();
-            image.CacheOption = BitmapCacheOption.OnLoad;
-            image.StreamSource = ms;
-            image.EndInit();
-            image.Freeze();
-            return image;
         }
     }
 }
