@@ -34,11 +34,11 @@ namespace EvdeTix
         private USBDeviceChecker _usbChecker;
         private readonly object _logLock = new object();
 
-        partial void StartParts()
+        /// <summary>Creates and joins the parts.</summary>
+        private void StartParts()
         {
+            // It follows ResourcesManager's culture, which the add-in's language switches.
             LanguageHelperObj = new LanguageHelper();
-            LanguageHelperObj.SetLanguage(ResourcesManager.CurrentUsedCultureName);
-            Thread.CurrentThread.CurrentUICulture = new CultureInfo(LanguageHelperObj.SelectedLanguage.CultureName);
             log("Start " + LanguageHelperObj.SelectedLanguage.CultureName, Config.LogLevel.INFO);
 
             ActiveUser = new RainUser();
@@ -49,7 +49,6 @@ namespace EvdeTix
             // The add-in's language (helloexe, updatelang) switches the overlay's texts too.
             ResourcesManager.CultureChanged += name => OnUI(() =>
             {
-                LanguageHelperObj.SetLanguage(name);
                 Thread.CurrentThread.CurrentUICulture = new CultureInfo(name);
                 _ntWin.SetLange();
             });
@@ -63,7 +62,8 @@ namespace EvdeTix
             AddinsServer = new AppServer();
         }
 
-        partial void StopParts()
+        /// <summary>Closes the server, the cloud connection and the overlay.</summary>
+        private void StopParts()
         {
             try { AddinsServer?.CloseServer(); } catch { }
             try { RainMessager?.CloseConnection(); } catch { }
@@ -71,7 +71,8 @@ namespace EvdeTix
             try { _ntWin?.Close(); } catch { }
         }
 
-        partial void MsgFormAction()
+        /// <summary>The action button of the message window: reconnect.</summary>
+        private void MsgFormAction()
         {
             RainMessager?.Reconnect();
         }

@@ -12,10 +12,14 @@ namespace EvdeTix
         private int _slideShowWnd;
 
         /// <summary>The slide show runs while its window is known (hwnd &gt; 0).</summary>
+        public bool IsSlideShow
+        {
+            get { return _slideShowWnd > 0; }
+        }
+
         public void SetSlideShowWnd(int hwnd)
         {
             _slideShowWnd = hwnd;
-            IsSlideShow = hwnd > 0;
             OnUI(() =>
             {
                 _ntWin.SlideShowWndHandle = hwnd;

@@ -26,8 +26,6 @@ namespace EvdeTix
         /// <summary>1-based index of the slide on screen; 0 when none.</summary>
         public int CurrentSlideIndex { get; set; }
 
-        public bool IsSlideShow { get; set; }
-
         /// <summary>True while the presenter view drives the slides, so App neither hides pads nor forwards navigation.</summary>
         public bool NPIsAlive { get; set; }
 
@@ -54,15 +52,6 @@ namespace EvdeTix
             StopParts();
         }
 
-        /// <summary>Creates and joins the parts (App.Hub.cs).</summary>
-        partial void StartParts();
-
-        /// <summary>Closes the server, the cloud connection and the overlay (App.Hub.cs).</summary>
-        partial void StopParts();
-
-        /// <summary>The action button of the message window (App.Hub.cs: reconnect).</summary>
-        partial void MsgFormAction();
-
         /// <summary>Runs the action on the UI thread and waits for it.</summary>
         private void OnUI(Action action)
         {
@@ -83,7 +72,7 @@ namespace EvdeTix
             {
                 if (msgForm == null)
                     msgForm = new MessageWindow();
-                msgForm.ShowText(message, null, actionButtonText, closeButtonText, seconds * 1000, () => MsgFormAction());
+                msgForm.ShowText(message, null, actionButtonText, closeButtonText, seconds * 1000, MsgFormAction);
             });
         }
 
