@@ -12,21 +12,29 @@ namespace EvdeTix.Tests
 {
     public class WebSocketTests
     {
+        // Accepts one client and answers its WebSocket handshake.
+        internal static TcpClient Handshake(TcpListener listener)
+        {
+            TcpClient client = listener.AcceptTcpClient();
+            NetworkStream stream = client.GetStream();
+            string request = "";
+            while (!request.EndsWith("\r\n\r\n"))
+            {
+                request += (char)stream.ReadByte();
+            }
+            string key = Regex.Match(request, "Sec-WebSocket-Key: *(\\S+)", RegexOptions.IgnoreCase).Groups[1].Value;
+            string accept = Convert.ToBase64String(SHA1.Create().ComputeHash(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
+            Write(stream, Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: " + accept + "\r\n\r\n"));
+            return client;
+        }
+
         // Answers one client's handshake, reads its text frame, replies with a text frame, then
         // closes. Returns the text the client sent.
         private static string Serve(TcpListener listener)
         {
-            using (TcpClient client = listener.AcceptTcpClient())
+            using (TcpClient client = Handshake(listener))
             {
                 NetworkStream stream = client.GetStream();
-                string request = "";
-                while (!request.EndsWith("\r\n\r\n"))
-                {
-                    request += (char)stream.ReadByte();
-                }
-                string key = Regex.Match(request, "Sec-WebSocket-Key: *(\\S+)", RegexOptions.IgnoreCase).Groups[1].Value;
-                string accept = Convert.ToBase64String(SHA1.Create().ComputeHash(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
-                Write(stream, Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: " + accept + "\r\n\r\n"));
                 // A short masked client frame: opcode, length, mask, payload.
                 byte[] head = Read(stream, 6);
                 byte[] payload = Read(stream, head[1] & 0x7F);
