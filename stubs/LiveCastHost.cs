@@ -10,13 +10,10 @@ namespace LiveCast
         /// <summary>0..100</summary>
         public int Volume { get; private set; } = 100;
 
-        public int LessonId { get; private set; }
-
         public bool Start(int lessonId)
         {
             if (IsLive)
                 return false;
-            LessonId = lessonId;
             IsLive = true;
             return true;
         }
