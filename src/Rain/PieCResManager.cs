@@ -63,15 +63,13 @@ namespace Rain
             }
             try
             {
-                RainRet status = new RainRet();
-                JsonConvert.PopulateObject(ret.Response, status);
-                if (!status.OK)
-                {
-                    SetError(status.Status, status.Msg);
-                    return;
-                }
                 RainDataRet data = new RainDataRet();
                 JsonConvert.PopulateObject(ret.Response, data);
+                if (!data.OK)
+                {
+                    SetError(data.Status, data.Msg);
+                    return;
+                }
                 ReadResult(JObject.Parse(data.Data.ToString()));
                 Failed = false;
                 RequestStatus = -1;
