@@ -870,6 +870,10 @@ namespace Rain
             {
                 reconnectConfirmGrid.Visibility = Visibility.Visible;
             }
+            reconnectMsg_textblock.Text = LHO.GetMsgLableValue("String_UPLOAD_ERRORMSG_UPLOADFAILED");
+            reconnectTip_textblock.Content = LHO.GetMsgLableValue("renewprestip");
+            retry_button.Content = LHO.GetMsgLableValue("retry");
+            skip_button.Content = LHO.GetMsgLableValue("skip");
             EvdeTix.Globals.ThisAddIn.HideMessage();
         }
 

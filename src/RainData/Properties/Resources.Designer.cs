@@ -140,6 +140,15 @@ namespace RainData.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Cancel.
+        /// </summary>
+        public static string cancel {
+            get {
+                return ResourceManager.GetString("cancel", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to The upload is not finished. Cancel it?.
         /// </summary>
         public static string cancelupload {
@@ -194,6 +203,15 @@ namespace RainData.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Collect.
+        /// </summary>
+        public static string collect {
+            get {
+                return ResourceManager.GetString("collect", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Answers.
         /// </summary>
         public static string collegend {
@@ -217,6 +235,15 @@ namespace RainData.Properties {
         public static string columnrightlabel {
             get {
                 return ResourceManager.GetString("columnrightlabel", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to OK.
+        /// </summary>
+        public static string confirm {
+            get {
+                return ResourceManager.GetString("confirm", resourceCulture);
             }
         }
         
@@ -816,11 +843,29 @@ namespace RainData.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Try the upload again, or skip it and start the lesson..
+        /// </summary>
+        public static string renewprestip {
+            get {
+                return ResourceManager.GetString("renewprestip", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to The network settings seem broken. Reset them now?.
         /// </summary>
         public static string resetnetwork {
             get {
                 return ResourceManager.GetString("resetnetwork", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Retry.
+        /// </summary>
+        public static string retry {
+            get {
+                return ResourceManager.GetString("retry", resourceCulture);
             }
         }
         
@@ -1006,6 +1051,15 @@ namespace RainData.Properties {
         public static string showpost {
             get {
                 return ResourceManager.GetString("showpost", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Skip.
+        /// </summary>
+        public static string skip {
+            get {
+                return ResourceManager.GetString("skip", resourceCulture);
             }
         }
         
