@@ -416,6 +416,8 @@ namespace Rain
 		public void ShowConfirm()
 		{
 			if (sendCGrid.Visibility != Visibility.Visible) { sendCGrid.Visibility = Visibility.Visible; }
+			sendConfirmBtn.Content = LHO.GetMsgLableValue("confirm");
+			sendCancelBtn.Content = cancelBtn.Content = LHO.GetMsgLableValue("cancel");
 			EvdeTix.Globals.ThisAddIn.NTWinActivate(true);
 		}
 		public void ShowColumnChart(int problemid, bool showAnswer)
