@@ -396,9 +396,9 @@ namespace Rain
                 {
                     MuteBtn.Text = RainData.Properties.Resources.onmute;
                 }
-                // Danmu state is read from the active lesson, not from a field of this control, so
-                // ThisAddIn.ActiveLesson must not be null at this point.
-                if (ThisAddIn.ActiveLesson.DanmuOn)
+                // Danmu state is read from the active lesson, not from a field of this control;
+                // before any lesson (a language switch in helloexe) the button offers to turn it on.
+                if (ThisAddIn.ActiveLesson != null && ThisAddIn.ActiveLesson.DanmuOn)
                 {
                     DanmuBtn.Text = RainData.Properties.Resources.offdanmu;
                 }
