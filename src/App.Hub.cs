@@ -252,9 +252,13 @@ namespace EvdeTix
             }
         }
 
+        /// <summary>Set by lessonresumed, whose window position comes after the pad's offer (ResetAllWndPos).</summary>
+        private bool _lessonResumed;
+
         /// <summary>The add-in has resumed the lesson: the pad offers to continue it.</summary>
         public void LessonResumed()
         {
+            _lessonResumed = true;
             OnUI(() => _ntWin.p.ResumeButton(true));
         }
 

@@ -117,9 +117,15 @@ namespace EvdeTix
                 _ntWin.p.CVM.WidthScale = _ntWin.Width;
                 _ntWin.p.CVM.HeightScale = _ntWin.Height;
                 // AdjustComponent also puts the pad back to "connecting" (start disabled until
-                // ResumeButton), so it runs only before the show, not on a move during it.
+                // ResumeButton), so it runs only before the show, not on a move during it; a
+                // resumed lesson keeps the offer to continue that lessonresumed made just before.
                 if (!IsSlideShow)
+                {
                     _ntWin.p.AdjustComponent(_ntWin.Width, _ntWin.Height);
+                    if (_lessonResumed)
+                        _ntWin.p.ResumeButton(true);
+                }
+                _lessonResumed = false;
             });
         }
 
