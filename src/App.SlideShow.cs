@@ -37,9 +37,11 @@ namespace EvdeTix
             SetSlideShowWnd(hwnd);
             OnUI(() =>
             {
-                // The pad takes the logo the add-in chose (customlogo) before the show.
+                // The pad and the shared computer's page take the logo the add-in chose (customlogo) before the show.
                 _ntWin.p.logoGrid.Background = CResources.Back.BitmapToImageBrush();
                 _ntWin.p.logoImg.Source = CResources.WhiteLogo.BitmapToImageSource();
+                _ntWin.sv.back.Background = CResources.Back.BitmapToImageBrush();
+                _ntWin.sv.logo.Source = CResources.WhiteLogo.BitmapToImageSource();
                 ShowPage(sv ? NTWin.SharedVersion_Ctrl : NTWin.RainPad_Ctrl, true);
                 DownloadQRCode();
             });

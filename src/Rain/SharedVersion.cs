@@ -13,10 +13,13 @@ namespace Rain
     {
         private Window parentWin;
         private readonly TextBlock caption;
+        // The add-in's custom logo (customlogo) arrives later; App.BeginSlideShow sets both again.
+        internal readonly Image logo;
+        internal readonly Grid back;
 
         public SharedVersion()
         {
-            var logo = new Image
+            logo = new Image
             {
                 Source = CResources.WhiteLogo.BitmapToImageSource(),
                 Height = 96,
@@ -33,7 +36,8 @@ namespace Rain
             var panel = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             panel.Children.Add(logo);
             panel.Children.Add(caption);
-            Content = new Grid { Background = CResources.Back.BitmapToImageBrush(), Children = { panel } };
+            back = new Grid { Background = CResources.Back.BitmapToImageBrush(), Children = { panel } };
+            Content = back;
             Loaded += (s, e) => SetLange();
         }
 
