@@ -103,14 +103,18 @@ namespace Rain
             return top;
         }
 
+        // Set by StartUpdateList: page 0 of the service's answer replaces the called list held.
+        private bool replaceOnFirstPage;
+
         /// <summary>
-        /// Forgets the called list before the service's pages of it are asked for again.
+        /// The service's pages of the called list are asked for again: the list held stays (the
+        /// roll-call screen shows it meanwhile) until page 0 of the answer replaces it.
         /// </summary>
         public void StartUpdateList()
         {
             lock (students)
             {
-                called.Clear();
+                replaceOnFirstPage = true;
             }
         }
 
@@ -123,6 +127,11 @@ namespace Rain
         {
             lock (students)
             {
+                if (page == 0 && replaceOnFirstPage)
+                {
+                    called.Clear();
+                    replaceOnFirstPage = false;
+                }
                 foreach (int uid in uids)
                 {
                     if (!called.Contains(uid))
