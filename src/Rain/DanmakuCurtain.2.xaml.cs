@@ -111,6 +111,9 @@ namespace Rain
 		/// </summary>
 		internal bool CanMenuActive { get { return VisibleElement == null; } }
 
+		// The problem and end time whose "time up" box was shown: one box per problem end.
+		private Tuple<EvdeTix.Lesson.RainProblem, DateTime> timeUpShown;
+
 		internal bool SetTimeLimitContent()
 		{
 			bool ended = false;
@@ -131,11 +134,17 @@ namespace Rain
 					}
 					else
 					{
-						Dispatcher.Invoke(new Action(() =>
+						// The timers, the chart's polling and a revisit all come here; only the first
+						// to see this end queues the box, and none of them waits on it.
+						var end = Tuple.Create(ProblemSlide.Problem, ProblemSlide.Problem.EndTime.Value);
+						if (!end.Equals(Interlocked.Exchange(ref timeUpShown, end)))
 						{
-							System.Windows.Forms.MessageBoxManager.Show_InvokeRequired(LHO.GetMsgLableValue("timeup", true), ResourcesManager.CurResourcesManager.GetValueByKeyFromStaticResource("NOTIFICATION"), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk, System.Windows.Forms.MessageBoxDefaultButton.Button1);
+							Dispatcher.BeginInvoke(new Action(() =>
+							{
+								System.Windows.Forms.MessageBoxManager.Show_InvokeRequired(LHO.GetMsgLableValue("timeup", true), ResourcesManager.CurResourcesManager.GetValueByKeyFromStaticResource("NOTIFICATION"), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk, System.Windows.Forms.MessageBoxDefaultButton.Button1);
 
-						}));
+							}));
+						}
 						CDVM.Ended = ended = true;
 					}
 				}
