@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Threading;
 using Newtonsoft.Json;
 using Rain.Data;
 using EvdeTix;
@@ -71,6 +72,7 @@ namespace Rain
             {
                 ReplyList.Add(reply);
             }
+            LoadImages(replies, true);
         }
 
         /// <summary>
@@ -81,6 +83,7 @@ namespace Rain
             ReplyItem = Find(spid);
             if (ReplyItem != null)
             {
+                LoadImages(new List<SubjQuesReplyInfo> { ReplyItem }, false);
                 return;
             }
             RainUser user = Globals.ThisAddIn.ActiveUser;
@@ -94,6 +97,7 @@ namespace Rain
                     if (data.OK)
                     {
                         ReplyItem = JsonConvert.DeserializeObject<SubjQuesReplyInfo>(data.Data.ToString());
+                        LoadImages(new List<SubjQuesReplyInfo> { ReplyItem }, false);
                     }
                 }
                 catch
@@ -114,6 +118,36 @@ namespace Rain
             {
                 ReplyItem.IsSend = issend;
             }
+        }
+
+        /// <summary>
+        /// Loads each reply's avatar and picture (its thumbnail in a list) off the UI thread; the
+        /// images are frozen, so the views bound to AvatarImage and PicImage take them as they come.
+        /// A missing or failed avatar leaves the default one.
+        /// </summary>
+        private static void LoadImages(List<SubjQuesReplyInfo> replies, bool thumb)
+        {
+            new Thread(() =>
+            {
+                foreach (SubjQuesReplyInfo reply in replies)
+                {
+                    try
+                    {
+                        if (!string.IsNullOrEmpty(reply.User_avatar_46))
+                        {
+                            reply.AvatarImage = EvdeTix.Utils.BitmapImageToImageSource(reply.User_avatar_46);
+                        }
+                        string pic = thumb ? reply.Thumb : reply.Pic;
+                        if (!string.IsNullOrEmpty(pic))
+                        {
+                            reply.PicImage = EvdeTix.Utils.BitmapImageToImageSource(pic);
+                        }
+                    }
+                    catch
+                    {
+                    }
+                }
+            }) { IsBackground = true }.Start();
         }
 
         private SubjQuesReplyInfo Find(int spid)
