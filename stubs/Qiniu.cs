@@ -46,29 +46,31 @@ namespace Qiniu.IO
         public IWebProxy Proxy { get; set; } = WebRequest.DefaultWebProxy;
 
         /// <summary>
-        /// Uploads the file under the token; the service chooses the key. An answer with an error
-        /// status comes back as that status with no key.
+        /// Uploads the file under the token; the service chooses the key. Any failure comes back
+        /// as a status with no key, never as an exception (the callers run on bare threads): an
+        /// answer with an error status as that status, no answer (refused, timed out) or one that
+        /// is not JSON as status 0.
         /// </summary>
         public PutRet PutFileWithoutKey(string upToken, string localFile, PutExtra extra)
         {
-            string boundary = "----" + DateTime.Now.Ticks.ToString("x");
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Qiniu.Conf.Config.UP_HOST);
-            request.Method = "POST";
-            request.ContentType = "multipart/form-data; boundary=" + boundary;
-            request.Proxy = Proxy;
-
-            using (Stream body = request.GetRequestStream())
-            {
-                Write(body, "--" + boundary + "\r\nContent-Disposition: form-data; name=\"token\"\r\n\r\n" + upToken + "\r\n");
-                Write(body, "--" + boundary + "\r\nContent-Disposition: form-data; name=\"file\"; filename=\"" + Path.GetFileName(localFile)
-                    + "\"\r\nContent-Type: application/octet-stream\r\n\r\n");
-                using (FileStream file = File.OpenRead(localFile))
-                    file.CopyTo(body);
-                Write(body, "\r\n--" + boundary + "--\r\n");
-            }
-
             try
             {
+                string boundary = "----" + DateTime.Now.Ticks.ToString("x");
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Qiniu.Conf.Config.UP_HOST);
+                request.Method = "POST";
+                request.ContentType = "multipart/form-data; boundary=" + boundary;
+                request.Proxy = Proxy;
+
+                using (Stream body = request.GetRequestStream())
+                {
+                    Write(body, "--" + boundary + "\r\nContent-Disposition: form-data; name=\"token\"\r\n\r\n" + upToken + "\r\n");
+                    Write(body, "--" + boundary + "\r\nContent-Disposition: form-data; name=\"file\"; filename=\"" + Path.GetFileName(localFile)
+                        + "\"\r\nContent-Type: application/octet-stream\r\n\r\n");
+                    using (FileStream file = File.OpenRead(localFile))
+                        file.CopyTo(body);
+                    Write(body, "\r\n--" + boundary + "--\r\n");
+                }
+
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                 {
@@ -78,6 +80,10 @@ namespace Qiniu.IO
             catch (WebException e) when (e.Response is HttpWebResponse)
             {
                 return new PutRet { StatusCode = ((HttpWebResponse)e.Response).StatusCode };
+            }
+            catch (Exception)
+            {
+                return new PutRet();
             }
         }
 
