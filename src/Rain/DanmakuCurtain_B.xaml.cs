@@ -68,6 +68,19 @@ namespace Rain {
         }
 
         /// <summary>
+        /// A stroke of the pen engine (PotServer), drawn on the page, is sent as the page's own
+        /// strokes are: its points in page coordinates, stamped now, as the engine sends no times.
+        /// </summary>
+        private void SendPotStroke(Stroke stroke) {
+            var sp = new List<StrokePoint>();
+            foreach (var p in stroke.StylusPoints) {
+                sp.Add(new StrokePoint(p.X, p.Y, stroke.DrawingAttributes.Width, stroke.DrawingAttributes.Height, p.PressureFactor, DateTime.UtcNow.Ticks));
+            }
+            var dt = (long) (DateTime.Now - new DateTime(1970, 1, 1)).TotalMilliseconds;
+            this.SendStroke(stroke.DrawingAttributes.Color == this.eraseColor ? "erase" : "write", sp, dt, 0);
+        }
+
+        /// <summary>
         /// 根据tdp数据结构显示线条
         /// </summary>
         /// <param name="tdp"></param>
@@ -123,6 +136,7 @@ namespace Rain {
                         try {
                             var stroke0 = new Stroke(collection, attribute);
                             this.curPage.Strokes.Add(stroke0);
+                            this.SendPotStroke(stroke0);
                         } catch (Exception exception) {
                             // Any failure while building or adding a stroke is dropped here, so
                             // one bad frame does not stop the remaining frames.
@@ -186,6 +200,7 @@ namespace Rain {
                     try {
                         var stroke0 = new Stroke(collection, attribute);
                         this.curPage.Strokes.Add(stroke0);
+                        this.SendPotStroke(stroke0);
                     } catch (Exception exception) {
                         var _ = exception.Message;
                     }
