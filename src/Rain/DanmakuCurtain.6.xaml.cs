@@ -71,7 +71,7 @@ namespace Rain
                             curTimer.Stop();
                             Dispatcher.Invoke(() =>
                             {
-                                CDVM.CDTime = LHO.GetMsgLableValue("problemended", true);
+                                CDVM.CDTime = LHO.GetMsgLableValue("problemended");
                                 CDVM.Ended = ended = true;
                                 SwitchProbMenu(true);
                             });
