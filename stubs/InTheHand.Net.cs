@@ -40,8 +40,6 @@ namespace InTheHand.Net.Bluetooth
 {
     public enum RadioMode
     {
-        PowerOff,
-        Connectable,
         Discoverable
     }
 

@@ -17,9 +17,6 @@ namespace EvdeTix
             InitializeComponent();
         }
 
-        /// <summary>The video's URL, or null when nothing plays.</summary>
-        public Uri Source { get { return player.Source; } }
-
         public bool IsPlaying { get { return IsVisible && _playing; } }
 
         public void Play(Uri source, Rect area)

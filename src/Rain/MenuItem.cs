@@ -6,22 +6,16 @@ namespace Rain
     /// <summary>
     /// One entry of the overlay menu. As with a tool, TKey names its text and PKey its picture in the
     /// selected language, looked up again when either is set, so a language switch shows.
-    /// Command is what the entry does when chosen; Grid is the panel it opens (or null); IsMain is
-    /// true for the standing entries and false for the problem entries.
+    /// Command is what the entry does when chosen; the panel it opens and whether it is a standing
+    /// entry are given by the callers but not kept, since nothing reads them.
     /// </summary>
     public class MenuItem : ToolItem
     {
         public MenuItem(string tKey, string pKey, UIElement grid, string command, bool isMain)
             : base(tKey, pKey)
         {
-            Grid = grid;
             Command = command;
-            IsMain = isMain;
         }
-
-        public UIElement Grid { get; private set; }
-
-        public bool IsMain { get; private set; }
 
         private string command;
         public string Command

@@ -35,7 +35,6 @@ namespace Rain
                             paper.Quiz_id = quiz_id;
                             paper.QuizTime = now.ToString("yyyy-MM-dd HH:mm:ss");
                             paper.Time = paper.QuizTime;
-                            paper.LocalPublishTime = now;
                             return true;
                         }
                     }

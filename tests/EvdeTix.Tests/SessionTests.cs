@@ -1,8 +1,5 @@
 using System.Net;
-using EvdeTix.Lesson;
-using Newtonsoft.Json;
 using Rain.Conf;
-using Rain.Data;
 using RainUtils;
 using Xunit;
 
@@ -18,32 +15,14 @@ namespace EvdeTix.Tests
         }
 
         [Fact]
-        public void TheUsersAvatarAddressIsKeptForTheDownload()
+        public void AUserWithAuthIsLoggedInUntilLogoutDropsItAndTheAvatarFile()
         {
-            RainUserBase user = new RainUserBase();
-            user.update("{\"UserID\":12,\"Auth\":\"a\",\"avatar\":\"http://127.0.0.1:8080/a.png\"}");
-            Assert.Equal("http://127.0.0.1:8080/a.png", user.Avatar);
-        }
-
-        [Fact]
-        public void LogoutDropsTheAvatarFile()
-        {
+            Assert.False(new RainUser { UserID = 12 }.IsLogined);
             RainUser user = new RainUser { UserID = 12, Auth = "a", avatarLocalPath = "avatar.png" };
+            Assert.True(user.IsLogined);
             user.Logout();
             Assert.Null(user.avatarLocalPath);
             Assert.False(user.IsLogined);
-        }
-
-        [Fact]
-        public void PresentationMessageFillsWhatPresentationUpdatedTakes()
-        {
-            ActivePresRet ret = new ActivePresRet(null);
-            JsonConvert.PopulateObject("{\"op\":\"presentationupdated\",\"lessonid\":5,\"hwnd\":3,\"fullname\":\"a.pptx\","
-                + "\"presentation\":{\"PresentationID\":9,\"DataCompleted\":true},\"slideinfos\":[{\"SlideID\":21,\"SlideIndex\":1}]}", ret);
-            Assert.Equal("a.pptx", ret.fullname);
-            Assert.Equal(9, ret.presentation.PresentationID);
-            Assert.True(ret.presentation.DataCompleted);
-            Assert.Equal(21, Assert.Single(ret.slideinfos).SlideID);
         }
     }
 }

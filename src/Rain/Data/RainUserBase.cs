@@ -7,7 +7,7 @@ namespace Rain.Data
     /// The signed-in teacher as the add-in sends it (JSON-populated); its JSON names are the wire
     /// names of the "user" object.
     /// </summary>
-    public class RainUserBase
+    public abstract class RainUserBase
     {
         public int UserID { get; set; }
 
@@ -31,10 +31,7 @@ namespace Rain.Data
             get { return UserID > 0 && !string.IsNullOrEmpty(Auth); }
         }
 
-        public virtual void update(string json)
-        {
-            JsonConvert.PopulateObject(json, this, new JsonSerializerSettings() { DateFormatString = "s" });
-        }
+        public abstract void update(string json);
 
         public virtual void Logout()
         {

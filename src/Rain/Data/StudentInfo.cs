@@ -3,7 +3,8 @@ using System.Windows.Media;
 namespace Rain.Data
 {
     /// <summary>
-    /// One signed-in participant; dt is the server's sign-in time in ms.
+    /// One signed-in participant; of the service's fields the nickname, lesson, sign-in order and
+    /// time (dt, ms) are taken but not kept, since nothing reads them.
     /// </summary>
     public class StudentInfo
     {
@@ -14,11 +15,7 @@ namespace Rain.Data
             UID = uid;
             SID = sid;
             Name = name;
-            NickName = nickname;
             Avatar = avatar;
-            LessonID = lessonId;
-            Order = order;
-            DT = dt;
         }
 
         public int UID { get; private set; }
@@ -28,17 +25,8 @@ namespace Rain.Data
 
         public string Name { get; private set; }
 
-        public string NickName { get; private set; }
-
         // 头像地址
         public string Avatar { get; private set; }
-
-        public int LessonID { get; private set; }
-
-        // 签到顺序
-        public int Order { get; private set; }
-
-        public long DT { get; private set; }
 
         /// <summary>
         /// Downloaded from Avatar on first use and kept; a missing or failed download gives the
