@@ -17,37 +17,90 @@ namespace Rain
 
         public string Name
         {
-            get => name;
-            set { name = value; OnPropertyChanged("Name"); }
+            get
+            {
+                return name;
+            }
+            set
+            {
+                if (value != name)
+                {
+                    name = value;
+                    OnPropertyChanged(new PropertyChangedEventArgs("Name"));
+                }
+            }
         }
 
         public double Value
         {
-            get => value;
-            set { this.value = value; OnPropertyChanged("Value"); }
+            get
+            {
+                return this.value;
+            }
+            set
+            {
+                if (value != this.value)
+                {
+                    this.value = value;
+                    OnPropertyChanged(new PropertyChangedEventArgs("Value"));
+                }
+            }
         }
 
         public bool IsHighlight
         {
-            get => isHighlight;
-            set { isHighlight = value; OnPropertyChanged("IsHighlight"); }
+            get
+            {
+                return isHighlight;
+            }
+            set
+            {
+                if (value != isHighlight)
+                {
+                    isHighlight = value;
+                    OnPropertyChanged(new PropertyChangedEventArgs("IsHighlight"));
+                }
+            }
         }
 
         public string Descript
         {
-            get => descript;
-            set { descript = value; OnPropertyChanged("Descript"); }
+            get
+            {
+                return descript;
+            }
+            set
+            {
+                if (value != descript)
+                {
+                    descript = value;
+                    OnPropertyChanged(new PropertyChangedEventArgs("Descript"));
+                }
+            }
         }
 
         public double HeightScale
         {
-            get => heightScale;
-            set { heightScale = value; OnPropertyChanged("HeightScale"); }
+            get
+            {
+                return heightScale;
+            }
+            set
+            {
+                if (value != heightScale)
+                {
+                    heightScale = value;
+                    OnPropertyChanged(new PropertyChangedEventArgs("HeightScale"));
+                }
+            }
         }
 
-        private void OnPropertyChanged(string propertyName)
+        public void OnPropertyChanged(PropertyChangedEventArgs e)
         {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+            if (PropertyChanged != null)
+            {
+                PropertyChanged(this, e);
+            }
         }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 
 namespace Rain
@@ -25,20 +24,118 @@ namespace Rain
         private DateTime localPublishTime;
         private string cdTime;
 
-        public bool IsPaper { get { return isPaper; } set { Set(ref isPaper, value, "IsPaper"); } }
+        public bool IsPaper
+        {
+            get
+            {
+                return isPaper;
+            }
+            set
+            {
+                if (value != isPaper)
+                {
+                    isPaper = value;
+                    OnPropertyChanged(new PropertyChangedEventArgs("IsPaper"));
+                }
+            }
+        }
 
-        public bool IsFolder { get { return isFolder; } set { Set(ref isFolder, value, "IsFolder"); } }
+        public bool IsFolder
+        {
+            get
+            {
+                return isFolder;
+            }
+            set
+            {
+                if (value != isFolder)
+                {
+                    isFolder = value;
+                    OnPropertyChanged(new PropertyChangedEventArgs("IsFolder"));
+                }
+            }
+        }
 
-        public int Quiz_id { get { return quiz_id; } set { Set(ref quiz_id, value, "Quiz_id"); } }
+        public int Quiz_id
+        {
+            get
+            {
+                return quiz_id;
+            }
+            set
+            {
+                if (value != quiz_id)
+                {
+                    quiz_id = value;
+                    OnPropertyChanged(new PropertyChangedEventArgs("Quiz_id"));
+                }
+            }
+        }
 
-        public int Paper_id { get { return paper_id; } set { Set(ref paper_id, value, "Paper_id"); } }
+        public int Paper_id
+        {
+            get
+            {
+                return paper_id;
+            }
+            set
+            {
+                if (value != paper_id)
+                {
+                    paper_id = value;
+                    OnPropertyChanged(new PropertyChangedEventArgs("Paper_id"));
+                }
+            }
+        }
 
         // 文件夹ID
-        public int Direct_id { get { return direct_id; } set { Set(ref direct_id, value, "Direct_id"); } }
+        public int Direct_id
+        {
+            get
+            {
+                return direct_id;
+            }
+            set
+            {
+                if (value != direct_id)
+                {
+                    direct_id = value;
+                    OnPropertyChanged(new PropertyChangedEventArgs("Direct_id"));
+                }
+            }
+        }
 
-        public string Time { get { return time; } set { Set(ref time, value, "Time"); } }
+        public string Time
+        {
+            get
+            {
+                return time;
+            }
+            set
+            {
+                if (value != time)
+                {
+                    time = value;
+                    OnPropertyChanged(new PropertyChangedEventArgs("Time"));
+                }
+            }
+        }
 
-        public string UpdateTime { get { return updateTime; } set { Set(ref updateTime, value, "UpdateTime"); } }
+        public string UpdateTime
+        {
+            get
+            {
+                return updateTime;
+            }
+            set
+            {
+                if (value != updateTime)
+                {
+                    updateTime = value;
+                    OnPropertyChanged(new PropertyChangedEventArgs("UpdateTime"));
+                }
+            }
+        }
 
         /// <summary>
         /// The publish time as text; the elapsed time counts from it, taken as local, so setting
@@ -46,10 +143,17 @@ namespace Rain
         /// </summary>
         public string QuizTime
         {
-            get { return quizTime; }
+            get
+            {
+                return quizTime;
+            }
             set
             {
-                Set(ref quizTime, value, "QuizTime");
+                if (value != quizTime)
+                {
+                    quizTime = value;
+                    OnPropertyChanged(new PropertyChangedEventArgs("QuizTime"));
+                }
                 DateTime publishTime;
                 if (DateTime.TryParse(value, out publishTime))
                 {
@@ -58,29 +162,112 @@ namespace Rain
             }
         }
 
-        public string PaperTime { get { return paperTime; } set { Set(ref paperTime, value, "PaperTime"); } }
+        public string PaperTime
+        {
+            get
+            {
+                return paperTime;
+            }
+            set
+            {
+                if (value != paperTime)
+                {
+                    paperTime = value;
+                    OnPropertyChanged(new PropertyChangedEventArgs("PaperTime"));
+                }
+            }
+        }
 
         // 文件夹内的文件数
-        public int FileNum { get { return fileNum; } set { Set(ref fileNum, value, "FileNum"); } }
+        public int FileNum
+        {
+            get
+            {
+                return fileNum;
+            }
+            set
+            {
+                if (value != fileNum)
+                {
+                    fileNum = value;
+                    OnPropertyChanged(new PropertyChangedEventArgs("FileNum"));
+                }
+            }
+        }
 
-        public string Title { get { return title; } set { Set(ref title, value, "Title"); } }
+        public string Title
+        {
+            get
+            {
+                return title;
+            }
+            set
+            {
+                if (value != title)
+                {
+                    title = value;
+                    OnPropertyChanged(new PropertyChangedEventArgs("Title"));
+                }
+            }
+        }
 
         // 问卷是否已收取
-        public bool IsCollected { get { return isCollected; } set { Set(ref isCollected, value, "IsCollected"); } }
+        public bool IsCollected
+        {
+            get
+            {
+                return isCollected;
+            }
+            set
+            {
+                if (value != isCollected)
+                {
+                    isCollected = value;
+                    OnPropertyChanged(new PropertyChangedEventArgs("IsCollected"));
+                }
+            }
+        }
 
-        public DateTime LocalPublishTime { get { return localPublishTime; } set { Set(ref localPublishTime, value, "LocalPublishTime"); } }
+        public DateTime LocalPublishTime
+        {
+            get
+            {
+                return localPublishTime;
+            }
+            set
+            {
+                if (value != localPublishTime)
+                {
+                    localPublishTime = value;
+                    OnPropertyChanged(new PropertyChangedEventArgs("LocalPublishTime"));
+                }
+            }
+        }
 
         // 已发布时长的显示
-        public string CDTime { get { return cdTime; } set { Set(ref cdTime, value, "CDTime"); } }
+        public string CDTime
+        {
+            get
+            {
+                return cdTime;
+            }
+            set
+            {
+                if (value != cdTime)
+                {
+                    cdTime = value;
+                    OnPropertyChanged(new PropertyChangedEventArgs("CDTime"));
+                }
+            }
+        }
 
         public event PropertyChangedEventHandler PropertyChanged;
 
-        private void Set<T>(ref T field, T value, string name)
+        public void OnPropertyChanged(PropertyChangedEventArgs e)
         {
-            if (!EqualityComparer<T>.Default.Equals(field, value))
+            if (PropertyChanged != null)
             {
-                field = value;
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+                PropertyChanged(this, e);
             }
         }
     }

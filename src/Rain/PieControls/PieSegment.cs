@@ -14,19 +14,42 @@ namespace Rain.PieControls
 
         public double Value
         {
-            get => value;
-            set { this.value = value; OnPropertyChanged("Value"); }
+            get
+            {
+                return this.value;
+            }
+            set
+            {
+                if (value != this.value)
+                {
+                    this.value = value;
+                    OnPropertyChanged(new PropertyChangedEventArgs("Value"));
+                }
+            }
         }
 
         public string Name
         {
-            get => name;
-            set { name = value; OnPropertyChanged("Name"); }
+            get
+            {
+                return name;
+            }
+            set
+            {
+                if (value != name)
+                {
+                    name = value;
+                    OnPropertyChanged(new PropertyChangedEventArgs("Name"));
+                }
+            }
         }
 
-        private void OnPropertyChanged(string propertyName)
+        public void OnPropertyChanged(PropertyChangedEventArgs e)
         {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+            if (PropertyChanged != null)
+            {
+                PropertyChanged(this, e);
+            }
         }
     }
 }
