@@ -17,18 +17,9 @@ namespace RainUtils
         public const int ReceiveMsgMaxInterval = 30;
 
         /// <summary>
-        /// The ports the add-in server tries in order: appSettings ADDIN_PORTS (comma-separated),
-        /// else the fixed list.
+        /// The ports the add-in server tries in order: appSettings ADDIN_PORTS (comma-separated).
         /// </summary>
-        public static readonly int[] AppServerPorts = ReadPorts(ConfigurationManager.AppSettings["ADDIN_PORTS"]);
-
-        static int[] ReadPorts(string ports)
-        {
-            if (string.IsNullOrEmpty(ports))
-                return new[] { 36001, 36002, 36003 };
-
-            return ports.Split(',').Select(p => int.Parse(p.Trim())).ToArray();
-        }
+        public static readonly int[] AppServerPorts = ConfigurationManager.AppSettings["ADDIN_PORTS"].Split(',').Select(p => int.Parse(p.Trim())).ToArray();
 
         /// <summary>
         /// Loopback when useLocalhost is true, else this machine's first IPv4 address (loopback when

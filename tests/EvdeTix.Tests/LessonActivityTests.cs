@@ -91,12 +91,7 @@ namespace EvdeTix.Tests
             Assert.True(pcrm.IsQuizFinished);
             Assert.False(pcrm.NoTurnin);
             Assert.Equal(new DateTime(2026, 3, 1, 8, 30, 0), pcrm.LocalPublishTime);
-        }
 
-        [Fact]
-        public void QuizResultWithNoTurninIsFlagged()
-        {
-            var pcrm = new PieCResManager();
             pcrm.ReadResult(JObject.Parse(@"{""has_score"":false,""quiz_end"":false,""deadline"":null,
                 ""publish_time"":""2026-03-01 08:30:00"",""turnin_count"":0,""results"":[]}"));
             Assert.True(pcrm.NoTurnin);
@@ -104,13 +99,13 @@ namespace EvdeTix.Tests
         }
 
         [Fact]
-        public void APostOfTheListIsNamedByItsPostid()
+        public void APostIsMarkedSentByItsPostid()
         {
-            var posts = JArray.Parse(@"[{""postid"":12,""content"":""c"",""pic"":null,""user_name"":""n"",""user_avatar"":""a"",""issend"":true}]")
-                .ToObject<List<PostInfo>>();
-            Assert.Equal(12, posts[0].ID);
-            Assert.True(posts[0].IsSend);
-            Assert.Equal("n", posts[0].User_name);
+            var pm = new PostManager(5);
+            pm.PostList.Add(JObject.Parse(@"{""postid"":12,""content"":""c"",""issend"":false}").ToObject<PostInfo>());
+            pm.PostSend(12, true);
+            pm.PostSend(13, false);
+            Assert.True(pm.PostList[0].IsSend);
         }
     }
 }

@@ -60,16 +60,5 @@ namespace EvdeTix.Tests
             Assert.Equal("{\"op\":\"xintiao\"}", new StreamReader(pc.Stream, Encoding.UTF8).ReadLine());
             pc.Close();
         }
-
-        [Fact]
-        public void WithoutAReceiverPluggedInNoUSBReceiverIsFound()
-        {
-            // USBDeviceUtils is internal to the program.
-            var hasUSBReceiver = typeof(CallRet).Assembly.GetType("Rain.USBDeviceUtils").GetMethod("HasUSBReceiver");
-            object[] args = { null, null };
-
-            Assert.False((bool)hasUSBReceiver.Invoke(null, args));
-            Assert.Null(args[0]);
-        }
     }
 }

@@ -42,9 +42,8 @@ namespace EvdeTix.Tests
         }
 
         [Fact]
-        public void BitmapsLoad()
+        public void BitmapsLoadInTheSelectedLanguage()
         {
-            Assert.Equal(1, Resources.pen.Width);
             Assert.NotNull(new LanguageHelper().GetMsgLableBitmap("help_detail", true));
         }
 

@@ -86,20 +86,12 @@ namespace EvdeTix.Tests
             Assert.True(string.IsNullOrEmpty(Receive(exe)));
         }
 
-        // A frame as it travels on the Bluetooth file channel: its length, then the frame.
-        static byte[] StreamFrame(int type, int id, byte[] payload)
-        {
-            byte[] frame = DataTransmission.HeadBytes.Concat(BitConverter.GetBytes(type))
-                .Concat(BitConverter.GetBytes(id)).Concat(payload).ToArray();
-            return BitConverter.GetBytes(frame.Length).Concat(frame).ToArray();
-        }
-
         [Fact]
         public void GetFileDataTakesOneFrameAndKeepsTheHalfOfTheNext()
         {
             BluetoothClientEx client = new BluetoothClientEx(true);
-            byte[] first = StreamFrame((int)DataTransmissionType.FileCertificate, 7, Encoding.UTF8.GetBytes("abc"));
-            byte[] second = StreamFrame((int)DataTransmissionType.FileCertificate, 8, new byte[] { 1, 2, 3, 4 });
+            byte[] first = DataTransmission.ToStreamFrame(DataTransmissionType.FileCertificate, 7, Encoding.UTF8.GetBytes("abc"));
+            byte[] second = DataTransmission.ToStreamFrame(DataTransmissionType.FileCertificate, 8, new byte[] { 1, 2, 3, 4 });
             client.FileBytes.AddRange(first);
             client.FileBytes.AddRange(second.Take(10));
             int msgType = -1, userId = -1;
@@ -122,7 +114,7 @@ namespace EvdeTix.Tests
         public void GetFileDataReadsTheUserOfAUserFrame()
         {
             BluetoothClientEx client = new BluetoothClientEx(true);
-            client.FileBytes.AddRange(StreamFrame((int)DataTransmissionType.UserCertificate, 42, new byte[0]));
+            client.FileBytes.AddRange(DataTransmission.ToStreamFrame(DataTransmissionType.UserCertificate, 42, new byte[0]));
             int msgType = -1, userId = -1;
 
             byte[] frame = DataTransmission.GetFileData(client, ref msgType, ref userId);
