@@ -541,6 +541,7 @@ namespace Rain
 		{
 			HideUIExcept(pieChartGrid);
 			pieChartGrid.Visibility = Visibility.Visible;
+			collectBtn.Content = LHO.GetMsgLableValue("collect");
 			VisibleElement = pieChartGrid;
 			CurList = null;
 			EvdeTix.Globals.ThisAddIn.NTWinActivate(true);

@@ -364,7 +364,6 @@ namespace Rain
                     }
                     pieChart.Data = Globals.ThisAddIn.ActiveLesson.PCRM.Collection;
                     collectBtn.IsEnabled = !Globals.ThisAddIn.ActiveLesson.PCRM.IsQuizFinished;
-                    collectBtn.Content = LHO.GetMsgLableValue("collect");
                     // Focus goes to the collect button only when the confirm dialog is closed, so
                     // a refresh every 3 s does not pull focus away from the dialog.
                     if (collectBtn.IsEnabled && sendCGrid.Visibility != Visibility.Visible)
