@@ -165,6 +165,17 @@ namespace Rain
             }
         }
 
+        // Unzoomed, unrotated and centred, as each new post or answer starts.
+        public void ClearStatus()
+        {
+            ZoomScale = 1;
+            RotateAngle = 0;
+            MinScaleEnable = true;
+            MaxScaleEnable = true;
+            TranslateX = 0;
+            TranslateY = 0;
+        }
+
         public event PropertyChangedEventHandler PropertyChanged;
         /// <summary>
         /// The method is public, so outside code can raise a notification for any property name,

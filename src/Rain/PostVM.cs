@@ -17,15 +17,5 @@ namespace Rain
             // A post that has already been sent to the class cannot be sent again.
             SendEnable = !item.IsSend;
         }
-
-        public void ClearStatus()
-        {
-            ZoomScale = 1;
-            RotateAngle = 0;
-            MinScaleEnable = true;
-            MaxScaleEnable = true;
-            TranslateX = 0;
-            TranslateY = 0;
-        }
     }
 }

@@ -31,15 +31,5 @@ namespace Rain
             // An answer that has already been pushed cannot be pushed again.
             SendEnable = !item.IsSend;
         }
-
-        public void ClearStatus()
-        {
-            ZoomScale = 1;
-            RotateAngle = 0;
-            MinScaleEnable = true;
-            MaxScaleEnable = true;
-            TranslateX = 0;
-            TranslateY = 0;
-        }
     }
 }
