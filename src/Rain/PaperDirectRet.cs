@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Newtonsoft.Json;
 using Rain.Data;
 using EvdeTix;
 
@@ -21,21 +20,7 @@ namespace Rain
         public void GetPaperQuizDirect(int id)
         {
             RainUser user = Globals.ThisAddIn.ActiveUser;
-            CallRet ret = EvdeTix.Utils.PostJSON("/api/quiz/paper_quiz_directory_pc", new { user_id = user.UserID, token = user.Auth, version = "1.3", language = ResourcesManager.CurrentUsedCultureName, directory_id = id });
-            if (ret.OK)
-            {
-                try
-                {
-                    JsonConvert.PopulateObject(ret.Response, this);
-                    if (base.OK)
-                    {
-                        JsonConvert.PopulateObject(base.Data.ToString(), this);
-                    }
-                }
-                catch
-                {
-                }
-            }
+            Populate(EvdeTix.Utils.PostJSON("/api/quiz/paper_quiz_directory_pc", new { user_id = user.UserID, token = user.Auth, version = "1.3", language = ResourcesManager.CurrentUsedCultureName, directory_id = id }));
         }
 
         public class Folder

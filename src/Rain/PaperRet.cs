@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Newtonsoft.Json;
 using Rain.Data;
 using EvdeTix;
 
@@ -17,22 +16,8 @@ namespace Rain
         public void GetLessonQuizList()
         {
             RainUser user = Globals.ThisAddIn.ActiveUser;
-            CallRet ret = EvdeTix.Utils.PostJSON("/api/quiz/lesson_quiz_list_pc", new { user_id = user.UserID, token = user.Auth, version = "1.3", language = ResourcesManager.CurrentUsedCultureName, lesson_id = Globals.ThisAddIn.ActiveLesson.ID });
-            if (ret.OK)
-            {
-                try
-                {
-                    JsonConvert.PopulateObject(ret.Response, this);
-                    if (base.OK)
-                    {
-                        // A quiz's QuizTime sets its LocalPublishTime as it is read.
-                        JsonConvert.PopulateObject(base.Data.ToString(), this);
-                    }
-                }
-                catch
-                {
-                }
-            }
+            // A quiz's QuizTime sets its LocalPublishTime as it is read.
+            Populate(EvdeTix.Utils.PostJSON("/api/quiz/lesson_quiz_list_pc", new { user_id = user.UserID, token = user.Auth, version = "1.3", language = ResourcesManager.CurrentUsedCultureName, lesson_id = Globals.ThisAddIn.ActiveLesson.ID }));
         }
 
         public class QuizData

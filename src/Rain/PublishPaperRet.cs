@@ -1,5 +1,4 @@
 using System;
-using Newtonsoft.Json;
 using Rain.Data;
 using EvdeTix;
 
@@ -19,29 +18,14 @@ namespace Rain
         public bool SendQuiz(ref PaperQuizInfo paper)
         {
             RainUser user = Globals.ThisAddIn.ActiveUser;
-            CallRet ret = EvdeTix.Utils.PostJSON("/api/quiz/publish_paper_pc", new { user_id = user.UserID, token = user.Auth, version = "1.3", language = ResourcesManager.CurrentUsedCultureName, lesson_id = Globals.ThisAddIn.ActiveLesson.ID, paper_id = paper.Paper_id });
-            if (ret.OK)
+            if (Populate(EvdeTix.Utils.PostJSON("/api/quiz/publish_paper_pc", new { user_id = user.UserID, token = user.Auth, version = "1.3", language = ResourcesManager.CurrentUsedCultureName, lesson_id = Globals.ThisAddIn.ActiveLesson.ID, paper_id = paper.Paper_id }))
+                && quiz_id > 0)
             {
-                try
-                {
-                    JsonConvert.PopulateObject(ret.Response, this);
-                    if (base.OK)
-                    {
-                        JsonConvert.PopulateObject(base.Data.ToString(), this);
-                        if (quiz_id > 0)
-                        {
-                            DateTime now = DateTime.Now;
-                            paper.IsPaper = false;
-                            paper.Quiz_id = quiz_id;
-                            paper.QuizTime = now.ToString("yyyy-MM-dd HH:mm:ss");
-                            paper.Time = paper.QuizTime;
-                            return true;
-                        }
-                    }
-                }
-                catch
-                {
-                }
+                paper.IsPaper = false;
+                paper.Quiz_id = quiz_id;
+                paper.QuizTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+                paper.Time = paper.QuizTime;
+                return true;
             }
             return false;
         }

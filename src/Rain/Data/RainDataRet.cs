@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace Rain.Data
@@ -8,5 +9,29 @@ namespace Rain.Data
     public class RainDataRet : RainRet
     {
         public JToken Data { get; set; }
+
+        /// <summary>
+        /// Fills the envelope from a call's answer, then, when it reports success, this object's own
+        /// fields from its data. False when the call, the envelope or the parse fails.
+        /// </summary>
+        protected bool Populate(CallRet ret)
+        {
+            if (ret.OK)
+            {
+                try
+                {
+                    JsonConvert.PopulateObject(ret.Response, this);
+                    if (OK)
+                    {
+                        JsonConvert.PopulateObject(Data.ToString(), this);
+                        return true;
+                    }
+                }
+                catch
+                {
+                }
+            }
+            return false;
+        }
     }
 }
