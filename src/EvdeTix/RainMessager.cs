@@ -56,6 +56,7 @@ namespace EvdeTix
             if (isBluetooth)
             {
                 _BM = new BluetoothManager();
+                _BM.OnMessage += _BM_OnMessage;
             }
             else
             {
