@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
@@ -17,7 +18,8 @@ namespace EvdeTix
     {
         /// <summary>
         /// This lock object is not taken by any method of this class. The reply tables below are
-        /// written on the transport's message thread and read by the waiting sender without it.
+        /// written on the transport's message thread and read by the waiting sender, so they are
+        /// concurrent dictionaries.
         /// </summary>
         private static object _Lock = new object();
 
@@ -40,12 +42,12 @@ namespace EvdeTix
         /// These map a request's msgid to the text reply that arrived over Bluetooth.
         /// SendStringMessage polls this table and removes the entry once it has read it.
         /// </summary>
-        private Dictionary<string, string> _SendStringHash = new Dictionary<string, string>();
+        private ConcurrentDictionary<string, string> _SendStringHash = new ConcurrentDictionary<string, string>();
         /// <summary>
         /// This is the binary counterpart of the text reply table. It is filled by file-channel
         /// messages and drained by SendByteMessage.
         /// </summary>
-        private Dictionary<string, byte[]> _SendByteHash = new Dictionary<string, byte[]>();
+        private ConcurrentDictionary<string, byte[]> _SendByteHash = new ConcurrentDictionary<string, byte[]>();
 
         /// <summary>
         /// 默认使用网络信道
@@ -308,10 +310,9 @@ namespace EvdeTix
             var result = string.Empty;
             // The entry is removed after reading, so each reply is handed out only once. A reply
             // that arrives after the timeout stays in the table.
-            if (_SendStringHash.ContainsKey(newId))
+            if (_SendStringHash.TryRemove(newId, out string reply))
             {
-                result = _SendStringHash[newId];
-                _SendStringHash.Remove(newId);
+                result = reply;
             }
             return result;
         }
@@ -333,10 +334,9 @@ namespace EvdeTix
             }
 
             byte[] result = null;
-            if (_SendByteHash.ContainsKey(newId))
+            if (_SendByteHash.TryRemove(newId, out byte[] reply))
             {
-                result = _SendByteHash[newId];
-                _SendByteHash.Remove(newId);
+                result = reply;
             }
             return result;
         }
