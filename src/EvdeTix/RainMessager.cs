@@ -319,17 +319,20 @@ namespace EvdeTix
 
         /// <summary>
         /// This is the binary counterpart of SendStringMessage. The reply is matched by the "msgid"
-        /// inside cmd. It polls every 50 ms with no time limit for as long as the send reported
-        /// success, and returns null when the send failed.
+        /// inside cmd. It polls every 50 ms until the timeout runs out, and returns null on timeout
+        /// or when the send failed.
         /// </summary>
-        public byte[] SendByteMessage(object cmd, string msgId = null, string fileName = null, byte[] msgBytes = null, bool isQiniu = false)
+        public byte[] SendByteMessage(object cmd, string msgId = null, string fileName = null, byte[] msgBytes = null, bool isQiniu = false, int timeout = 15000)
         {
             //i 它是一条需要求证的消息
             string val = JsonConvert.SerializeObject(cmd);
             bool success = _BM.Send(val, msgId, fileName, msgBytes, isQiniu);
             string newId = JObject.Parse(val).GetValue("msgid", StringComparison.OrdinalIgnoreCase)?.ToString();
+            int cleft = 0;
             while (success && !_SendByteHash.ContainsKey(newId))
             {
+                if (cleft >= timeout) break;
+                cleft += 50;
                 System.Threading.Thread.Sleep(50);
             }
 
