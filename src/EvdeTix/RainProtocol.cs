@@ -166,10 +166,12 @@ namespace EvdeTix
         /// </summary>
         private void stopHeartBeat()
         {
-            // initHeartBeat starts a new heartbeat thread once this one has ended.
+            // The field is cleared, so initHeartBeat starts a new heartbeat thread even while this
+            // one is still ending.
             if (heartBeatThread != null)
             {
                 heartBeatThread.Abort();
+                heartBeatThread = null;
             }
             heartbeatCount = 0;
             xintiaoNeeded = false;
@@ -239,7 +241,7 @@ namespace EvdeTix
                 // Handlers are detached before Close so the closing socket does not fire
                 // ws_OnClose into this instance.
                 ClearWS();
-                if (_wsNoError && ws.IsConnected)
+                if (ws.IsConnected)
                 {
                     ws.Close();
                 }
