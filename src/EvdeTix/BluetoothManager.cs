@@ -392,7 +392,7 @@ namespace EvdeTix
             {
                 lock (_LockObj) //使用锁，直到发送所有数据包
                 {
-                    while (StringReceiveConnected)
+                    while (true) // the phone may connect after the manager starts
                     {
                         while (messageSendIndex < messageOutList.Count)
                         {
@@ -400,8 +400,9 @@ namespace EvdeTix
                             {
                                 messageSendIndex++; //发送成功
                             }
+                            else break; // a failed message is tried again on the next wake or second
                         }
-                        Monitor.Wait(_LockObj);
+                        Monitor.Wait(_LockObj, 1000);
                         Thread.Sleep(100);
                     }
                 }
