@@ -309,6 +309,7 @@ namespace EvdeTix
                             if (_StringClient != null && _StringClient.Item1 == client.Address)
                             {
                                 //字符串重复连接上了 没有发生断开
+                                _StringClient.Item2?.Close();
                                 _StringClient = new Tuple<string, BluetoothClientEx>(client.Address, client); //更改链接
                                 var msg = new af<string, string>("connectconfirm", "addin");
                                 client.Send(JsonConvert.SerializeObject(msg),null,null,null,false);
@@ -357,6 +358,7 @@ namespace EvdeTix
                             Globals.ThisAddIn.log("file bluetooth accept " + client.Address, Config.LogLevel.DEBUG);
                             if (_FileClient != null && _FileClient.Item1 == client.Address)
                             {
+                                _FileClient.Item2?.Close();
                                 _FileClient = new Tuple<string, BluetoothClientEx>(client.Address, client);//添加文件接收 线程
                             }
                             else
