@@ -532,6 +532,7 @@ namespace EvdeTix
                             }
                             else
                             {
+                                if (_FileClient.Item2.FileBytes.Count == 0) startTime = DateTime.Now; // no file begun yet
                                 Thread.Sleep(100);
                             }
                         }
