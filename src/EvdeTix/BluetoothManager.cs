@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using InTheHand.Net;
@@ -678,6 +679,7 @@ namespace EvdeTix
         /// <summary>
         /// 重启字符串服务器
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)] // the accept and both reconnect threads restart it
         private void RestartStringListener()
         {
             try
@@ -759,6 +761,7 @@ namespace EvdeTix
         /// <summary>
         /// 重启文件服务器
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void RestartFileListener()
         {
             try
