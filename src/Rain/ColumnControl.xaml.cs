@@ -500,7 +500,7 @@ namespace Rain
                     m = data[i].Value;
                 }
             }
-            Int32 interval = this.calcInterval((Int32)m);
+            Int32 interval = this.calcInterval((Int32)Math.Ceiling(m));
             for (int i = 0; i < data.Count; i++)//设置各柱高度
             {
                 // A value equal to interval * 10 reaches the full height h. For example, with
@@ -589,7 +589,7 @@ namespace Rain
                     m = data[i].Value;
                 }
             }
-            Int32 interval = this.calcInterval((Int32)m);
+            Int32 interval = this.calcInterval((Int32)Math.Ceiling(m));
             for (int i = 0; i < data.Count; i++)//设置各柱高度
             {
                 data[i].HeightScale = data[i].Value / interval * w / 10;
