@@ -438,7 +438,7 @@ namespace Rain
             #region 格式设定
             if (c < 7)//少于7列
             {
-                if (this.BtnPanelVisible)
+                if (this.BtnPanelVisible && c > 0)
                 {
                     this.Width = 176 * c + temp;
                 }
