@@ -1,6 +1,7 @@
 using EvdeTix;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -194,8 +195,8 @@ namespace Rain
 
         private void ResetPointerType()
         {
-            // Win is never assigned in the shown code, and it must be an NTWin for this call to
-            // work.
+            // Win is the overlay window, the application's NTWin, found on first use.
+            Win = Win ?? Application.Current.Windows.OfType<NTWin>().FirstOrDefault();
             Globals.ThisAddIn.SlideShowWndActivate((Win as NTWin).SlideShowWndHandle);
         }
     }
