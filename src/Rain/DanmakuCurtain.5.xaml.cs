@@ -613,9 +613,9 @@ namespace Rain
             endDT = (long)(span.TotalMilliseconds);
             int bID = Convert.ToInt32(curPage.Tag);
             var stroke = curPage.Strokes.Last();
-            // If an eraser stroke is the only stroke on the page, it is dropped and nothing is
-            // sent or cached.
-            if (curPage.Strokes.Count == 1 && stroke.DrawingAttributes.Color == eraseColor)
+            // An eraser stroke on a page with nothing drawn yet (no stroke and nothing cached for
+            // its board) is dropped and nothing is sent or cached.
+            if (curPage.Strokes.Count == 1 && stroke.DrawingAttributes.Color == eraseColor && !bitmapDict.ContainsKey(bID))
             {
                 curPage.Strokes.RemoveAt(0);
                 return;
