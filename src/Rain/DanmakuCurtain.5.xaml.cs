@@ -670,15 +670,20 @@ namespace Rain
 
         public void ClearBoard(bool showToast)
         {
-            // Only the uncached strokes are cleared here. curBitmap and boardImage are left as
-            // they are; students receive "boardclear" with the board ID and a millisecond
-            // timestamp.
+            // The strokes, the cached bitmap of this board and the board image are cleared;
+            // students receive "boardclear" with the board ID and a millisecond timestamp.
             curPage.Strokes.Clear();
+            curBitmap = new System.Drawing.Bitmap((int)CVM.WidthScale, (int)CVM.HeightScale);
+            boardImage.Source = ImageUtils.BitmapToImageSource(curBitmap);
             if (showToast)
             {
                 ShowToast(RainData.Properties.Resources.clearboard, 3);
             }
             int bID = Convert.ToInt32(curPage.Tag);
+            if (bitmapDict.ContainsKey(bID))
+            {
+                bitmapDict[bID] = curBitmap;
+            }
             DateTime startTime = new DateTime(1970, 1, 1);
             TimeSpan span = DateTime.Now - startTime;
             DT = (long)(span.TotalMilliseconds);
