@@ -255,7 +255,7 @@ namespace Rain
 				{
 					try
 					{
-						if (sendRet.OK)
+						if (sendRet != null && sendRet.OK)
 						{
 							try
 							{
