@@ -152,14 +152,14 @@ namespace Rain
         public void UpdateLessonQuizList()
         {
             PathList.Clear();
-            // Any paper whose id matches a quiz id is treated as already published and dropped;
-            // PathList becomes quizzes followed by the remaining papers.
+            // Any paper that a held quiz was published from (the quiz's Paper_id) is treated as
+            // already published and dropped; PathList becomes quizzes followed by the remaining papers.
             for (int i = 0; i < QuizDic.Count; i++)
             {
                 PathList.Add(QuizDic.ElementAt(i).Value);
-                if (PaperDic.ContainsKey(QuizDic.ElementAt(i).Key))
+                if (PaperDic.ContainsKey(QuizDic.ElementAt(i).Value.Paper_id))
                 {
-                    PaperDic.Remove(QuizDic.ElementAt(i).Key);
+                    PaperDic.Remove(QuizDic.ElementAt(i).Value.Paper_id);
                 }
             }
             for (int i = 0; i < PaperDic.Count; i++)

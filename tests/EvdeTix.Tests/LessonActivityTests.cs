@@ -46,6 +46,19 @@ namespace EvdeTix.Tests
         }
 
         [Fact]
+        public void RefreshingTheLessonListDropsOnlyThePaperAQuizWasPublishedFrom()
+        {
+            var pm = ManagerWithPaper(7);
+            pm.PaperDic.Add(8, new PaperQuizInfo { IsPaper = true, Paper_id = 8, Title = "q" });
+            pm.QuizDic.Add(7, new PaperQuizInfo { Quiz_id = 7, Paper_id = 8 });
+
+            // Then the refresh asks the service for the lesson's list, which needs the running program.
+            Assert.ThrowsAny<Exception>(() => pm.UpdateLessonQuizList());
+            Assert.True(pm.PaperDic.ContainsKey(7));
+            Assert.False(pm.PaperDic.ContainsKey(8));
+        }
+
+        [Fact]
         public void QuizFinishedMarksOnlyAKnownQuizCollected()
         {
             var pm = new PaperManager();
