@@ -206,8 +206,9 @@ namespace Rain
         {
             for (int i = 0; i < PathList.Count; i++)
             {
-                // Only the first PathList entry with that Paper_id is removed.
-                if (PathList[i].Paper_id == id)
+                // Only the first paper entry of PathList with that Paper_id is removed; a quiz
+                // published from it keeps the id too and stays.
+                if (PathList[i].IsPaper && PathList[i].Paper_id == id)
                 {
                     PathList.RemoveAt(i);
                     return;
