@@ -621,9 +621,9 @@ namespace Rain {
                 var jpgEncoder = new JpegBitmapEncoder();
                 jpgEncoder.Frames.Add(BitmapFrame.Create(bmp));
                 // The file must be fully written and closed before the upload thread reads it.
-                var imageFile = File.Open(fpath, FileMode.Create);
-                jpgEncoder.Save(imageFile);
-                imageFile.Close();
+                using (var imageFile = File.Open(fpath, FileMode.Create)) {
+                    jpgEncoder.Save(imageFile);
+                }
                 // The upload and post run off the UI thread, so the toast in SendInkBoard is
                 // raised from this background thread. The temporary file is not deleted here.
                 var uploadThread = new Thread(() => {
