@@ -226,7 +226,7 @@ namespace Rain {
 
         /// <summary>
         /// The bool is never read; it only tells this overload apart. Pen size comes from the last
-        /// point here, and erase type 1 draws in white, not eraseColor.
+        /// point here, and erase type 1 draws in eraseColor, as in the other overloads.
         /// </summary>
         public void DrawStrokes(PotServer.DrawData data, bool two) {
             try {
@@ -262,7 +262,7 @@ namespace Rain {
                         if (data.data_points[i].t == 0) {
                             attribute.Color = this.dattribute.Color;
                         } else if (data.data_points[i].t == 1) {
-                            attribute.Color = Colors.White;
+                            attribute.Color = this.eraseColor;
                         }
                     }
                 }
@@ -270,9 +270,7 @@ namespace Rain {
                 if (collection.Count > 0) {
                     Globals.ThisAddIn.Dispatcher.Invoke(new Action(() => {
                         try {
-                            // An erase stroke onto an empty page is skipped. The check compares
-                            // against eraseColor, while this method sets erase strokes to White,
-                            // so it only matches when the pen colour equals eraseColor.
+                            // An erase stroke onto an empty page is skipped.
                             if (this.curPage.Strokes.Count == 0 && attribute.Color == this.eraseColor) {
                                 return;
                             }
