@@ -233,6 +233,9 @@ namespace Rain
                 // Hotkeys are released before the live and pot-server shutdowns, so a failure in
                 // those cannot leave the global keys registered.
                 ReleaseHotKeys();
+                // The rolling call and the time-line timer fire no more against the closed window.
+                timerRolling.Change(-1, -1);
+                timer.Change(-1, -1);
                 if (this.dc != null)
                 {
                     try
