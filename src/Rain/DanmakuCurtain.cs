@@ -395,17 +395,16 @@ namespace Rain
         private string GetFormatDuration(TimeSpan delta)
         {
             string content = "";
-            // Days are not shown, and delta.Hours is the 0 to 23 part. For example, 25 h 10 min
-            // gives "1 h 10 min". When hours are present, seconds round the minutes. 1:20:30 gives
-            // 1 h 21 min, and 1:59:45 gives "1 h 60 min" with no carry into the hour.
-            if(delta.Hours > 0)
+            // Days count as hours: 25 h 10 min gives "25 h 10 min". When hours are present,
+            // seconds round the minutes. 1:20:30 gives 1 h 21 min, and 1:59:45 carries into 2 h 0 min.
+            if(delta.TotalHours >= 1)
             {
                 int minutes = delta.Minutes;
                 if(delta.Seconds >= 30)
                 {
                     minutes++;
                 }
-                content = string.Format("{0}{1}{2}{3}", delta.Hours, LHO.GetMsgLableValue("unit_hh", true), minutes, LHO.GetMsgLableValue("unit_mm", true));
+                content = string.Format("{0}{1}{2}{3}", (int)delta.TotalHours + minutes / 60, LHO.GetMsgLableValue("unit_hh", true), minutes % 60, LHO.GetMsgLableValue("unit_mm", true));
             }
             else
             {
@@ -416,11 +415,11 @@ namespace Rain
         private string GetFormatTimeString(TimeSpan delta)
         {
             string content = "";
-            // The same rule applies: the days part is dropped. Under an hour it gives mm:ss, so 5
+            // The same rule applies: days count as hours. Under an hour it gives mm:ss, so 5
             // min 3 s shows "05:03".
-            if(delta.Hours > 0)
+            if(delta.TotalHours >= 1)
             {
-                content = string.Format("{0:D2}:{1:D2}:{2:D2}", delta.Hours, delta.Minutes, delta.Seconds);
+                content = string.Format("{0:D2}:{1:D2}:{2:D2}", (int)delta.TotalHours, delta.Minutes, delta.Seconds);
             }
             else
             {
