@@ -401,11 +401,15 @@ namespace EvdeTix
                 else
                 { sendmsg = cmd; }
 
-                if (!sendLockers.ContainsKey(socket) || sendLockers[socket] == null)
+                object sendLocker;
+                lock (sendLockers)
                 {
-                    sendLockers[socket] = new object();
+                    if (!sendLockers.ContainsKey(socket) || sendLockers[socket] == null)
+                    {
+                        sendLockers[socket] = new object();
+                    }
+                    sendLocker = sendLockers[socket];
                 }
-                object sendLocker = sendLockers[socket];
 
                 try
                 {
