@@ -751,6 +751,8 @@ namespace EvdeTix
                 bytes = Globals.ThisAddIn.RainMessager.SendByteMessage(param);
             }
 
+            // A failed download still answers the add-in: the frame's header with its msgid and no data.
+            bytes = bytes ?? DataTransmission.HeadBytes.Concat(BitConverter.GetBytes((Int32)DataTransmissionType.FileCertificate)).Concat(BitConverter.GetBytes(Convert.ToInt32(msgid))).ToArray();
             string strdata_tmpfile = Write2File(bytes);
 
             Globals.ThisAddIn.AddinsServer.Send(Globals.ThisAddIn.ActiveAddin, strdata_tmpfile);
