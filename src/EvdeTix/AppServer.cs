@@ -209,8 +209,8 @@ namespace EvdeTix
                 try
                 {
                     if (_clients != null && _clients.Count > 0)
-                    {// Found good client.
-                        foreach (var item in _clients)
+                    {// Found good client. A failed send removes its client, so a copy is walked.
+                        foreach (var item in _clients.ToArray())
                         {
                             try
                             {
