@@ -54,7 +54,7 @@ namespace EvdeTix
                 // Only even segments show the level; odd segments are always the pale gap colour.
                 if (i % 2 == 0)
                 {
-                    if (i <= currentStep && currentStep != 0)
+                    if (i < currentStep && currentStep != 0)
                     {
                         Color lineear1 = Color.FromArgb(177, 221, 99);
                         Color lineear2 = Color.FromArgb(127, 177, 107);
