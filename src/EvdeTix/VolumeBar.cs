@@ -71,6 +71,7 @@ namespace EvdeTix
                 }
 
                 e.Graphics.FillRectangle(Brush, rectangle);
+                Brush.Dispose();
             }
         }
 
