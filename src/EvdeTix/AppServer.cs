@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -42,7 +43,8 @@ namespace EvdeTix
 
         #region Wait response. SendWait
 
-        Dictionary<int, string> _localSendWaitResponses = new Dictionary<int, string>();
+        // Filled by the receiving threads and drained by SendWait, which takes each reply out once.
+        ConcurrentDictionary<int, string> _localSendWaitResponses = new ConcurrentDictionary<int, string>();
 
         public string SendWait(int localMsgID, string endPoint, object obj, int timeout = 15000)
         {
@@ -58,9 +60,9 @@ namespace EvdeTix
                         Thread.Sleep(100);
                     }
 
-                    if (_localSendWaitResponses.ContainsKey(localMsgID))
+                    if (_localSendWaitResponses.TryRemove(localMsgID, out string response))
                     {
-                        strRet = _localSendWaitResponses[localMsgID];
+                        strRet = response;
                     }
                     else
                     {
