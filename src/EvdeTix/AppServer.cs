@@ -507,8 +507,11 @@ namespace EvdeTix
 
                 string cmd = strReceiveData;
 
-                // Save time of last message.
-                _lastReceiveTimes[endPoint] = DateTime.UtcNow;
+                // Save time of last message, under the lock that CloseOneConnect takes to remove it.
+                lock (_clients)
+                {
+                    _lastReceiveTimes[endPoint] = DateTime.UtcNow;
+                }
 
                 // Preprocess
                 try
