@@ -311,6 +311,7 @@ namespace EvdeTix
                         _clients[endPoint] = clientSocket;
                         _buffers[endPoint] = new byte[Rain.Data.Utils.BUFFERLENGTH];
                         _receivers[endPoint] = thread;
+                        _lastReceiveTimes[endPoint] = DateTime.UtcNow; // a new connection counts as heard from
 
                         Globals.ThisAddIn.ActiveAddin = endPoint;
                     }
