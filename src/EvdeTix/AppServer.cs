@@ -778,7 +778,7 @@ namespace EvdeTix
             if (!string.IsNullOrEmpty(jsonPath))
             {
                 byte[] data = null;
-                using (FileStream fs = new FileStream(jsonPath, FileMode.OpenOrCreate))
+                using (FileStream fs = new FileStream(jsonPath, FileMode.Open, FileAccess.Read))
                 {
                     data = new byte[fs.Length];
                     fs.Read(data, 0, data.Length);
