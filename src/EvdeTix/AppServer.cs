@@ -428,6 +428,8 @@ namespace EvdeTix
                             while (totalSendLen != lstCmdLength)
                             {
                                 int toSend = lstCmd.Count >= 512 ? 512 : lstCmd.Count;
+                                // A surrogate pair stays in one chunk, or each half is encoded as U+FFFD.
+                                if (toSend < lstCmd.Count && char.IsHighSurrogate(lstCmd[toSend - 1])) toSend--;
 
                                 List<char> tobeSent = lstCmd.Take(toSend).ToList();
 
