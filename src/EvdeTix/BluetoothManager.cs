@@ -79,14 +79,14 @@ namespace EvdeTix
                         {
                             object msg = _MsgFileList[0];
                             _MsgFileList.RemoveAt(0);
-                            Thread thy = new Thread(() =>
+                            Thread dispatch = new Thread(() =>
                             {
                                 if (OnMessage != null)
                                 {
                                     OnMessage(new BluetoothClientEx(true), new MessageEventArgs(msg));
                                 }
                             });
-                            thy.Start();
+                            dispatch.Start();
                         }
                     }
                     if (_MsgStrList.Count > 0)
@@ -95,14 +95,14 @@ namespace EvdeTix
                         {
                             object msg = _MsgStrList[0];
                             _MsgStrList.RemoveAt(0);
-                            Thread thy = new Thread(() =>
+                            Thread dispatch = new Thread(() =>
                             {
                                 if (OnMessage != null)
                                 {
                                     OnMessage(new BluetoothClientEx(false), new MessageEventArgs(msg));
                                 }
                             });
-                            thy.Start();
+                            dispatch.Start();
                         }
                     }
                 }
@@ -196,9 +196,9 @@ namespace EvdeTix
                     {
                         if (_StringClient != null && _StringClient.Item2 != null && _StringClient.Item2.IsConnected)
                         {
-                            i<string> xintiao2 = new i<string>("xintiao");
+                            var heartbeat = new { op = "xintiao" };
                             _StringClient.Item2.Send(
-                                Newtonsoft.Json.JsonConvert.SerializeObject(xintiao2), null, null, null, false);//发送心跳
+                                Newtonsoft.Json.JsonConvert.SerializeObject(heartbeat), null, null, null, false);//发送心跳
                         }
                     }
                     catch
@@ -312,7 +312,7 @@ namespace EvdeTix
                                 //字符串重复连接上了 没有发生断开
                                 _StringClient.Item2?.Close();
                                 _StringClient = new Tuple<string, BluetoothClientEx>(client.Address, client); //更改链接
-                                var msg = new af<string, string>("connectconfirm", "addin");
+                                var msg = new { op = "connectconfirm", source = "addin" };
                                 client.Send(JsonConvert.SerializeObject(msg),null,null,null,false);
                             }
                             else
@@ -326,7 +326,7 @@ namespace EvdeTix
                                     _StringClientHash[client.Address] = client;//添加到连接字典
                                     ReceiveStringSpecial(client);//执行无限接收线程
                                 }
-                                var msg = new af<string, string>("connectconfirm", "addin");
+                                var msg = new { op = "connectconfirm", source = "addin" };
                                 client.Send(JsonConvert.SerializeObject(msg), null, null, null, false);
                             }
                             RestartStringListener();//重启服务监听端口
@@ -563,7 +563,7 @@ namespace EvdeTix
                 }
                 _MsgFileList.Add(fileData);
             }
-            if (msgType == 2) //清除心跳时间的断开检测
+            if (msgType == (int)DataTransmissionType.UserCertificate) //清除心跳时间的断开检测
             {
                 _FileClient.Item2.UserID = userId;
                 if (_StringClient != null && _StringClient.Item1 == _FileClient.Item2.Address && _StringClient.Item2 != null)
@@ -866,7 +866,7 @@ namespace EvdeTix
             {
                 _MsgFileList.Add(fileData);
             }
-            if (msgType == 2) //讲文件客户端和字符串客户端进行关联
+            if (msgType == (int)DataTransmissionType.UserCertificate) //讲文件客户端和字符串客户端进行关联
             {
                 fileClient.UserID = userId;
                 lock (_StringClientHash)
