@@ -528,8 +528,8 @@ namespace EvdeTix
                             Globals.ThisAddIn.RainMessager.SendLogin(cmd);
                             break;
                         case "bluetoothlogin":
-                            bool hl = (bool)jreq["haslogin"];
-                            Globals.ThisAddIn.RainMessager.SetBluetooth(true, hl);
+                            bool hasLogin = (bool)jreq["haslogin"];
+                            Globals.ThisAddIn.RainMessager.SetBluetooth(true, hasLogin);
                             break;
                         case "wslogin":
                             Globals.ThisAddIn.RainMessager.SetBluetooth(false, false);
@@ -592,8 +592,8 @@ namespace EvdeTix
                         #region Process normal.
 
                         default:
-                            Thread processCmd1 = new Thread(ProcessRemote);
-                            processCmd1.Start(cmd);
+                            Thread processThread = new Thread(ProcessRemote);
+                            processThread.Start(cmd);
                             break;
 
                         #endregion
@@ -700,11 +700,7 @@ namespace EvdeTix
                 fs.Write(data, 0, data.Length);
             }
 
-            object objret = new { op = "write2file", filename = tmpFile };
-
-            string strdata_tmpfile = JsonConvert.SerializeObject(objret);
-
-            return strdata_tmpfile;
+            return JsonConvert.SerializeObject(new { op = "write2file", filename = tmpFile });
         }
 
         void DownloadData(JObject jcmd)
@@ -854,7 +850,7 @@ namespace EvdeTix
 
                     using (var streamWriter = new StreamWriter(webrequest.GetRequestStream()))
                     {
-                        streamWriter.Write(JsonConvert.SerializeObject(jsonObj, Formatting.None));
+                        streamWriter.Write(jsonBody);
                         streamWriter.Flush();
                         streamWriter.Close();
                     }
@@ -1047,14 +1043,14 @@ namespace EvdeTix
                             {
                                 int addinmsgid = (int)jcmd["addinmsgid"];
 
-                                int i = RainProtocol.NewMsgID();
+                                int executorMsgId = RainProtocol.NewMsgID();
 
                                 Send(_clients[Globals.ThisAddIn.ActiveAddin], JsonConvert.SerializeObject(new
                                 {
                                     op = "newmsgid",
                                     role = "exe",
                                     addinmsgid = addinmsgid,
-                                    executormsgid = i
+                                    executormsgid = executorMsgId
                                 }));
                             }
                         }
@@ -2084,13 +2080,13 @@ namespace EvdeTix
 
         static void UpdateAvater(string filepath, bool broadcast)
         {
-            if (File.Exists((string)filepath))
+            if (File.Exists(filepath))
             {
                 try
                 {
-                    System.Drawing.Image img = new System.Drawing.Bitmap((string)filepath);
+                    System.Drawing.Image img = new System.Drawing.Bitmap(filepath);
                     Globals.ThisAddIn.ActiveUser.avatarImage = img;
-                    Globals.ThisAddIn.ActiveUser.avatarLocalPath = (string)filepath;
+                    Globals.ThisAddIn.ActiveUser.avatarLocalPath = filepath;
 
                     if (broadcast)
                     {
