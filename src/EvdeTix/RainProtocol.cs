@@ -414,13 +414,13 @@ namespace EvdeTix
                                 {
                                     if ((Globals.ThisAddIn.ActivePres != null) && (Globals.ThisAddIn.ActivePres.PresentationID != null) && (Globals.ThisAddIn.ActivePres.PresentationID > 0))
                                     {
-                                        int presentationID = 0;
+                                        int slideID = 0;
                                         try
                                         {
                                             // SlideID of the slide currently shown.
                                             // CurrentSlideIndex is 1-based, hence the -1. Any
                                             // failure leaves the value at 0.
-                                            presentationID = (int)Globals.ThisAddIn.ActivePres.Slides[Globals.ThisAddIn.CurrentSlideIndex - 1].SlideID;
+                                            slideID = Globals.ThisAddIn.ActivePres.Slides[Globals.ThisAddIn.CurrentSlideIndex - 1].SlideID;
                                         }
                                         catch
                                         {
@@ -436,8 +436,8 @@ namespace EvdeTix
                                             lessonID = Globals.ThisAddIn.ActiveLesson.ID,
                                             lesson_status = Globals.ThisAddIn.GetStatusCode("call"),
                                             presentationID = Globals.ThisAddIn.ActivePres.PresentationID,
-                                            slideIndex = (int)Globals.ThisAddIn.CurrentSlideIndex,
-                                            slideID = presentationID
+                                            slideIndex = Globals.ThisAddIn.CurrentSlideIndex,
+                                            slideID
                                         }));
                                     }
                                     else
@@ -805,7 +805,7 @@ namespace EvdeTix
                     {
                         EvdeTix.Lesson.Slide slide = Globals.ThisAddIn.ActivePres.Slides[Index - 1];
 
-                        return slide.Problem != null && slide.Problem.ProblemID != null && slide.Problem.ProblemID == problemID ? true : false;
+                        return slide.Problem != null && slide.Problem.ProblemID != null && slide.Problem.ProblemID == problemID;
                     }
                 }
                 return false;
