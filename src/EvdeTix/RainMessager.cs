@@ -96,12 +96,12 @@ namespace EvdeTix
                 else
                 {
                     byte[] recv = (byte[])newData;
-                    // Binary frames carry a little header. If the Int32 at bytes 8 to 11 equals 1,
+                    // Binary frames carry a little header. If the Int32 at bytes 8 to 11 is FileCertificate,
                     // the Int32 at bytes 12 to 15 is the msgid, rendered as decimal text so it
                     // matches the string keys used by SendByteMessage. Both values use the machine
                     // byte order of BitConverter. A frame shorter than 16 bytes makes GetRange
                     // throw, and the message is dropped.
-                    if (BitConverter.ToInt32(recv.ToList().GetRange(8, 4).ToArray(), 0) == 1)
+                    if (BitConverter.ToInt32(recv.ToList().GetRange(8, 4).ToArray(), 0) == (int)DataTransmissionType.FileCertificate)
                     {
                         msgID = BitConverter.ToInt32(recv.ToList().GetRange(12, 4).ToArray(), 0).ToString();
                     }
@@ -142,8 +142,7 @@ namespace EvdeTix
                     // later reply with the same msgid overwrites an unread one.
                     if (!string.IsNullOrEmpty(msgID))
                     {
-                        var val = msgID;
-                        _SendStringHash[val] = (string)newData;
+                        _SendStringHash[msgID] = (string)newData;
                     }
                 }
                 else
@@ -156,8 +155,7 @@ namespace EvdeTix
                     }
                     else
                     {
-                        var val = msgID;
-                        _SendByteHash[val] = (byte[])newData;
+                        _SendByteHash[msgID] = (byte[])newData;
                     }
                 }
             }
@@ -511,15 +509,14 @@ namespace EvdeTix
                             Globals.ThisAddIn.SetDanmuMenu(false);
                             Globals.ThisAddIn.TurnOnDanmu(false, false);
                         }
-                        // Page 3 is the comment-wall page. Leftover comments are cleared only when
-                        // that page is on screen.
-                        if (Globals.ThisAddIn.GetNWinPage() == 3) // 在弹幕界面上
+                        // Leftover comments are cleared only when the comment-wall page is on screen.
+                        if (Globals.ThisAddIn.GetNWinPage() == Rain.NTWin.DanmakuCurtain_Ctrl) // 在弹幕界面上
                         {
                             Globals.ThisAddIn.ClearDanmaku();
                         }
                         break;
                     case "newdanmu":
-                        if (Globals.ThisAddIn.ActiveLesson.DanmuOn && Globals.ThisAddIn.GetNWinPage() == 3) //在弹幕界面上
+                        if (Globals.ThisAddIn.ActiveLesson.DanmuOn && Globals.ThisAddIn.GetNWinPage() == Rain.NTWin.DanmakuCurtain_Ctrl) //在弹幕界面上
                         {
                             Globals.ThisAddIn.NewDanmaku((string)jbody["danmu"]);
                         }
@@ -670,8 +667,8 @@ namespace EvdeTix
                         if (Globals.ThisAddIn.ActiveLesson == null || Globals.ThisAddIn.ActiveLesson.ID != curlesson) return;
                         // An unknown "type" hides nothing, but the close is still reported to the
                         // server. The msgid is passed on only when the phone supplied one.
-                        var valus = (string)jbody["type"];
-                        switch (valus)
+                        var maskType = (string)jbody["type"];
+                        switch (maskType)
                         {
                             case "all":
                                 Globals.ThisAddIn.HideAll(false);
@@ -691,11 +688,11 @@ namespace EvdeTix
                         }
                         if (jbody["msgid"] != null)
                         {
-                            RainProtocol.WSSend_ClosedMask(curlesson, (int)jbody["msgid"], valus);
+                            RainProtocol.WSSend_ClosedMask(curlesson, (int)jbody["msgid"], maskType);
                         }
                         else
                         {
-                            RainProtocol.WSSend_ClosedMask(curlesson, null, valus);
+                            RainProtocol.WSSend_ClosedMask(curlesson, null, maskType);
                         }
                         break;
                     case "signin":
@@ -813,15 +810,15 @@ namespace EvdeTix
                     case "postshown":
                         curlesson = (int)jbody["lessonid"];
                         if (Globals.ThisAddIn.ActiveLesson == null || Globals.ThisAddIn.ActiveLesson.ID != curlesson) return;
-                        int postID1 = (int)jbody["postid"];
+                        int shownPostID = (int)jbody["postid"];
                         bool sent = (bool)jbody["sent"];
-                        Globals.ThisAddIn.PostSend(curlesson, postID1, sent);
+                        Globals.ThisAddIn.PostSend(curlesson, shownPostID, sent);
                         break;
                     case "sendpost":    //学生端发来的调查表
                         curlesson = (int)jbody["lessonid"];
                         if (Globals.ThisAddIn.ActiveLesson == null || Globals.ThisAddIn.ActiveLesson.ID != curlesson) return;
-                        int postID3 = (int)jbody["post"]["postid"];
-                        Globals.ThisAddIn.PostSend(curlesson, postID3, true);
+                        int sentPostID = (int)jbody["post"]["postid"];
+                        Globals.ThisAddIn.PostSend(curlesson, sentPostID, true);
                         break;
                     case "showsproblem":
                         curlesson = (int)jbody["lessonid"];
@@ -842,15 +839,15 @@ namespace EvdeTix
                         curlesson = (int)jbody["lessonid"];
                         int msgidOfSproblem5 = (int)jbody["msgid"];
                         if (Globals.ThisAddIn.ActiveLesson == null || Globals.ThisAddIn.ActiveLesson.ID != curlesson) return;
-                        int reSubjQuesID4 = (int)jbody["spid"];
-                        bool sent4 = (bool)jbody["sent"];
-                        Globals.ThisAddIn.SubjQuesReplySend(curlesson, reSubjQuesID4, sent4);
+                        int shownReSubjQuesID = (int)jbody["spid"];
+                        bool replySent = (bool)jbody["sent"];
+                        Globals.ThisAddIn.SubjQuesReplySend(curlesson, shownReSubjQuesID, replySent);
                         break;
                     case "sendsproblem":
                         curlesson = (int)jbody["lessonid"];
                         if (Globals.ThisAddIn.ActiveLesson == null || Globals.ThisAddIn.ActiveLesson.ID != curlesson) return;
-                        int reSubjQuesID3 = (int)jbody["problem"]["spid"];
-                        Globals.ThisAddIn.SubjQuesReplySend(curlesson, reSubjQuesID3, true);
+                        int sentReSubjQuesID = (int)jbody["problem"]["spid"];
+                        Globals.ThisAddIn.SubjQuesReplySend(curlesson, sentReSubjQuesID, true);
                         break;
                     case "lessonfinished":
                         curlesson = (int)jbody["lessonid"];
@@ -932,7 +929,7 @@ namespace EvdeTix
                             if (Globals.ThisAddIn.ActivePres != null && Globals.ThisAddIn.ActivePres.PresentationID == pres && Globals.ThisAddIn.ActivePres.LessonID == curlesson && Globals.ThisAddIn.IsSlideShow && status == "change")
                             {
                                 Rain.Data.Lesson.Shape moocShape = null;
-                                int index = (int)Globals.ThisAddIn.CurrentSlideIndex;
+                                int index = Globals.ThisAddIn.CurrentSlideIndex;
                                 // CurrentSlideIndex is 1-based, hence index - 1 and the guard
                                 // against 0. The slide on screen must also be the one named by
                                 // "sid".
