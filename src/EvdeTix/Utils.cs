@@ -178,11 +178,11 @@ namespace EvdeTix
 
                 if (jsonObj != null)
                 {
-                    JsonConvert.SerializeObject(jsonObj, Formatting.None, new JsonSerializerSettings { });
+                    string body = JsonConvert.SerializeObject(jsonObj, Formatting.None, new JsonSerializerSettings { });
 
                     using (StreamWriter sw = new StreamWriter(httpWebRequest.GetRequestStream()))
                     {
-                        sw.Write(JsonConvert.SerializeObject(jsonObj, Formatting.None, new JsonSerializerSettings { }));
+                        sw.Write(body);
                         sw.Flush();
                         sw.Close();
                     }
@@ -209,9 +209,8 @@ namespace EvdeTix
                         if (Config.SERVER_INDEX != 1)
                         {
                             Config.SERVER_INDEX = 1;
-                            var cRet = GetResponse(url_sub, method, useIEProxy, usingConfigProxy, jsonObj, timeout,
+                            return GetResponse(url_sub, method, useIEProxy, usingConfigProxy, jsonObj, timeout,
                                 retryTimes, sleepBeforeRetry);
-                            return cRet;
                         }
                     }
                 }
@@ -252,8 +251,6 @@ namespace EvdeTix
                 if (jsonObj != null)
                     using (StreamWriter sw = new StreamWriter(httpWebRequest.GetRequestStream()))
                     {
-                        JsonConvert.SerializeObject(jsonObj, Formatting.None, new JsonSerializerSettings { });
-
                         sw.Write(JsonConvert.SerializeObject(jsonObj, Formatting.None, new JsonSerializerSettings { }));
                         sw.Flush();
                         sw.Close();
@@ -376,10 +373,10 @@ namespace EvdeTix
                 arrByte = Globals.ThisAddIn.RainMessager.SendByteMessage(reqObj, null, null, null, false);
                 try
                 {
-                    // Relayed file replies carry a 16-byte header ahead of the file bytes. A reply
-                    // of 16 bytes or fewer is returned unchanged.
-                    if (arrByte != null && arrByte.Length > 16)
-                        arrByte = new List<byte>(arrByte).GetRange(16, arrByte.Length - 16).ToArray();
+                    // Relayed file replies carry a header of FILEHEADLENGTH bytes ahead of the file
+                    // bytes. A reply no longer than the header is returned unchanged.
+                    if (arrByte != null && arrByte.Length > BluetoothManager.FILEHEADLENGTH)
+                        arrByte = new List<byte>(arrByte).GetRange(BluetoothManager.FILEHEADLENGTH, arrByte.Length - BluetoothManager.FILEHEADLENGTH).ToArray();
                 }
                 catch
                 {
@@ -403,13 +400,13 @@ namespace EvdeTix
             // file open. The MemoryStream has to stay alive as long as the Bitmap.
             MemoryStream ms = new MemoryStream();
 
-            FileStream Fs = new FileStream(path, FileMode.Open, FileAccess.Read);
-            ms.SetLength(Fs.Length);
+            FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read);
+            ms.SetLength(fs.Length);
             // SetLength sizes the buffer that GetBuffer exposes, so the read fills it in place.
             // The length is cast to int, so files over 2 GB do not fit.
-            Fs.Read(ms.GetBuffer(), 0, (int)Fs.Length);
+            fs.Read(ms.GetBuffer(), 0, (int)fs.Length);
             ms.Flush();
-            Fs.Close();
+            fs.Close();
 
             return ImageUtils.BitmapToImageBrush(new Bitmap(ms)).ImageSource;
         }
@@ -556,9 +553,7 @@ namespace EvdeTix
                     Language = Rain.ResourcesManager.CurrentUsedCultureName,
                     Overwrite = "true"
                 };
-                CallRet result = null;
-
-                result = PostJSON("/api/get_qiniu_token", reqObj);
+                CallRet result = PostJSON("/api/get_qiniu_token", reqObj);
 
                 if (result.OK)
                 {
@@ -656,7 +651,7 @@ namespace EvdeTix
         public static byte[] ReadImg(string file)
         {
             FileStream fStrm = File.OpenRead(file);
-            int fLen = 0; fLen = (int)fStrm.Length;
+            int fLen = (int)fStrm.Length;
 
             byte[] barrData = new byte[fLen];
             fStrm.Read(barrData, 0, fLen);
