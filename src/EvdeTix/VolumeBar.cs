@@ -40,7 +40,7 @@ namespace EvdeTix
 
         protected override void OnPaint(PaintEventArgs e)
         {
-            Brush Brush = null;
+            Brush brush = null;
             // Segments are 7 pixels wide; a partial last segment still counts, so a width of 100
             // gives 15 segments.
             int totalStep = this.Width % 7 == 0 ? this.Width / 7 : this.Width / 7 + 1;
@@ -56,22 +56,22 @@ namespace EvdeTix
                 {
                     if (i < currentStep && currentStep != 0)
                     {
-                        Color lineear1 = Color.FromArgb(177, 221, 99);
-                        Color lineear2 = Color.FromArgb(127, 177, 107);
+                        Color topColor = Color.FromArgb(177, 221, 99);
+                        Color bottomColor = Color.FromArgb(127, 177, 107);
                         // The gradient spans the whole client area, so every lit segment shares
                         // one continuous vertical shade.
-                        Brush = new LinearGradientBrush(ClientRectangle, lineear1, lineear2, LinearGradientMode.Vertical);
+                        brush = new LinearGradientBrush(ClientRectangle, topColor, bottomColor, LinearGradientMode.Vertical);
                     }
                     else
-                        Brush = new SolidBrush(Color.FromArgb(238, 238, 238));
+                        brush = new SolidBrush(Color.FromArgb(238, 238, 238));
                 }
                 else
                 {
-                    Brush = new SolidBrush(Color.FromArgb(248, 248, 248));
+                    brush = new SolidBrush(Color.FromArgb(248, 248, 248));
                 }
 
-                e.Graphics.FillRectangle(Brush, rectangle);
-                Brush.Dispose();
+                e.Graphics.FillRectangle(brush, rectangle);
+                brush.Dispose();
             }
         }
 
