@@ -23,7 +23,7 @@ namespace EvdeTix
             return Dispatcher.Invoke(() => _ntWin.IsVisible ? _ntWin.ActivePageIndex : -1);
         }
 
-        public int GetWndHandler()
+        public int GetWndHandle()
         {
             return Dispatcher.Invoke(() => (int)new WindowInteropHelper(_ntWin).Handle);
         }

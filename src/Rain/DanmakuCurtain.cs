@@ -972,7 +972,7 @@ namespace Rain
 
         private int GetHWnd()
         {
-            return Globals.ThisAddIn.GetWndHandler();
+            return Globals.ThisAddIn.GetWndHandle();
         }
         #endregion
 
