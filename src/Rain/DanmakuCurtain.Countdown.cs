@@ -14,8 +14,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Interop;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
-using SIZE = System.Windows.Size;
-using POINT = System.Windows.Point;
 
 namespace Rain
 {

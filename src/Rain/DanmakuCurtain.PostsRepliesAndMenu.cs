@@ -19,7 +19,6 @@ using EvdeTix;
 using EvdeTix.Lesson;
 using Rain.Conf;
 
-using D = System.Drawing;
 using System.IO.Ports;
 using static EvdeTix.Globals;
 

@@ -6,8 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using vclr = System.Windows.Point;
-using r_Utils = EvdeTix.Utils;
 
 namespace Rain
 {
@@ -22,7 +20,7 @@ namespace Rain
 				int id = 0;
 				if (int.TryParse(url, out id))
 				{
-					var ret = r_Utils.GetJSON($"/api/XTVideoInfo?id={id}", 10000);
+					var ret = EvdeTix.Utils.GetJSON($"/api/XTVideoInfo?id={id}", 10000);
 					string errorMsg = null;
 					if (ret.OK)
 					{
@@ -44,8 +42,8 @@ namespace Rain
 								  // so the player opens over the button. For example, corners
 								  // (100,200) and (420,380) give Rectangle(100,200,320,180). This
 								  // relies on Width and Height being set explicitly on the button.
-								  var vp1 = parentWin.PointToScreen(new vclr(Canvas.GetLeft(btn), Canvas.GetTop(btn)));
-								  var vp2 = parentWin.PointToScreen(new vclr(Canvas.GetLeft(btn) + btn.Width, Canvas.GetTop(btn) + btn.Height));
+								  var vp1 = parentWin.PointToScreen(new Point(Canvas.GetLeft(btn), Canvas.GetTop(btn)));
+								  var vp2 = parentWin.PointToScreen(new Point(Canvas.GetLeft(btn) + btn.Width, Canvas.GetTop(btn) + btn.Height));
 
 								  EvdeTix.Globals.ThisAddIn.ShowMediaPlayer(
 								  mvd,
@@ -233,7 +231,7 @@ namespace Rain
 				try
 				{
 					var ru = EvdeTix.Globals.ThisAddIn.ActiveUser;
-					sendRet = r_Utils.PostJSON("/api/lesson_unlock_problem",
+					sendRet = EvdeTix.Utils.PostJSON("/api/lesson_unlock_problem",
 						new
 						{
 							user_id = ru.UserID,
@@ -471,7 +469,7 @@ namespace Rain
 			var ru = EvdeTix.Globals.ThisAddIn.ActiveUser;
 			// PostJSON waits for the reply on the calling thread. The UI updates after it go
 			// through Dispatcher.Invoke.
-			if (r_Utils.PostJSON("/api/lesson/ppt_delay_problem",
+			if (EvdeTix.Utils.PostJSON("/api/lesson/ppt_delay_problem",
 				new
 				{
 					user_id = ru.UserID,
@@ -496,7 +494,7 @@ namespace Rain
 		{
 			var ru = EvdeTix.Globals.ThisAddIn.ActiveUser;
 			// Ending uses the same endpoint as extending and differs only by type.
-			if (r_Utils.PostJSON("/api/lesson/ppt_delay_problem",
+			if (EvdeTix.Utils.PostJSON("/api/lesson/ppt_delay_problem",
 				new
 				{
 					user_id = ru.UserID,
