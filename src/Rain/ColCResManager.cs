@@ -127,7 +127,7 @@ namespace Rain
                             pc_version = "1.3",
                             language = ResourcesManager.CurrentUsedCultureName,
                             problem_id = problemid
-                        }, 0x186a0);
+                        }, 100000);
                         this.RetOK = ret.OK;
                         if (ret.OK)
                         {
@@ -266,7 +266,7 @@ namespace Rain
                             pc_version = "1.3",
                             language = ResourcesManager.CurrentUsedCultureName,
                             problem_id = problemid
-                        }, 0x186a0);
+                        }, 100000);
                         RetOK = ret.OK;
                         if (ret.OK)
                         {

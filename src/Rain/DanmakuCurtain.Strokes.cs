@@ -520,17 +520,17 @@ namespace Rain {
         internal void ChangePenColor_Red() {
             // These indices depend on the order of the colour list bound to rects. Setting
             // SelectedIndex raises PenColor_SelectionChanged, which applies the colour and cursor.
-            this.rects.SelectedIndex = 0;
+            this.rects.SelectedIndex = PENCOLOR_RED;
             this.ShowToast(RainData.Properties.Resources.changered);
         }
 
         internal void ChangePenColor_Blue() {
-            this.rects.SelectedIndex = 4;
+            this.rects.SelectedIndex = PENCOLOR_BLUE;
             this.ShowToast(RainData.Properties.Resources.changeblue);
         }
 
         internal void ChangePenColor_Black() {
-            this.rects.SelectedIndex = 6;
+            this.rects.SelectedIndex = PENCOLOR_BLACK;
             this.ShowToast(RainData.Properties.Resources.changeblack);
         }
 

@@ -18,9 +18,8 @@ namespace Rain
                 // Each call holds only its own page, so a failed or empty page ends the caller's paging.
                 this.Danmu_List.Clear();
                 RainUser activeUser = Globals.ThisAddIn.ActiveUser;
-                // The request timeout is 0x186a0, i.e. 100000, passed along with the paging window
-                // Start and Count for the active lesson.
-                CallRet ret = EvdeTix.Utils.PostJSON("/api/danmu/danmu_list", new { UserID = activeUser.UserID, Auth = activeUser.Auth, Version = "1.3", Language = ResourcesManager.CurrentUsedCultureName, Start = start, Count = count, LessonID = Globals.ThisAddIn.ActiveLesson.ID, Direction = 0 }, 0x186a0, 0, 0);
+                // The request asks for the paging window Start and Count of the active lesson.
+                CallRet ret = EvdeTix.Utils.PostJSON("/api/danmu/danmu_list", new { UserID = activeUser.UserID, Auth = activeUser.Auth, Version = "1.3", Language = ResourcesManager.CurrentUsedCultureName, Start = start, Count = count, LessonID = Globals.ThisAddIn.ActiveLesson.ID, Direction = 0 }, 100000, 0, 0);
                 if (ret.OK)
                 {
                     try

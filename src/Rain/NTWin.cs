@@ -62,16 +62,16 @@ namespace Rain
             base.ResizeMode = ResizeMode.NoResize;
             base.Background = Brushes.Transparent;
             this.p = new RainPad();
-            this.pages[0] = this.p;
+            this.pages[RainPad_Ctrl] = this.p;
             this.dc = new DanmakuCurtain();
-            this.pages[3] = this.dc;
+            this.pages[DanmakuCurtain_Ctrl] = this.dc;
             this.dc.SetParent(this);
             this.sv = new SharedVersion();
-            this.pages[5] = this.sv;
+            this.pages[SharedVersion_Ctrl] = this.sv;
             this.sv.SetParent(this);          
             base.Content = this.p;
             this.p.SetParent(this);
-            this.ActivePageIndex = 0;
+            this.ActivePageIndex = RainPad_Ctrl;
             // Both timers are created stopped (due time -1) and are started elsewhere through
             // Change.
             this.timer = new System.Threading.Timer(new TimerCallback(this.Timer_Tick), null, -1, -1);
@@ -146,7 +146,7 @@ namespace Rain
                 if (!(this.pages[this.ActivePageIndex] is RainPad))
                 {
                     base.Content = this.p;
-                    this.ActivePageIndex = 0;
+                    this.ActivePageIndex = RainPad_Ctrl;
                 }
             }
         }
@@ -261,10 +261,10 @@ namespace Rain
         /// first and then Menu, stopping at the first that sets handled.
         /// </summary>
         private static Dictionary<Forms.Keys, List<string>> _hotKeyMap = new Dictionary<Forms.Keys, List<string>>() {
-                    {Forms.Keys.F6 | Forms.Keys.Shift | Forms.Keys.Control | Forms.Keys.Alt,new List<string>(){"Back"}},
-                    {Forms.Keys.F7 | Forms.Keys.Shift | Forms.Keys.Control | Forms.Keys.Alt,new List<string>(){"ThumbnailList"}},
-                    {Forms.Keys.F8 | Forms.Keys.Shift | Forms.Keys.Control | Forms.Keys.Alt,new List<string>(){"Enter" }},
-                    {Forms.Keys.F9 | Forms.Keys.Shift | Forms.Keys.Control | Forms.Keys.Alt,new List<string>(){"Close","Menu"}}
+                    {RAINF6,new List<string>(){"Back"}},
+                    {RAINF7,new List<string>(){"ThumbnailList"}},
+                    {RAINF8,new List<string>(){"Enter" }},
+                    {RAINF9,new List<string>(){"Close","Menu"}}
                 };
 
         /// <summary>
@@ -328,7 +328,7 @@ namespace Rain
             {
                 // Any registered global chord is taken to mean the clicker is present.
                 DoRainUSBDeviceChanged(true);//全局热键统一用来检测雨课堂开启
-                if (ActivePageIndex == 0)
+                if (ActivePageIndex == RainPad_Ctrl)
                 {
                     // The overlay is activated only on the pad page, through the dispatcher,
                     // because the hotkey callback may come from another thread.
@@ -363,7 +363,7 @@ namespace Rain
                 // Three unhandled F8 chords within 2 seconds of the first one show the laser tip.
                 // Any other chord, or a handled F8, resets the count; a slow triple also resets
                 // it.
-                if (vk == (Forms.Keys.F8 | Forms.Keys.Shift | Forms.Keys.Control | Forms.Keys.Alt) && !handled)
+                if (vk == RAINF8 && !handled)
                 {
                     if (F8Count == 0)
                     {
