@@ -37,8 +37,8 @@ namespace Rain
                 double remainSpace = 100.0;
                 // Mouse deltas are divided by ZoomScale because the shown shift of a picture is
                 // Translate times ZoomScale. At zoom 2 a 10 px drag adds 5 to Translate.
-                double hGap = (curPoint.Value.X - (double)startPoint.Value.X) / ptVM.ZoomScale;
-                double vGap = (curPoint.Value.Y - (double)startPoint.Value.Y) / ptVM.ZoomScale;
+                double hGap = (curPoint.Value.X - startPoint.Value.X) / ptVM.ZoomScale;
+                double vGap = (curPoint.Value.Y - startPoint.Value.Y) / ptVM.ZoomScale;
                 // Quarter turns 0 to 3 decide which translate axis follows screen X and Y, because
                 // the stored translation turns with the picture. At 90 degrees screen X moves
                 // -TranslateY and screen Y moves TranslateX. Any other remainder leaves the
@@ -50,8 +50,8 @@ namespace Rain
                         // move is applied only if that shift stays inside the limits. A move
                         // outside them is dropped rather than saved, because startPoint still
                         // advances.
-                        xOffset = ptVM.TranslateX * ptVM.ZoomScale + (curPoint.Value.X - (double)startPoint.Value.X);
-                        yOffset = ptVM.TranslateY * ptVM.ZoomScale + (curPoint.Value.Y - (double)startPoint.Value.Y);
+                        xOffset = ptVM.TranslateX * ptVM.ZoomScale + (curPoint.Value.X - startPoint.Value.X);
+                        yOffset = ptVM.TranslateY * ptVM.ZoomScale + (curPoint.Value.Y - startPoint.Value.Y);
                         // Each limit is half the spare room plus 100 px, wrapped in Abs so a
                         // picture bigger than its parent also gets a symmetric range. Example: a
                         // parent 1366 wide and an image 800 wide give ±183 at zoom 1 and ±217 at
@@ -65,8 +65,8 @@ namespace Rain
                         if (yOffset >= minYOffset && yOffset <= maxYOffset) ptVM.TranslateY += vGap;
                         break;
                     case 1:
-                        xOffset = (-ptVM.TranslateY) * ptVM.ZoomScale + (curPoint.Value.X - (double)startPoint.Value.X);
-                        yOffset = ptVM.TranslateX * ptVM.ZoomScale + (curPoint.Value.Y - (double)startPoint.Value.Y);
+                        xOffset = (-ptVM.TranslateY) * ptVM.ZoomScale + (curPoint.Value.X - startPoint.Value.X);
+                        yOffset = ptVM.TranslateX * ptVM.ZoomScale + (curPoint.Value.Y - startPoint.Value.Y);
                         // At 90 and 270 degrees the picture's width lies along screen Y, so image
                         // height bounds X and image width bounds Y.
                         minXOffset = -Math.Abs(-imParent.ActualWidth / 2 + im.ActualHeight / 2 * ptVM.ZoomScale + remainSpace);
@@ -78,8 +78,8 @@ namespace Rain
                         if (yOffset >= minYOffset && yOffset <= maxYOffset) ptVM.TranslateX += vGap;
                         break;
                     case 2:
-                        xOffset = (-ptVM.TranslateX) * ptVM.ZoomScale + (curPoint.Value.X - (double)startPoint.Value.X);
-                        yOffset = (-ptVM.TranslateY) * ptVM.ZoomScale + (curPoint.Value.Y - (double)startPoint.Value.Y);
+                        xOffset = (-ptVM.TranslateX) * ptVM.ZoomScale + (curPoint.Value.X - startPoint.Value.X);
+                        yOffset = (-ptVM.TranslateY) * ptVM.ZoomScale + (curPoint.Value.Y - startPoint.Value.Y);
                         minXOffset = -Math.Abs(-imParent.ActualWidth / 2 + im.ActualWidth / 2 * ptVM.ZoomScale + remainSpace);
                         maxXOffset = Math.Abs(imParent.ActualWidth / 2 - im.ActualWidth / 2 * ptVM.ZoomScale - remainSpace);
                         minYOffset = -Math.Abs(-imParent.ActualHeight / 2 + im.ActualHeight / 2 * ptVM.ZoomScale + remainSpace);
@@ -89,8 +89,8 @@ namespace Rain
                         if (yOffset >= minYOffset && yOffset <= maxYOffset) ptVM.TranslateY += -vGap;
                         break;
                     case 3:
-                        xOffset = ptVM.TranslateY * ptVM.ZoomScale + (curPoint.Value.X - (double)startPoint.Value.X);
-                        yOffset = (-ptVM.TranslateX) * ptVM.ZoomScale + (curPoint.Value.Y - (double)startPoint.Value.Y);
+                        xOffset = ptVM.TranslateY * ptVM.ZoomScale + (curPoint.Value.X - startPoint.Value.X);
+                        yOffset = (-ptVM.TranslateX) * ptVM.ZoomScale + (curPoint.Value.Y - startPoint.Value.Y);
                         minXOffset = -Math.Abs(-imParent.ActualWidth / 2 + im.ActualHeight / 2 * ptVM.ZoomScale + remainSpace);
                         maxXOffset = Math.Abs(imParent.ActualWidth / 2 - im.ActualHeight / 2 * ptVM.ZoomScale - remainSpace);
                         minYOffset = -Math.Abs(-imParent.ActualHeight / 2 + im.ActualWidth / 2 * ptVM.ZoomScale + remainSpace);
@@ -290,8 +290,8 @@ namespace Rain
 
                     // 1366 x 768 is the design size. These ratios scale sizes measured at that
                     // size to the current screen.
-                    double heightAdjust = (double)CVM.HeightScale / 768;
-                    double widthAdjust = (double)CVM.WidthScale / 1366;
+                    double heightAdjust = CVM.HeightScale / 768;
+                    double widthAdjust = CVM.WidthScale / 1366;
                     // This uses the scaled text width when it fits inside the Viewbox, and the
                     // Viewbox width otherwise. Example: WidthScale 1920 gives 1.405, so a 300 px
                     // TextBlock in a 1000 px Viewbox counts as about 421.6.
@@ -300,8 +300,8 @@ namespace Rain
 
                     // Unlike pictures, text deltas are not divided by ZoomScale. hGap and vGap are
                     // the prospective translation itself.
-                    double hGap = ptVM.TranslateX + (txtCurPoint.Value.X - (double)txtStartPoint.Value.X);
-                    double vGap = ptVM.TranslateY + (txtCurPoint.Value.Y - (double)txtStartPoint.Value.Y);
+                    double hGap = ptVM.TranslateX + (txtCurPoint.Value.X - txtStartPoint.Value.X);
+                    double vGap = ptVM.TranslateY + (txtCurPoint.Value.Y - txtStartPoint.Value.Y);
                     double yDelta = txtBoxParent.ActualHeight;
 
                     double addv = 0,subv = 0, addh = 0, subh = 0;
@@ -328,8 +328,8 @@ namespace Rain
                     minYOffset =  -Math.Abs(-(yDelta - subv) / 2 + txtActualHeight / 2 * ptVM.ZoomScale + remainSpace) - addv*ptVM.ZoomScale- subv;
                     maxYOffset = Math.Abs((yDelta + subv) / 2 - txtActualHeight / 2 * ptVM.ZoomScale - remainSpace) - subv;
 
-                    if (hGap >= minXOffset && hGap <= maxXOffset) ptVM.TranslateX += txtCurPoint.Value.X - (double)txtStartPoint.Value.X;
-                    if (vGap >= minYOffset && vGap <= maxYOffset) ptVM.TranslateY += txtCurPoint.Value.Y - (double)txtStartPoint.Value.Y;
+                    if (hGap >= minXOffset && hGap <= maxXOffset) ptVM.TranslateX += txtCurPoint.Value.X - txtStartPoint.Value.X;
+                    if (vGap >= minYOffset && vGap <= maxYOffset) ptVM.TranslateY += txtCurPoint.Value.Y - txtStartPoint.Value.Y;
 
                     txtStartPoint = txtCurPoint;
                 }
@@ -373,8 +373,8 @@ namespace Rain
             ColVM.ZoomScale = 0.5;
 
             double remainSpace = 0;
-            double heightAdjust = (double)CVM.HeightScale / 768;
-            double widthAdjust = (double)CVM.WidthScale / 1366;
+            double heightAdjust = CVM.HeightScale / 768;
+            double widthAdjust = CVM.WidthScale / 1366;
             double preWidth = colChart.Width < colVB.Width / widthAdjust ? colChart.Width * widthAdjust : colVB.Width;
             double preHeight = colChart.Height < colVB.Height / heightAdjust ? colChart.Height * heightAdjust : colVB.Height;
 
@@ -403,8 +403,8 @@ namespace Rain
             ColVM.ZoomScale = 0.5;
 
             double remainSpace = 0;
-            double heightAdjust = (double)CVM.HeightScale / 768;
-            double widthAdjust = (double)CVM.WidthScale / 1366;
+            double heightAdjust = CVM.HeightScale / 768;
+            double widthAdjust = CVM.WidthScale / 1366;
             double preWidth = colChart.ActualWidth < colVB.ActualWidth / widthAdjust ? colChart.ActualWidth * widthAdjust : colVB.ActualWidth;
             double preHeight = colChart.ActualHeight < colVB.ActualHeight / heightAdjust ? colChart.ActualHeight * heightAdjust : colVB.ActualHeight;
 
@@ -472,17 +472,17 @@ namespace Rain
                 double remainSpace = 0;
                 colCurPoint = e.GetPosition(parent);
 
-                double heightAdjust = (double)CVM.HeightScale / 768;
-                double widthAdjust = (double)CVM.WidthScale / 1366;
+                double heightAdjust = CVM.HeightScale / 768;
+                double widthAdjust = CVM.WidthScale / 1366;
                 double preWidth = colum.ActualWidth < preVB.ActualWidth / widthAdjust ? colum.ActualWidth * widthAdjust : preVB.ActualWidth;
                 double preHeight = colum.ActualHeight < preVB.ActualHeight / heightAdjust ? colum.ActualHeight * heightAdjust : preVB.ActualHeight;
 
                 // As with pictures, the step is divided by zoom, while the limit test uses
                 // Translate times ZoomScale plus the raw delta.
-                double hGap =( colCurPoint.Value.X - (double)colStartPoint.Value.X)/ColVM.ZoomScale;
-                double vGap = (colCurPoint.Value.Y - (double)colStartPoint.Value.Y)/ColVM.ZoomScale;
-                double hGap2 = ColVM.TranslateX * ColVM.ZoomScale + (colCurPoint.Value.X - (double)colStartPoint.Value.X);
-                double vGap2 = ColVM.TranslateY * ColVM.ZoomScale + (colCurPoint.Value.Y - (double)colStartPoint.Value.Y);
+                double hGap =( colCurPoint.Value.X - colStartPoint.Value.X)/ColVM.ZoomScale;
+                double vGap = (colCurPoint.Value.Y - colStartPoint.Value.Y)/ColVM.ZoomScale;
+                double hGap2 = ColVM.TranslateX * ColVM.ZoomScale + (colCurPoint.Value.X - colStartPoint.Value.X);
+                double vGap2 = ColVM.TranslateY * ColVM.ZoomScale + (colCurPoint.Value.Y - colStartPoint.Value.Y);
                 minXOffset = -Math.Abs(-parent.ActualWidth  / 2 + preWidth / 2 * ColVM.ZoomScale - remainSpace);
                 maxXOffset = Math.Abs(parent.ActualWidth  / 2 - preWidth / 2 * ColVM.ZoomScale - remainSpace);
                 // The vertical room is uneven: 0.475 of the height downward and 0.525 upward. The

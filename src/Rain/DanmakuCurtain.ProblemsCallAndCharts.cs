@@ -249,7 +249,7 @@ namespace Rain
 				}
 				catch (ThreadAbortException) { throw; }
 				catch { }
-				Dispatcher.Invoke((Action)(() =>
+				Dispatcher.Invoke(() =>
 				{
 					try
 					{
@@ -293,7 +293,7 @@ namespace Rain
 						catch { }
 					}
 					return;
-				}));
+				});
 			});
 
 			// Both are set before the thread starts, so the button is already disabled when the
@@ -325,7 +325,7 @@ namespace Rain
 		private void SwitchSendStatus()
 		{
 			// Callers may run on the worker thread, so the UI is touched only inside Invoke.
-			Dispatcher.Invoke((Action)(() =>
+			Dispatcher.Invoke(() =>
 			{
 				if (ProblemSlide != null && ProblemSlide.Problem != null)
 				{
@@ -335,7 +335,7 @@ namespace Rain
 					SwitchProbMenu(ProblemSlide.Problem.IsSend);
 				}
 				return;
-			}));
+			});
 		}
 		#endregion sendGrid
 
@@ -482,11 +482,11 @@ namespace Rain
 
 				}, 1000 * 100).OK)
 			{
-				Dispatcher.Invoke((Action)(() => { CDVM.HasLimit = limit > 0; CDVM.AlmostEnd = false; CDVM.Ended = false; sendCGrid.Visibility = Visibility.Collapsed; SwitchProbMenu(true); }));
+				Dispatcher.Invoke(() => { CDVM.HasLimit = limit > 0; CDVM.AlmostEnd = false; CDVM.Ended = false; sendCGrid.Visibility = Visibility.Collapsed; SwitchProbMenu(true); });
 			}
 			else
 			{
-				Dispatcher.Invoke((Action)(() => { SCVM.StatusClear(); SCVM.FailedVisible = true; ShowConfirm(); }));
+				Dispatcher.Invoke(() => { SCVM.StatusClear(); SCVM.FailedVisible = true; ShowConfirm(); });
 			}
 		}
 
@@ -505,11 +505,11 @@ namespace Rain
 					problemid = problemid
 				}, 1000 * 100).OK)
 			{
-				Dispatcher.Invoke((Action)(() => { CDVM.Ended = true; SwitchProbMenu(true); }));
+				Dispatcher.Invoke(() => { CDVM.Ended = true; SwitchProbMenu(true); });
 			}
 			else
 			{
-				Dispatcher.Invoke((Action)(() => { SCVM.StatusClear(); SCVM.FailedVisible = true; ShowConfirm(); }));
+				Dispatcher.Invoke(() => { SCVM.StatusClear(); SCVM.FailedVisible = true; ShowConfirm(); });
 			}
 		}
 

@@ -137,10 +137,9 @@ namespace Rain {
                             var stroke0 = new Stroke(collection, attribute);
                             this.curPage.Strokes.Add(stroke0);
                             this.SendPotStroke(stroke0);
-                        } catch (Exception exception) {
+                        } catch {
                             // Any failure while building or adding a stroke is dropped here, so
                             // one bad frame does not stop the remaining frames.
-                            var _ = exception.Message;
                         }
                     }));
                 }
@@ -201,8 +200,7 @@ namespace Rain {
                         var stroke0 = new Stroke(collection, attribute);
                         this.curPage.Strokes.Add(stroke0);
                         this.SendPotStroke(stroke0);
-                    } catch (Exception exception) {
-                        var _ = exception.Message;
+                    } catch {
                     }
                 }));
             }
@@ -276,15 +274,13 @@ namespace Rain {
                             }
                             var stroke0 = new Stroke(collection, attribute);
                             this.curPage.Strokes.Add(stroke0);
-                        } catch (Exception exception) {
-                            var _ = exception.Message;
+                        } catch {
                         }
                     }));
                 }
-            } catch (Exception exception) {
+            } catch {
                 // The outer catch also covers the scaling step and null point lists, so malformed
                 // data is ignored silently.
-                var _ = exception.Message;
             }
         }
 
@@ -341,13 +337,11 @@ namespace Rain {
                         try {
                             var stroke0 = new Stroke(collection, attribute);
                             this.curPage.Strokes.Add(stroke0);
-                        } catch (Exception exception) {
-                            var _ = exception.Message;
+                        } catch {
                         }
                     }));
                 }
-            } catch (Exception exception) {
-                var _ = exception.Message;
+            } catch {
             }
         }
 
