@@ -195,12 +195,12 @@ namespace EvdeTix
         }
 
         /// <summary>Shows the pad with its QR code: 1 normal, 2 enlarged, other values only show it.</summary>
-        public void ShowQRCode(int qrcode)
+        public void ShowQRCode(int size)
         {
             OnUI(() =>
             {
                 ShowPage(NTWin.RainPad_Ctrl, false);
-                _ntWin.p.ZoomQRCode(qrcode);
+                _ntWin.p.ZoomQRCode(size);
             });
         }
 

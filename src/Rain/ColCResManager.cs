@@ -299,13 +299,13 @@ namespace Rain
                                         // Bars follow the enumeration order of the Data entries;
                                         // each one is labelled with a fixed prefix plus the entry
                                         // key.
-                                        var bloankResult = data.Data.ElementAt(i);
+                                        var blankResult = data.Data.ElementAt(i);
 
                                         ColumnData item = new ColumnData();
                                         item.IsHighlight = true;
-                                        item.Name = RainData.Properties.Resources.columnlablename + bloankResult.Key;
-                                        item.Descript = bloankResult.Value.answer;
-                                        item.Value = bloankResult.Value.count;
+                                        item.Name = RainData.Properties.Resources.columnlablename + blankResult.Key;
+                                        item.Descript = blankResult.Value.answer;
+                                        item.Value = blankResult.Value.count;
                                         this.Collection.Add(item);
                                     }
 

@@ -23,7 +23,7 @@ namespace Rain
         /// The time limit of the problem last sent, in seconds.
         /// </summary>
         private class ProblemLimit { public int Time; }
-        private ProblemLimit wbi;
+        private ProblemLimit problemLimit;
         private DispatcherTimer curTimer;
         private Stopwatch _stopW;
 
@@ -37,7 +37,7 @@ namespace Rain
 
                 CDVM.Ended = false;
                 // Time is in seconds; 3725 shows as 01:02:05 until the first tick.
-                var cdt = wbi.Time;
+                var cdt = problemLimit.Time;
                 var h = cdt / 3600;
                 cdt = cdt % 3600;
                 var m = cdt / 60;
@@ -59,7 +59,7 @@ namespace Rain
                         // Remaining time comes from the stopwatch, not a tick count, so late ticks
                         // do not make the display drift.
                         var elap = (int) _stopW.Elapsed.TotalSeconds;
-                        var diff = wbi.Time - elap;
+                        var diff = problemLimit.Time - elap;
                         // Ends only once diff goes negative, so 00:00:00 stays visible for about a
                         // second.
                         if (diff < 0)

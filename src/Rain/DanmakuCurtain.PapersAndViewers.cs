@@ -254,8 +254,8 @@ namespace Rain
 
         private void Back_Click(object sender, RoutedEventArgs e)
         {
-            bool ssm = false;
-            HideCurUIElement(ref ssm, true);
+            bool handled = false;
+            HideCurUIElement(ref handled, true);
         }
 
         private void PaperFolder_MouseDown(object sender, MouseButtonEventArgs e)
@@ -640,8 +640,8 @@ namespace Rain
                 Thickness margin = postTxtVb.Margin;
                 // Worked example: if postTb is 800 wide and postTxtVb is 400 wide, the ratio is 2.
                 // A 300-high viewbox then converts to 600, and Bottom drops by 300.
-                double width = (postTb.ActualWidth / postTxtVb.ActualWidth);
-                double convertedHeight = postTxtVb.ActualHeight * width;
+                double ratio = (postTb.ActualWidth / postTxtVb.ActualWidth);
+                double convertedHeight = postTxtVb.ActualHeight * ratio;
                 margin.Bottom -= (convertedHeight - postTxtVb.ActualHeight);
                 postTxtVb.Margin = margin;
             }
@@ -654,8 +654,8 @@ namespace Rain
                 Thickness margin = subjTxtVb.Margin;
                 // Same correction as the post view. With subjTb 800 wide, subjTxtVb 400 wide and
                 // 300 high, the converted height is 600 and Bottom is lowered by 300.
-                double width = (subjTb.ActualWidth / subjTxtVb.ActualWidth);
-                double convertedHeight = subjTxtVb.ActualHeight * width;
+                double ratio = (subjTb.ActualWidth / subjTxtVb.ActualWidth);
+                double convertedHeight = subjTxtVb.ActualHeight * ratio;
                 margin.Bottom -= (convertedHeight - subjTxtVb.ActualHeight);
                 subjTxtVb.Margin = margin;
             }

@@ -951,7 +951,7 @@ namespace Rain
                     }
                     break;
                 case "showqrcode":
-                    // The meaning of the value 99 passed here is not explained in this code.
+                    // 99 is neither size (1 or 2): the pad is only brought up, at the size it has.
                     ThisAddIn.ShowQRCode(99);
                     break;
                 case "showpaper":

@@ -268,7 +268,7 @@ namespace Rain
 									// A limit of 0 or less means no time limit, so the countdown
 									// shows no end.
 									CDVM.IsSend = true; CDVM.HasLimit = limit > 0; CDVM.AlmostEnd = CDVM.Ended = false;
-									if (limit > 0) { wbi = new ProblemLimit { Time = limit }; SendProblem(); }
+									if (limit > 0) { problemLimit = new ProblemLimit { Time = limit }; SendProblem(); }
 									sendCGrid.Visibility = Visibility.Collapsed;
 									SwitchSendStatus();
 									if (jo.Status == 201 && !string.IsNullOrEmpty(jo.Msg))

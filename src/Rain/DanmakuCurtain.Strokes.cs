@@ -134,9 +134,9 @@ namespace Rain {
                     // thread. Invoke blocks until the add completes, one call per frame.
                     Globals.ThisAddIn.Dispatcher.Invoke(new Action(() => {
                         try {
-                            var stroke0 = new Stroke(collection, attribute);
-                            this.curPage.Strokes.Add(stroke0);
-                            this.SendPotStroke(stroke0);
+                            var stroke = new Stroke(collection, attribute);
+                            this.curPage.Strokes.Add(stroke);
+                            this.SendPotStroke(stroke);
                         } catch {
                             // Any failure while building or adding a stroke is dropped here, so
                             // one bad frame does not stop the remaining frames.
@@ -197,9 +197,9 @@ namespace Rain {
             if (collection.Count > 0) {
                 Globals.ThisAddIn.Dispatcher.Invoke(new Action(() => {
                     try {
-                        var stroke0 = new Stroke(collection, attribute);
-                        this.curPage.Strokes.Add(stroke0);
-                        this.SendPotStroke(stroke0);
+                        var stroke = new Stroke(collection, attribute);
+                        this.curPage.Strokes.Add(stroke);
+                        this.SendPotStroke(stroke);
                     } catch {
                     }
                 }));
@@ -272,8 +272,8 @@ namespace Rain {
                             if (this.curPage.Strokes.Count == 0 && attribute.Color == this.eraseColor) {
                                 return;
                             }
-                            var stroke0 = new Stroke(collection, attribute);
-                            this.curPage.Strokes.Add(stroke0);
+                            var stroke = new Stroke(collection, attribute);
+                            this.curPage.Strokes.Add(stroke);
                         } catch {
                         }
                     }));
@@ -335,8 +335,8 @@ namespace Rain {
                 if (collection.Count > 0) {
                     Globals.ThisAddIn.Dispatcher.Invoke(new Action(() => {
                         try {
-                            var stroke0 = new Stroke(collection, attribute);
-                            this.curPage.Strokes.Add(stroke0);
+                            var stroke = new Stroke(collection, attribute);
+                            this.curPage.Strokes.Add(stroke);
                         } catch {
                         }
                     }));
@@ -358,15 +358,15 @@ namespace Rain {
             this.penBtn.Background = new ImageBrush(RainData.Properties.Resources.pen_m.BitmapToImageSource());
             this.eraseBtn.Background = new ImageBrush(RainData.Properties.Resources.eraser.BitmapToImageSource());
             // 根据color/width属性设置画笔大小和类型
-            var co0 = this.rects.SelectedItem as SolidColorBrush;
-            if (co0 != null) {
-                this.dattribute.Color = co0.Color;
+            var brush = this.rects.SelectedItem as SolidColorBrush;
+            if (brush != null) {
+                this.dattribute.Color = brush.Color;
             }
             // The unboxing cast throws if nothing is selected in circles (SelectedItem is null).
-            var wi0 = (double) this.circles.SelectedItem;
-            if (wi0 > 0) {
-                this.dattribute.Width = wi0;
-                this.dattribute.Height = wi0;
+            var width = (double) this.circles.SelectedItem;
+            if (width > 0) {
+                this.dattribute.Width = width;
+                this.dattribute.Height = width;
                 // The cursor key is "<width as int>_<colour index>", so cursorDict needs an entry
                 // for each width and colour pair offered. A missing key throws.
                 this.curPage.Cursor = this.cursorDict[((int) this.dattribute.Width) + "_" + this.rects.SelectedIndex];
@@ -410,9 +410,9 @@ namespace Rain {
         /// <param name="sender"></param>
         /// <param name="e"></param>
         private void PenWidth_SelectionChanged(object sender, SelectionChangedEventArgs e) {
-            var wi0 = (double) this.circles.SelectedItem;
-            this.dattribute.Width = wi0;
-            this.dattribute.Height = wi0;
+            var width = (double) this.circles.SelectedItem;
+            this.dattribute.Width = width;
+            this.dattribute.Height = width;
             if (this.curPage != null && this.rects.SelectedIndex >= 0) {
                 this.curPage.Cursor = this.cursorDict[((int) this.dattribute.Width) + "_" + this.rects.SelectedIndex];
             }
@@ -502,9 +502,9 @@ namespace Rain {
         /// <param name="sender"></param>
         /// <param name="e"></param>
         private void PenColor_SelectionChanged(object sender, SelectionChangedEventArgs e) {
-            var co0 = this.rects.SelectedItem as SolidColorBrush;
-            // If the selection is not a SolidColorBrush or is empty, co0 is null and this throws.
-            this.dattribute.Color = co0.Color;
+            var brush = this.rects.SelectedItem as SolidColorBrush;
+            // If the selection is not a SolidColorBrush or is empty, brush is null and this throws.
+            this.dattribute.Color = brush.Color;
             if (this.curPage != null && this.rects.SelectedIndex >= 0) {
                 this.curPage.Cursor = this.cursorDict[((int) this.dattribute.Width) + "_" + this.rects.SelectedIndex];
             }
@@ -551,13 +551,13 @@ namespace Rain {
         private void EraseWidth_SelectionChanged(object sender, SelectionChangedEventArgs e) {
             // The eraser shares dattribute with the pen, so choosing an eraser size also changes
             // the pen's drawing size.
-            var wi0 = (double) this.ecircles.SelectedItem;
-            this.dattribute.Width = wi0;
-            this.dattribute.Height = wi0;
+            var width = (double) this.ecircles.SelectedItem;
+            this.dattribute.Width = width;
+            this.dattribute.Height = width;
             if (this.curPage != null) {
                 // Eraser cursors are keyed by width alone with no colour suffix, unlike pen
                 // cursors.
-                this.curPage.Cursor = this.cursorDict[((int) wi0) + ""];
+                this.curPage.Cursor = this.cursorDict[((int) width) + ""];
             }
             this.erasePopup.IsOpen = false;
         }
@@ -588,11 +588,11 @@ namespace Rain {
             // Erasing paints with eraseColor instead of removing strokes. The pen colour is
             // restored only in Pen_Click, from the colour selection.
             this.dattribute.Color = this.eraseColor;
-            var wi0 = (double) this.ecircles.SelectedItem;
-            if (wi0 > 0) {
-                this.dattribute.Width = wi0;
-                this.dattribute.Height = wi0;
-                this.curPage.Cursor = this.cursorDict[((int) wi0) + ""];
+            var width = (double) this.ecircles.SelectedItem;
+            if (width > 0) {
+                this.dattribute.Width = width;
+                this.dattribute.Height = width;
+                this.curPage.Cursor = this.cursorDict[((int) width) + ""];
             }
         }
 

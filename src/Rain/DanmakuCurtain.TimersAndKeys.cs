@@ -285,10 +285,9 @@ namespace Rain
             if (Globals.ThisAddIn.ActivePres != null && ProblemSlide != null && ProblemSlide.Problem != null)
             {
                 RainProblem curProblem = ProblemSlide.Problem;
-                bool cdfinished = false;
                 // When the time limit is not finished and no countdown is ticking, the 500 ms
                 // countdown timer starts here. The countTimerStarted flag stops a second start.
-                cdfinished = SetTimeLimitContent();
+                bool cdfinished = SetTimeLimitContent();
                 if (!cdfinished && !countTimerStarted)
                 {
                     synCountDownTimer.Change(0, 500);
@@ -469,7 +468,7 @@ namespace Rain
         /// <param name="grid"></param>
         private void HideUIExcept(UIElement grid)
         {
-            int rollIndex = container.Children.IndexOf(grid);
+            int keepIndex = container.Children.IndexOf(grid);
             // The loop starts at index 1 and stops before the last child, so the first and last
             // children of container are never collapsed here. The i > 0 guard is always true
             // inside the loop. IndexOf returns -1 when grid is not a child, and then every visible
@@ -478,7 +477,7 @@ namespace Rain
             {
                 if (container.Children[i].Visibility != Visibility.Collapsed)
                 {
-                    if (i != rollIndex)
+                    if (i != keepIndex)
                     {
                         container.Children[i].Visibility = Visibility.Collapsed;
                         // Only a Grid with a non-null Tag sends a closed-mask message over the
@@ -902,7 +901,7 @@ namespace Rain
         {
             SetCallCard(Globals.ThisAddIn.Participations.GetNextCard());
             // While slowing down, each pick adds IVAL to the interval, so the roll slows step by
-            // step. For example, with IVAL at 50 the gaps grow by 50 ms each.
+            // step: with IVAL at 60 the gaps grow by 60 ms each.
             if (slowDown)
             {
                 interval += IVAL;

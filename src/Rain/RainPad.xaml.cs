@@ -322,13 +322,13 @@ namespace Rain
         /// 1 asks for the normal size and 2 for the enlarged size. Other values only make sure the
         /// full panel is showing. The pad is enlarged first so that the zoom is visible.
         /// </summary>
-        public void ZoomQRCode(int qrcode)
+        public void ZoomQRCode(int size)
         {
             if (this.MainGrid.Visibility != Visibility.Visible)
             {
                 SetPadState(true);
             }
-            switch (qrcode)
+            switch (size)
             {
                 case 1:
                     {
@@ -566,7 +566,7 @@ namespace Rain
         {
             // Resizing can drop keyboard focus from the QR label, so focus is restored if it had
             // it.
-            bool IsFocused = qrcodeLabel.IsFocused;
+            bool labelFocused = qrcodeLabel.IsFocused;
 
             this.qrCodeGrid.Width = 624;
             this.inviteLabel.FontSize = 30;
@@ -580,7 +580,7 @@ namespace Rain
                 replay ? 102 : 2);
             replay = false;
 
-            if (IsFocused)
+            if (labelFocused)
             {
                 qrcodeLabel.Focus();
             }
@@ -588,7 +588,7 @@ namespace Rain
 
         private void ZoomUnchecked(object sender, RoutedEventArgs e)
         {
-            bool IsFocused = qrcodeLabel.IsFocused;
+            bool labelFocused = qrcodeLabel.IsFocused;
             this.qrCodeGrid.Width = 480;
             this.inviteLabel.FontSize = 34;
 
@@ -600,7 +600,7 @@ namespace Rain
                 replay ? 101 : 1);
             replay = false;
 
-            if (IsFocused)
+            if (labelFocused)
             {
                 qrcodeLabel.Focus();
             }

@@ -28,13 +28,13 @@ namespace Rain
         /// <summary>
         /// 开始截屏
         /// </summary>
-        /// <param name="ival">the shortest side in pixels a dragged area must have; a shorter drag counts as a click</param>
+        /// <param name="minSide">the shortest side in pixels a dragged area must have; a shorter drag counts as a click</param>
         /// <param name="lastSize">size in pixels of the previous capture; a click takes an area of this size around the click point</param>
-        public void StartCaputre(int ival, Size? lastSize)
+        public void StartCaputre(int minSide, Size? lastSize)
         {
             if (mask != null)
                 return;
-            minSide = ival;
+            this.minSide = minSide;
             this.lastSize = lastSize;
 
             // The screen is taken before the mask shows, so the mask itself is never captured.
