@@ -505,7 +505,7 @@ namespace Rain
             {
                 // A value equal to interval * 10 reaches the full height h. For example, with
                 // interval 5 and h 330, a value of 35 gives 231.
-                data[i].HeightScale = data[i].Value / interval * h / 10;
+                data[i].HeightScale = data[i].Value / interval * h / GRID_NUM;
                 this.data.Add(data[i]);
             }
 
@@ -514,7 +514,7 @@ namespace Rain
             if (this.IsComColVisible && this.CompareColumn != null)
             {
                 this.keyNumLabel.Content = this.CompareColumn.Value.ToString();
-                this.keyRect.Height = this.CompareColumn.Value / interval * h / 10;
+                this.keyRect.Height = this.CompareColumn.Value / interval * h / GRID_NUM;
             }
             #endregion
 
@@ -592,7 +592,7 @@ namespace Rain
             Int32 interval = this.calcInterval((Int32)Math.Ceiling(m));
             for (int i = 0; i < data.Count; i++)//设置各柱高度
             {
-                data[i].HeightScale = data[i].Value / interval * w / 10;
+                data[i].HeightScale = data[i].Value / interval * w / GRID_NUM;
                 this.data.Add(data[i]);
             }
             #endregion
